@@ -1,0 +1,25 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+namespace Talbevia.Avalonia;
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// Each use of this shared template builds a new panel with its own binding.
+    /// </summary>
+    private static readonly FuncTemplate<Panel?> DensitySeriesItemsPanelTemplate = new(() =>
+    {
+        var panel = new UniformGrid();
+        // Columns follow ColumnCount on the nearest ItemsControl's data context.
+        panel.Bind(UniformGrid.ColumnsProperty, new Binding("DataContext.ColumnCount")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
+            {
+                AncestorType = typeof(ItemsControl)
+            }
+        });
+        return panel;
+    });
+}

@@ -1,0 +1,7 @@
+using Talbevia.Avalonia.Mvvm;
+
+namespace Talbevia.Avalonia.ViewModels;
+
+public sealed partial class MainWindowViewModel : ObservableObject
+{
+}

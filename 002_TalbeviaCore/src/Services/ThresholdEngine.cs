@@ -1,0 +1,64 @@
+using System.Globalization;
+using Talbevia.Core.Models;
+
+namespace Talbevia.Core.Services;
+
+/// <summary>
+/// Applies one or more thresholds to parsed rows, adding binary classification columns and versioned metadata.
+/// </summary>
+public sealed class ThresholdEngine
+{
+    /// <summary>
+    /// Convenience wrapper for the common single-threshold case.
+    /// </summary>
+    public IReadOnlyList<Dictionary<string, string>> ApplyThreshold(
+        IEnumerable<IReadOnlyDictionary<string, string>> rows,
+        ThresholdDefinition threshold)
+        => ApplyThresholds(rows, [threshold]);
+
+    /// <summary>
+    /// Adds threshold columns to each row based on numeric comparisons against the configured marker columns.
+    /// </summary>
+    public IReadOnlyList<Dictionary<string, string>> ApplyThresholds(
+        IEnumerable<IReadOnlyDictionary<string, string>> rows,
+        IReadOnlyList<ThresholdDefinition> thresholds)
+    {
+        // Validate every definition before touching any row, so a bad threshold fails the whole
+        // call instead of leaving rows half processed.
+        foreach (var threshold in thresholds)
+        {
+            ArgumentException.ThrowIfNullOrWhiteSpace(threshold.SourceColumn);
+        }
+
+        var processed = new List<Dictionary<string, string>>();
+
+        foreach (var row in rows)
+        {
+            // Each output row is a new mutable copy; the input rows are only read.
+            var copy = RowValues.MutableCopy(row);
+
+            foreach (var threshold in thresholds)
+            {
+                var outputColumn = threshold.GetOutputColumn();
+                // A missing or non-numeric source value yields "0", so negative and unmeasured
+                // cells look the same in the output column.
+                var isPositive = RowValues.TryGetDouble(row, threshold.SourceColumn, out var numeric)
+                    && threshold.IsPositive(numeric);
+
+                copy[outputColumn] = isPositive ? "1" : "0";
+                // Invariant culture keeps the recorded threshold as "0.5" rather than "0,5"
+                // whatever the current culture is.
+                copy[$"{outputColumn}_Threshold"] =
+                    threshold.Threshold.ToString(CultureInfo.InvariantCulture);
+                copy[$"{outputColumn}_ThresholdGroup"] = threshold.ThresholdGroup;
+                // When two thresholds share an output column, the later one in the list overwrites
+                // the earlier one's value and metadata.
+                copy[$"{outputColumn}_ThresholdVersion"] = threshold.Version;
+            }
+
+            processed.Add(copy);
+        }
+
+        return processed;
+    }
+}
