@@ -18,7 +18,7 @@ namespace Talbevia.Core.Models;
 ///         new AggregationMeasureDefinition
 ///         {
 ///             OutputColumn = "LogCount",
-///             Operation = AggregationOperation.RowCount
+///             Operation = AggregationOperation.Count
 ///         },
 ///         new AggregationMeasureDefinition
 ///         {
@@ -69,12 +69,12 @@ public sealed record AggregationDefinition
     /// <summary>Gets or initializes how filtered-out rows affect measure values.</summary>
     /// <value>The selected zero-or-missing contract for filtered-out rows.</value>
     public FilteredMeasureBehavior FilteredMeasureBehavior { get; init; } =
-        FilteredMeasureBehavior.ZeroWhenFilteredOut;
+        FilteredMeasureBehavior.Omit;
 
     /// <summary>Gets or initializes how non-key metadata varying within a group is summarized.</summary>
     /// <value>The selected metadata conflict policy.</value>
     public MetadataConflictPolicy MetadataConflictPolicy { get; init; } =
-        MetadataConflictPolicy.FirstNonNullValue;
+        MetadataConflictPolicy.WarnAndUseFirst;
 }
 
 /// <summary>Specifies one measure to calculate during aggregation.</summary>
@@ -105,7 +105,7 @@ public sealed record AggregationDefinition
 public sealed record AggregationMeasureDefinition
 {
     /// <summary>Gets or initializes the source column read by the measure.</summary>
-    /// <value>The required simple dataset column, or empty for <see cref="AggregationOperation.RowCount" />.</value>
+    /// <value>The required simple dataset column, or empty for <see cref="AggregationOperation.Count" />.</value>
     public string SourceColumn { get; init; } = string.Empty;
 
     /// <summary>Gets or initializes the generated output column name.</summary>
@@ -114,7 +114,7 @@ public sealed record AggregationMeasureDefinition
 
     /// <summary>Gets or initializes the calculation applied within each group.</summary>
     /// <value>The selected arithmetic operation.</value>
-    public AggregationOperation Operation { get; init; } = AggregationOperation.RowCount;
+    public AggregationOperation Operation { get; init; } = AggregationOperation.Count;
 
     /// <summary>Gets or initializes the exact source text represented by the measure.</summary>
     /// <value>Optional text required exactly as supplied; when set, a count measure counts matching values. Missing
@@ -193,83 +193,4 @@ public sealed record AggregationDiagnostic
     /// <summary>Gets or initializes the affected group key, when relevant.</summary>
     /// <value>The affected group key, or <see langword="null" /> when not applicable.</value>
     public string? Group { get; init; }
-}
-
-/// <summary>Enumerates supported summarized-row measures.</summary>
-public enum AggregationOperation
-{
-    /// <summary>Counts source rows eligible for the group.</summary>
-    RowCount,
-
-    /// <summary>Counts eligible non-missing rows, or exact text matches when a
-    /// value is supplied.</summary>
-    Count,
-
-    /// <summary>Counts distinct non-missing comparable values within the group.</summary>
-    CountDistinct,
-
-    /// <summary>Sums comparable finite numeric values.</summary>
-    Sum,
-
-    /// <summary>Calculates the arithmetic mean of comparable finite numeric values.</summary>
-    Mean,
-
-    /// <summary>Selects the smallest comparable value.</summary>
-    Minimum,
-
-    /// <summary>Selects the largest comparable value.</summary>
-    Maximum
-}
-
-/// <summary>Controls measure handling for source rows excluded by row selection.</summary>
-public enum FilteredMeasureBehavior
-{
-    /// <summary>Excluded rows contribute zero to count measures.
-    /// All group keys remain represented.</summary>
-    ZeroWhenFilteredOut,
-
-    /// <summary>Measures return null when their group has no contributing rows.</summary>
-    NullWhenFilteredOut,
-
-    /// <summary>Groups with no contributing rows are omitted from the aggregate.</summary>
-    OmitGroup
-}
-
-/// <summary>Determines precedence for varying metadata in a single aggregation group.</summary>
-public enum MetadataConflictPolicy
-{
-    /// <summary>Uses the first source row's non-missing value in source order.</summary>
-    FirstNonNullValue,
-
-    /// <summary>Uses the last source row's non-missing value in source order.</summary>
-    LastNonNullValue,
-
-    /// <summary>Returns null for values varying within the group.</summary>
-    UseNullWhenAmbiguous
-}
-
-/// <summary>Defines whether row-selection clauses are conjunctive or disjunctive.</summary>
-public enum AggregationFilterCombination
-{
-    /// <summary>Every clause must match.</summary>
-    All,
-
-    /// <summary>At least one clause must match.</summary>
-    Any
-}
-
-/// <summary>Enumerates supported exact-text filter operators.</summary>
-public enum AggregationFilterOperator
-{
-    /// <summary>The text is exactly equal.</summary>
-    Equals,
-
-    /// <summary>The text is different.</summary>
-    NotEquals,
-
-    /// <summary>The text equals any supplied operand.</summary>
-    In,
-
-    /// <summary>The text does not equal any supplied operand.</summary>
-    NotIn
 }

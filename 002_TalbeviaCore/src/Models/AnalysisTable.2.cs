@@ -445,34 +445,3 @@ public sealed class AnalysisTable
         }
     }
 }
-
-/// <summary>
-/// The arrays are exposed directly and shared by every caller of the cached column, so writing to
-/// them changes what later lookups return.
-/// </summary>
-public sealed class AnalysisNumericColumn
-{
-    public AnalysisNumericColumn(
-        string name,
-        double[] values,
-        bool[] isValid,
-        int[]? intValues,
-        int validCount)
-    {
-        Name = name;
-        Values = values;
-        IsValid = isValid;
-        IntValues = intValues;
-        ValidCount = validCount;
-    }
-
-    public string Name { get; }
-    public double[] Values { get; }
-    public bool[] IsValid { get; }
-    public int[]? IntValues { get; }
-    public bool IsInt32 => IntValues is not null;
-    public int ValidCount { get; }
-
-    public static readonly AnalysisNumericColumn Empty =
-        new(string.Empty, Array.Empty<double>(), Array.Empty<bool>(), null, 0);
-}
