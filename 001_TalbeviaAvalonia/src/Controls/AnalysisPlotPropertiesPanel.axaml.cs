@@ -10,7 +10,7 @@ namespace Talbevia.Avalonia.Controls;
 /// <summary>
 /// Compiled bindings are off, so bindings resolve by reflection against the inherited DataContext.
 /// </summary>
-public sealed class AnalysisPlotPropertiesPanel : UserControl
+public sealed partial class AnalysisPlotPropertiesPanel : UserControl
 {
     public AnalysisPlotPropertiesPanel()
     {

@@ -96,17 +96,17 @@ public sealed class AnalysisWorkspacePlotPreviewControl : Control
         var yRange = ResolveRange(
             points.SelectMany(point => new[] { point.Y, point.ErrorBarLower ?? point.Y, point.ErrorBarUpper ?? point.Y }),
             preview.YAxisRange,
-            preview.PlotType is PlotType.Verticals or PlotType.Bars);
+            preview.PlotType is PlotType.Histogram or PlotType.Bar);
         DrawGrid(context, plotBounds, pen);
         switch (preview.PlotType)
         {
-            case PlotType.Points: DrawScatter(context, panel, plotBounds, xRange, yRange); break;
-            case PlotType.Lines: DrawLines(context, panel, plotBounds, xRange, yRange); break;
-            case PlotType.Verticals:
-            case PlotType.Bars: DrawBars(context, panel, plotBounds, xRange, yRange); break;
+            case PlotType.Scatter: DrawScatter(context, panel, plotBounds, xRange, yRange); break;
+            case PlotType.CumulativeProbability: DrawLines(context, panel, plotBounds, xRange, yRange); break;
+            case PlotType.Histogram:
+            case PlotType.Bar: DrawBars(context, panel, plotBounds, xRange, yRange); break;
         }
 
-        if (preview.PlotType is PlotType.Verticals or PlotType.Bars || preview.IsGroupedSummary)
+        if (preview.PlotType is PlotType.Histogram or PlotType.Bar || preview.IsGroupedSummary)
         {
             DrawBarCategoryLabels(context, panel, plotBounds, muted);
         }

@@ -198,7 +198,7 @@ public sealed class PredictionEvaluationChartControl : Control {
                 // RowFraction shades each cell by its share of its actual-class row, and Counts
                 // shades it relative to the largest cell. A row with no rows counted gets the base
                 // colour and "-" instead of NaN.
-                var value = ConfusionMode == ClassificationConfusionDisplayMode.RowFraction
+                var value = ConfusionMode == ClassificationConfusionDisplayMode.RowPercent
                     ? rowTotal == 0 ? 0 : count / (double)rowTotal
                     : count / (double)maximum;
                 var start = Color.Parse("#303942");
@@ -211,7 +211,7 @@ public sealed class PredictionEvaluationChartControl : Control {
                 context.DrawRectangle(new SolidColorBrush(Interpolate(start, end, Math.Clamp(value, 0, 1))), GridPen, cell);
 
                 if (cellSize >= 25) {
-                    var text = ConfusionMode == ClassificationConfusionDisplayMode.RowFraction
+                    var text = ConfusionMode == ClassificationConfusionDisplayMode.RowPercent
                         ? rowTotal == 0 ? "-" : (count / (double)rowTotal).ToString("P0", CultureInfo.CurrentCulture)
                         : count.ToString("N0", CultureInfo.CurrentCulture);
                     DrawText(
