@@ -179,7 +179,7 @@ public sealed class AggregatedAnalysisPlotPreviewService
                     return null;
                 }
 
-                var testName = statistics.OverallTest == StatisticalOverallTestMethod.KruskalWallis
+                var testName = statistics.OverallTest == StatisticalOverallTest.KruskalWallis
                     ? "Kruskal-Wallis"
                     : "ANOVA";
                 // The series label is prefixed only when several series share the panel.
