@@ -23,7 +23,7 @@ public sealed class AnalysisDatasetWorkspace
     {
         ArgumentNullException.ThrowIfNull(dataset);
 
-        if (dataset.Level != DatasetHierarchyLevel.CellMeasurements)
+        if (dataset.Level != DatasetHierarchyLevel.Cell)
         {
             throw new ArgumentException(
                 "The source dataset must be cell-level.", nameof(dataset));
@@ -39,7 +39,7 @@ public sealed class AnalysisDatasetWorkspace
     {
         ArgumentNullException.ThrowIfNull(dataset);
 
-        if (dataset.Level == DatasetHierarchyLevel.CellMeasurements)
+        if (dataset.Level == DatasetHierarchyLevel.Cell)
         {
             throw new ArgumentException(
                 "Use SetCellDataset for a cell-level dataset.", nameof(dataset));
@@ -90,7 +90,7 @@ public sealed class AnalysisDatasetWorkspace
         // Collected into an array first, because removing entries while enumerating Values would
         // throw.
         var derivedIds = _datasets.Values
-            .Where(dataset => dataset.Level != DatasetHierarchyLevel.CellMeasurements)
+            .Where(dataset => dataset.Level != DatasetHierarchyLevel.Cell)
             .Select(dataset => dataset.Id)
             .ToArray();
 

@@ -4,7 +4,7 @@ namespace Talbevia.Core.Models;
 
 public sealed record ClassificationEvaluationOptions
 {
-    public ClassificationModelFamily ModelFamily { get; init; } = ClassificationModelFamily.Avocado;
+    public ClassificationModelFamily ModelFamily { get; init; } = ClassificationModelFamily.StandardizedNearestCentroid;
     public double TestFraction { get; init; } = 0.30;
     /// <summary>
     /// A fixed default seed gives the same split on each run unless overridden.

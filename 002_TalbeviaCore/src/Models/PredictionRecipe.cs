@@ -75,7 +75,7 @@ public sealed record PredictionRecipeNormalization
 {
     /// <summary>Gets the normalization method.</summary>
     [JsonPropertyName("method")]
-    public string Method { get; init; } = PredictionRecipeMetadata.NormalizationNone;
+    public string Method { get; init; } = PredictionRecipeServiceNames.NoNormalization;
 
     /// <summary>Gets resource/group columns that are fit independently.</summary>
     [JsonPropertyName("groupColumns")]

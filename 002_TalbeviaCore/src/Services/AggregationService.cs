@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text;
-using Talbevia.Core.Features;
 using Talbevia.Core.Models;
 
 namespace Talbevia.Core.Services;
@@ -489,7 +488,7 @@ public sealed class AggregationService
             columns.Add(new DataColumnDescriptor
             {
                 Name = measure.OutputColumn,
-                Role = measure.DisplaySemantic == DataColumnDisplaySemantic.Percentage ? DataColumnRole.Percentage : DataColumnRole.Feature,
+                Role = DataColumnRole.Measurement,
                 DisplaySemantic = measure.DisplaySemantic,
                 IsDerived = true,
                 SourceDefinition = measure.Operation.ToString()

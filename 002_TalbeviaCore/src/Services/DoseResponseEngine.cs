@@ -744,7 +744,7 @@ public sealed class DoseResponseEngine
             points[index] = new DoseResponseObservedPoint(
                 Dose: dose,
                 MeanResponse: accumulator.Sum / accumulator.Count,
-                ObservationCount: accumulator.Count);
+                Count: accumulator.Count);
         }
 
         return points;
@@ -772,7 +772,7 @@ public sealed class DoseResponseEngine
             [
                 new DoseResponseCurvePoint(
                     Dose: Math.Exp(minimumLogDose),
-                    Response:
+                    PredictedResponse:
                         PredictFromLogDose(minimumLogDose, parameters))
             ];
         }
@@ -791,7 +791,7 @@ public sealed class DoseResponseEngine
 
             curvePoints[pointIndex] = new DoseResponseCurvePoint(
                 Dose: Math.Exp(logDose),
-                Response: PredictFromLogDose(logDose, parameters));
+                PredictedResponse: PredictFromLogDose(logDose, parameters));
         }
 
         return curvePoints;

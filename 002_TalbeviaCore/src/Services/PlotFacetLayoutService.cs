@@ -7,6 +7,8 @@ namespace Talbevia.Core.Services;
 /// </summary>
 public sealed class PlotFacetLayoutService
 {
+    public const string AllDataLabel = PlotDataSelectionService.AllDataLabel;
+
     private readonly PlotDataSelectionService _selectionService;
 
     public PlotFacetLayoutService()

@@ -363,7 +363,7 @@ namespace Talbevia.Core.Services
         /// </summary>
         private static void Validate(PredictionNormalizationOptions options)
         {
-            if (options.Kind is not PredictionNormalizationKind.PerGroupMeanThenNormalize
+            if (options.Kind is not PredictionNormalizationKind.PerGroupMeanDivideClipMinMax
                 and not PredictionNormalizationKind.TrainingFittedRobustScaling)
             {
                 throw new ArgumentOutOfRangeException(nameof(options), options.Kind, "Unsupported prediction normalization.");

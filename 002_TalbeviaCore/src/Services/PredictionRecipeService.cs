@@ -127,7 +127,7 @@ public sealed class PredictionRecipeService
             ScoreOnlyClassLabels = Clean(recipe.ScoreOnlyClassLabels),
             GroupColumns = Clean(recipe.GroupColumns)
         };
-        cleaned.Normalization = normalization with { GroupColumns = Clean(normalization.GroupColumns) };
+        cleaned = cleaned with { Normalization = normalization with { GroupColumns = Clean(normalization.GroupColumns) } };
         // Validation runs after cleaning, so a feature list of only blank names fails the
         // at-least-one-feature rule.
         ValidateRecipe(cleaned);
