@@ -13,7 +13,7 @@ public partial class MainWindow : Window
     {
         var panel = new UniformGrid();
         // Columns follow ColumnCount on the nearest ItemsControl's data context.
-        panel.Bind(UniformGrid.ColumnsProperty, new Binding("DataContext.ColumnCount")
+        panel.Bind(UniformGrid.ColumnsProperty, new Binding("DataContext.DensityGridColumnCount")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {

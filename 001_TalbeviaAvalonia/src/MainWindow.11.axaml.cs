@@ -22,12 +22,12 @@ public partial class MainWindow : Window
         {
             var tile = new Border();
             tile.Classes.Add("well-tile");
-            tile.Bind(Border.BackgroundProperty, new Binding("Fill"));
-            tile.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
+            tile.Bind(Border.BackgroundProperty, new Binding("FillBrush"));
+            tile.Bind(ToolTip.TipProperty, new Binding("StateLabel"));
 
             var label = new TextBlock();
             tile.Child = label;
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.Bind(TextBlock.TextProperty, new Binding("CountLabel"));
             label.HorizontalAlignment = HorizontalAlignment.Center;
             label.VerticalAlignment = VerticalAlignment.Center;
             label.FontSize = 10;
@@ -58,7 +58,7 @@ public partial class MainWindow : Window
 
             var title = new TextBlock();
             grid.Children.Add(title);
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            title.Bind(TextBlock.TextProperty, new Binding("Label"));
             title.Classes.Add("field-label");
             title.HorizontalAlignment = HorizontalAlignment.Center;
 
@@ -75,7 +75,7 @@ public partial class MainWindow : Window
 
             var name = new TextBlock();
             panel.Children.Add(name);
-            name.Bind(TextBlock.TextProperty, new Binding("Name"));
+            name.Bind(TextBlock.TextProperty, new Binding("Title"));
             name.Foreground = FindBrush("BrandTextBrush");
             name.FontWeight = FontWeight.SemiBold;
 

@@ -34,7 +34,7 @@ public partial class MainWindow
         };
         row.Children.Add(new TextBlock
         {
-            [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("PredictionSelectionPanel.Selected.Label"),
+            [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("ClassLabel"),
             [global::Avalonia.Controls.TextBlock.ForegroundProperty] = Theme("BrandTextBrush",
                 Brushes.DeepSkyBlue),
             VerticalAlignment = VerticalAlignment.Center,
@@ -44,8 +44,8 @@ public partial class MainWindow
         row.Children.Add(new ComboBox
         {
             MinWidth = 170,
-            [!ItemsControl.ItemsSourceProperty] = new global::Avalonia.Data.Binding("PredictionSelectionPanel.ClassOptions"),
-            [!global::Avalonia.Controls.Primitives.SelectingItemsControl.SelectedItemProperty] = new global::Avalonia.Data.Binding("PredictionSelectionPanel.Selected.SelectedClass") { Mode = global::Avalonia.Data.BindingMode.TwoWay },
+            [!ItemsControl.ItemsSourceProperty] = new global::Avalonia.Data.Binding("RoleOptions"),
+            [!global::Avalonia.Controls.Primitives.SelectingItemsControl.SelectedItemProperty] = new global::Avalonia.Data.Binding("SelectedRole") { Mode = global::Avalonia.Data.BindingMode.TwoWay },
             [ToolTip.TipProperty] = "Train 0, Train 1, and later values disclose the model class index. Score-only controls stay in the dataset and are scored after training.",
         }.SetGridColumn(1));
         return row;
@@ -77,16 +77,16 @@ public partial class MainWindow
         {
             Classes = { "section-title" },
             VerticalAlignment = VerticalAlignment.Center,
-            [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("PredictionSelectionPanel.PrimaryFeatureHeader"),
+            [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("Label"),
         }.SetGridColumn(0));
         buttons.Children.Add(new Button { Content = "All", Padding = new Thickness(8, 3),
-            [!global::Avalonia.Controls.Button.CommandProperty] = new global::Avalonia.Data.Binding("PredictionSelectionPanel.SelectAllFeaturesCommand") }.SetGridColumn(1));
+            [!global::Avalonia.Controls.Button.CommandProperty] = new global::Avalonia.Data.Binding("SelectAllCommand") }.SetGridColumn(1));
         buttons.Children.Add(new Button { Content = "Clear", Padding = new Thickness(8, 3),
-            [!global::Avalonia.Controls.Button.CommandProperty] = new global::Avalonia.Data.Binding("PredictionSelectionPanel.ClearFeaturesCommand") }.SetGridColumn(2));
+            [!global::Avalonia.Controls.Button.CommandProperty] = new global::Avalonia.Data.Binding("ClearCommand") }.SetGridColumn(2));
 
         var optionsHost = new ItemsControl
         {
-            [!ItemsControl.ItemsSourceProperty] = new global::Avalonia.Data.Binding("PredictionSelectionPanel.FeatureOptions"),
+            [!ItemsControl.ItemsSourceProperty] = new global::Avalonia.Data.Binding("Features"),
             ItemTemplate = new FuncDataTemplate<PredictionFeatureOptionViewModel>((_, _) =>
                 new Grid().Also(grid =>
                 {
@@ -98,14 +98,14 @@ public partial class MainWindow
                         // Two-way, so ticking a box updates the option's IsSelected. The All and
                         // Clear commands act on the same options this list shows.
                         checkBox[!CheckBox.IsCheckedProperty] = new global::Avalonia.Data.Binding("IsSelected") { Mode = global::Avalonia.Data.BindingMode.TwoWay };
-                        checkBox[!ToolTip.TipProperty] = new global::Avalonia.Data.Binding("Tooltip");
+                        checkBox[!ToolTip.TipProperty] = new global::Avalonia.Data.Binding("DiagnosticSummary");
                     }));
                     grid.Children.Add(new TextBlock
                     {
                         VerticalAlignment = VerticalAlignment.Center,
                         TextTrimming = global::Avalonia.Media.TextTrimming.CharacterEllipsis,
                         Margin = new global::Avalonia.Thickness(6, 0, 0, 0),
-                        [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("OptionSummary"),
+                        [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("ColumnName"),
                         [global::Avalonia.Controls.TextBlock.ForegroundProperty] = Theme("BrandTextBrush",
                 Brushes.DeepSkyBlue),
                     }.SetGridColumn(1));
@@ -126,7 +126,7 @@ public partial class MainWindow
         // bindings stay attached while it is hidden.
         return new Border
         {
-            [!Visual.IsVisibleProperty] = new global::Avalonia.Data.Binding("PredictionSelectionPanel.IsVisible"),
+            [!Visual.IsVisibleProperty] = new global::Avalonia.Data.Binding("IsVisible"),
             Margin = new Thickness(0, 0, 0, 6),
             Classes = { "output-box" },
             Child = panel,

@@ -28,17 +28,17 @@ public partial class MainWindow : Window
         var texts = new StackPanel();
         grid.Children.Add(texts);
 
-        var title = CreateBoundText("Title", "BrandTextBrush");
+        var title = CreateBoundText("ClassLabel", "BrandTextBrush");
         title.FontWeight = FontWeight.SemiBold;
         texts.Children.Add(title);
 
-        var subtitle = CreateBoundText("Subtitle", "BrandTextMutedBrush");
+        var subtitle = CreateBoundText("Counts", "BrandTextMutedBrush");
         subtitle.FontSize = 11;
         texts.Children.Add(subtitle);
 
         // P1 scales by 100 with one decimal, so a Score of 0.873 shows as "F1 87.3%". The percent
         // layout follows the current culture.
-        var score = CreateBoundText("Score", "BrandTextBrush", "F1 {0:P1}");
+        var score = CreateBoundText("F1", "BrandTextBrush", "F1 {0:P1}");
         Grid.SetColumn(score, 1);
         score.HorizontalAlignment = HorizontalAlignment.Right;
         score.VerticalAlignment = VerticalAlignment.Center;
@@ -55,11 +55,11 @@ public partial class MainWindow : Window
         var texts = new StackPanel();
         row.Child = texts;
 
-        var title = CreateBoundText("Title", "BrandTextBrush");
+        var title = CreateBoundText("Name", "BrandTextBrush");
         title.FontWeight = FontWeight.SemiBold;
         texts.Children.Add(title);
 
-        var description = CreateBoundText("Description", "BrandTextMutedBrush");
+        var description = CreateBoundText("Examples", "BrandTextMutedBrush");
         description.FontSize = 11;
         // Wrapping works because the vertical StackPanel passes the row's width down.
         description.TextWrapping = TextWrapping.Wrap;

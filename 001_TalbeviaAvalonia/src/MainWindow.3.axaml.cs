@@ -18,10 +18,10 @@ public partial class MainWindow : Window
 			ColumnDefinitions = new ColumnDefinitions("32,*,Auto"),
 			ColumnSpacing = 8
 		};
-		grid.Bind(Visual.OpacityProperty, new Binding("ItemOpacity"));
-		grid.Bind(ToolTip.TipProperty, new Binding("ToolTipText"));
-		grid.Bind(AutomationProperties.NameProperty, new Binding("Label"));
-		grid.Bind(AutomationProperties.HelpTextProperty, new Binding("ToolTipText"));
+		grid.Bind(Visual.OpacityProperty, new Binding("Opacity"));
+		grid.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+		grid.Bind(AutomationProperties.NameProperty, new Binding("Title"));
+		grid.Bind(AutomationProperties.HelpTextProperty, new Binding("Tooltip"));
 
 		var badge = new Border
 		{
@@ -52,14 +52,14 @@ public partial class MainWindow : Window
 		};
 		Grid.SetColumn(labels, 1);
 		// Hiding the labels keeps column 1, so the value stays at the right edge.
-		labels.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
+		labels.Bind(Visual.IsVisibleProperty, new Binding("ShowLabels"));
 
 		var title = new TextBlock
 		{
 			FontWeight = FontWeight.SemiBold,
 			Foreground = this.FindResource("BrandTextBrush") as IBrush
 		};
-		title.Bind(TextBlock.TextProperty, new Binding("Label"));
+		title.Bind(TextBlock.TextProperty, new Binding("Title"));
 		labels.Children.Add(title);
 
 		var detail = new TextBlock
@@ -68,7 +68,7 @@ public partial class MainWindow : Window
 			Foreground = this.FindResource("BrandTextMutedBrush") as IBrush,
 			TextTrimming = TextTrimming.CharacterEllipsis
 		};
-		detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+		detail.Bind(TextBlock.TextProperty, new Binding("DisplayDescription"));
 		labels.Children.Add(detail);
 		grid.Children.Add(labels);
 
@@ -79,10 +79,10 @@ public partial class MainWindow : Window
 			VerticalAlignment = VerticalAlignment.Center
 		};
 		Grid.SetColumn(value, 2);
-		value.Bind(TextBlock.TextProperty, new Binding("Value"));
-		value.Bind(TextBlock.ForegroundProperty, new Binding("ValueBrush"));
+		value.Bind(TextBlock.TextProperty, new Binding("StatusGlyph"));
+		value.Bind(TextBlock.ForegroundProperty, new Binding("IndicatorBrush"));
 		// Over the value, this tooltip shows Detail in place of the row's ToolTipText.
-		value.Bind(ToolTip.TipProperty, new Binding("Detail"));
+		value.Bind(ToolTip.TipProperty, new Binding("Status"));
 		grid.Children.Add(value);
 
 		return grid;

@@ -75,7 +75,7 @@ public partial class MainWindow : Window
         var panel = new UniformGrid();
         // Columns come from the view model of the enclosing ItemsControl, and UniformGrid works
         // out the rows from the child count. For example, 96 wells across 12 columns gives 8 rows.
-        panel.Bind(UniformGrid.ColumnsProperty, new Binding("DataContext.WellColumns")
+        panel.Bind(UniformGrid.ColumnsProperty, new Binding("DataContext.PlateGridColumnCount")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -93,8 +93,8 @@ public partial class MainWindow : Window
         // reads it.
         toggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected") { Mode = BindingMode.TwoWay });
         toggle.Bind(TemplatedControl.BackgroundProperty, new Binding("FillBrush"));
-        toggle.Bind(TemplatedControl.BorderBrushProperty, new Binding("StrokeBrush"));
-        toggle.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
+        toggle.Bind(TemplatedControl.BorderBrushProperty, new Binding("BorderBrush"));
+        toggle.Bind(ToolTip.TipProperty, new Binding("StateLabel"));
 
         var label = new TextBlock
         {
@@ -103,7 +103,7 @@ public partial class MainWindow : Window
             FontSize = 11,
             Foreground = this.FindResource("BrandTextBrush") as IBrush
         };
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("Well"));
         toggle.Content = label;
 
         return toggle;
@@ -125,7 +125,7 @@ public partial class MainWindow : Window
         {
             TextWrapping = TextWrapping.Wrap
         };
-        text.Bind(TextBlock.TextProperty, new Binding("Text"));
+        text.Bind(TextBlock.TextProperty, new Binding("Label"));
         text.Classes.Add("field-value");
         chip.Child = text;
 

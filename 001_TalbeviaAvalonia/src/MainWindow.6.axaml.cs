@@ -13,12 +13,6 @@ namespace Talbevia.Avalonia;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Brushes are looked up once, when a row is built, so later theme or resource changes don't
-    /// reach existing rows. Returns null when the key is missing or the resource isn't a brush.
-    /// </summary>
-    private IBrush? FindBrush(string key) => this.FindResource(key) as IBrush;
-
-    /// <summary>
     /// Binding paths resolve against the row's DataContext at runtime, so renaming Label or Value
     /// on the item type is not caught by the compiler.
     /// </summary>
@@ -34,7 +28,7 @@ public partial class MainWindow : Window
 
         var value = new TextBlock();
         Grid.SetColumn(value, 1);
-        value.Bind(TextBlock.TextProperty, new Binding("Value"));
+        value.Bind(TextBlock.TextProperty, new Binding("CountLabel"));
         value.Classes.Add("field-value");
 
         // The value's Auto column keeps its full width, and the label in the star column gets what
@@ -96,11 +90,11 @@ public partial class MainWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         Grid.SetColumn(label, 1);
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("ResponseColumn"));
 
         var value = new TextBlock();
         Grid.SetColumn(value, 2);
-        value.Bind(TextBlock.TextProperty, new Binding("Value"));
+        value.Bind(TextBlock.TextProperty, new Binding("ScoreLabel"));
         value.Classes.Add("field-value");
 
         var grid = new Grid
@@ -118,7 +112,7 @@ public partial class MainWindow : Window
             FontSize = 11,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Summary"));
 
         var stack = new StackPanel { Spacing = 2 };
         stack.Children.Add(grid);

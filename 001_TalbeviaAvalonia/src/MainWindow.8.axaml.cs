@@ -35,12 +35,12 @@ public partial class MainWindow : Window
         plot.Bind(ScatterPlotControl.YMaximumProperty, new Binding("YMaximum"));
         // From here on, values come from the window's settings; the bindings above read the
         // panel's own DataContext.
-        plot.Bind(ScatterPlotControl.OverlayGatesProperty, WindowContextBinding("OverlayGates"));
-        plot.Bind(ScatterPlotControl.UseLog10Property, WindowContextBinding("PlotSettings.UseLog10"));
-        plot.Bind(ScatterPlotControl.XAxisTitleProperty, WindowContextBinding("XAxisTitle"));
-        plot.Bind(ScatterPlotControl.YAxisTitleProperty, WindowContextBinding("YAxisTitle"));
-        plot.Bind(ScatterPlotControl.PointOpacityProperty, WindowContextBinding("PointOpacity"));
-        plot.Bind(ScatterPlotControl.PointRadiusProperty, WindowContextBinding("PointRadius"));
+        plot.Bind(ScatterPlotControl.OverlayGatesProperty, WindowContextBinding("HealthGateStepGateOverlays"));
+        plot.Bind(ScatterPlotControl.UseLog10Property, WindowContextBinding("SelectedHealthGateStep.UseLog10"));
+        plot.Bind(ScatterPlotControl.XAxisTitleProperty, WindowContextBinding("HealthGateStepXAxisLabel"));
+        plot.Bind(ScatterPlotControl.YAxisTitleProperty, WindowContextBinding("HealthGateStepYAxisLabel"));
+        plot.Bind(ScatterPlotControl.PointOpacityProperty, WindowContextBinding("GatePointOpacity"));
+        plot.Bind(ScatterPlotControl.PointRadiusProperty, WindowContextBinding("GatePointSize"));
         plot.AutoFit = false;
         plot.GateBoundsChanged += HealthStepPlot_GateBoundsChanged;
         plot.PointHovered += GatePlot_PointHovered;

@@ -28,6 +28,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        ApplyItemTemplates();
         KeyDown += MainWindow_KeyDown;
         // On open the sidebar state is pushed with a forced refresh, even when the recorded width
         // state has not changed.
@@ -214,7 +215,7 @@ public partial class MainWindow : Window
         }
 
         _lastCompactSidebarState = compact;
-        viewModel.SetSidebarExpanded(expanded: !compact, forceLayoutRefresh: forceLayoutRefresh);
+        viewModel.SetSidebarExpanded(isExpanded: !compact, forceLayoutRefresh: forceLayoutRefresh);
     }
 
     private async void BrowseManifest_Click(object? sender, RoutedEventArgs e)
@@ -286,18 +287,16 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void ShowPredictionExampleRecipe_Click(object? sender, RoutedEventArgs e)
+    private void ShowPredictionExampleRecipe_Click(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not MainWindowViewModel viewModel)
         {
             return;
         }
 
-        var dialog = new PredictionRecipeExampleDialog(
-            viewModel.SelectedPredictionModelOption?.Label ?? "Prediction",
-            viewModel.BuildPredictionExampleRecipeJson(),
-            viewModel.PredictionExampleRecipeFileName);
-        await dialog.ShowDialog(this);
+        ShowChartOptions(
+            $"{viewModel.SelectedPredictionModelOption?.Label ?? "Prediction"} example recipe ({viewModel.PredictionExampleRecipeFileName})",
+            viewModel.BuildPredictionExampleRecipeJson());
     }
 
     private async void TrainPredictionModel_Click(object? sender, RoutedEventArgs e)
