@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Talbevia.Avalonia.Controls;
 using Talbevia.Avalonia.ViewModels;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Platform.Storage;
 
 namespace Talbevia.Avalonia;

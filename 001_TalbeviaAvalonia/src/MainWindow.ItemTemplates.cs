@@ -12,7 +12,7 @@ public partial class MainWindow
     /// </summary>
     private void ApplyItemTemplates()
     {
-        NavigationList.ItemTemplate = Template(BuildItemTemplate);
+        NavigationList.ItemTemplate = BuiltTemplate(BuildItemTemplate);
 
         // Legends of PlotLegendItemViewModel.
         foreach (var legend in new[] { HealthScatterLegendList, HealthGateScatterLegendList, PopulationScatterLegendList, DensityDistributionLegendList })
@@ -21,39 +21,39 @@ public partial class MainWindow
             legend.ItemsPanel = LegendItemsPanel;
         }
 
-        HealthGateScatterFacetList.ItemTemplate = Template(BuildHealthStepPlotPanel);
+        HealthGateScatterFacetList.ItemTemplate = BuiltTemplate(BuildHealthStepPlotPanel);
         HealthGateScatterFacetList.ItemsPanel = new FuncTemplate<Panel?>(BuildTwoColumnPanel);
 
-        PlateWellList.ItemTemplate = Template(BuildWellToggle);
+        PlateWellList.ItemTemplate = BuiltTemplate(BuildWellToggle);
         PlateWellList.ItemsPanel = new FuncTemplate<Panel?>(BuildWellGridPanel);
-        PlateMapLegendList.ItemTemplate = Template(BuildLegendChip);
+        PlateMapLegendList.ItemTemplate = BuiltTemplate(BuildLegendChip);
         PlateMapLegendList.ItemsPanel = new FuncTemplate<Panel?>(BuildLegendPanel);
-        MetadataQaList.ItemTemplate = Template(BuildFieldRow);
-        FeatureGroupList.ItemTemplate = Template(BuildDescribedFeatureRow);
+        MetadataQaList.ItemTemplate = BuiltTemplate(BuildFieldRow);
+        FeatureGroupList.ItemTemplate = BuiltTemplate(BuildDescribedFeatureRow);
 
-        SelectedCellList.ItemTemplate = Template(BuildLegendEntry);
-        AdvancedGatingList.ItemTemplate = Template(BuildLegendEntry);
+        SelectedCellList.ItemTemplate = BuiltTemplate(BuildLegendEntry);
+        AdvancedGatingList.ItemTemplate = BuiltTemplate(BuildLegendEntry);
 
-        DensityWellList.ItemTemplate = Template(BuildWellTile);
+        DensityWellList.ItemTemplate = BuiltTemplate(BuildWellTile);
         DensityWellList.ItemsPanel = DensitySeriesItemsPanelTemplate;
-        DensityBarFacetList.ItemTemplate = Template(BuildDensityGroup);
+        DensityBarFacetList.ItemTemplate = BuiltTemplate(BuildDensityGroup);
         DensityBarFacetList.ItemsPanel = new FuncTemplate<Panel?>(BuildTwoColumnPanel);
 
-        DoseResponseFeatureList.ItemTemplate = Template(BuildSelectableFieldRow);
+        DoseResponseFeatureList.ItemTemplate = BuiltTemplate(BuildSelectableFieldRow);
 
-        PredictionClassRoleList.ItemTemplate = Template(BuildPredictionClassRow);
-        PredictionFeatureGroupList.ItemTemplate = Template(BuildPredictionSelectionPanel);
-        PredictionSelectedFeatureList.ItemTemplate = Template(BuildPredictionFeatureText);
-        PredictionClassMetricList.ItemTemplate = Template(BuildScoredFeatureRow);
+        PredictionClassRoleList.ItemTemplate = BuiltTemplate(BuildPredictionClassRow);
+        PredictionFeatureGroupList.ItemTemplate = BuiltTemplate(BuildPredictionSelectionPanel);
+        PredictionSelectedFeatureList.ItemTemplate = BuiltTemplate(BuildPredictionFeatureText);
+        PredictionClassMetricList.ItemTemplate = BuiltTemplate(BuildScoredFeatureRow);
     }
 
     /// <summary>
     /// Each item gets a fresh control from the builder; its bindings resolve against the item.
     /// </summary>
-    private static FuncDataTemplate<object> Template(Func<Control> build) => new((_, _) => build());
+    private static FuncDataTemplate<object> BuiltTemplate(Func<Control> build) => new((_, _) => build());
 
     /// <summary>
     /// An App brush by key, or the fallback when the key is missing.
     /// </summary>
-    private static IBrush Theme(string key, IBrush fallback) => FindBrush(key) ?? fallback;
+    private static new IBrush Theme(string key, IBrush fallback) => FindBrush(key) ?? fallback;
 }
