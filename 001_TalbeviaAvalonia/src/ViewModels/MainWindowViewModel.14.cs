@@ -454,7 +454,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 MetadataPath,
                 "metadata-preview|extension=" + Path.GetExtension(MetadataPath).ToLowerInvariant() + "|all-columns|typed-loader=v3",
                 "talbevia.metadata-preview.v1",
-                () => TableFileAdapters.LoadAsync(MetadataPath)).ConfigureAwait(true);
+                () => _metadataLoader.LoadAsync(MetadataPath)).ConfigureAwait(true);
             var table = cacheLoad.Table;
             pendingCacheKey = cacheLoad.PendingCacheKey;
             Trace.WriteLine($"[Talbevia Cache] Metadata preview {(cacheLoad.CacheHit ? "hit" : "miss")} for {Path.GetFileName(MetadataPath)}.");
