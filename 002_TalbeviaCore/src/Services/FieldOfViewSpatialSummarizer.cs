@@ -363,7 +363,7 @@ public sealed class FieldOfViewSpatialSummarizer
         return diagnostics.ToArray();
     }
 
-    private static FieldDensityCategory Categorize(int cellCount, DensityQcRule rule)
+    internal static FieldDensityCategory Categorize(int cellCount, DensityQcRule rule)
     {
         if (cellCount < 0)
         {
@@ -385,7 +385,7 @@ public sealed class FieldOfViewSpatialSummarizer
         return FieldDensityCategory.Acceptable;
     }
 
-    private static string LabelFor(FieldDensityCategory category, DensityQcRule rule)
+    internal static string LabelFor(FieldDensityCategory category, DensityQcRule rule)
     {
         return category switch
         {
