@@ -10,6 +10,15 @@ namespace Talbevia.Core.Services;
 public sealed class SummaryEngine
 {
     /// <summary>
+    /// Table form: the same counts, read through the table's row views.
+    /// </summary>
+    public AnalysisSummary SummarizePopulationColumn(
+        AnalysisTable table,
+        string populationColumn,
+        string includeColumn = "IncludeInAnalysis")
+        => SummarizePopulationColumn(table.Rows, populationColumn, includeColumn);
+
+    /// <summary>
     /// Counts total cells, included cells, and population breakdowns from in-memory rows.
     /// </summary>
     public AnalysisSummary SummarizePopulationColumn(

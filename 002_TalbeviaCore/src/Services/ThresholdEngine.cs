@@ -61,4 +61,49 @@ public sealed class ThresholdEngine
 
         return processed;
     }
+
+    /// <summary>
+    /// Table form of <see cref="ApplyThresholds(IEnumerable{IReadOnlyDictionary{string, string}}, IReadOnlyList{ThresholdDefinition})"/>:
+    /// adds the same four columns per threshold and keeps every row.
+    /// </summary>
+    public AnalysisTable ApplyThresholds(
+        AnalysisTable table,
+        IReadOnlyList<ThresholdDefinition> thresholds)
+    {
+        foreach (var threshold in thresholds)
+        {
+            ArgumentException.ThrowIfNullOrWhiteSpace(threshold.SourceColumn);
+        }
+
+        // Columns are added in threshold order; a later threshold with the same output column
+        // replaces the earlier one's columns, as in the row form.
+        var columns = new List<TableColumn>(thresholds.Count * 4);
+        foreach (var threshold in thresholds)
+        {
+            var outputColumn = threshold.GetOutputColumn();
+            table.TryGetColumn(threshold.SourceColumn, out var sourceColumn);
+            var calls = new string?[table.RowCount];
+            for (var rowIndex = 0; rowIndex < table.RowCount; rowIndex++)
+            {
+                var isPositive = sourceColumn is not null
+                    && sourceColumn.TryGetDouble(rowIndex, out var numeric)
+                    && threshold.IsPositive(numeric);
+                calls[rowIndex] = isPositive ? "1" : "0";
+            }
+
+            columns.Add(TableColumn.FromString(outputColumn, calls));
+            columns.Add(Constant($"{outputColumn}_Threshold", threshold.Threshold.ToString(CultureInfo.InvariantCulture), table.RowCount));
+            columns.Add(Constant($"{outputColumn}_ThresholdGroup", threshold.ThresholdGroup, table.RowCount));
+            columns.Add(Constant($"{outputColumn}_ThresholdVersion", threshold.Version, table.RowCount));
+        }
+
+        return table.WithColumns(columns.ToArray());
+    }
+
+    private static TableColumn Constant(string name, string? value, int rowCount)
+    {
+        var values = new string?[rowCount];
+        Array.Fill(values, value);
+        return TableColumn.FromString(name, values);
+    }
 }
