@@ -147,8 +147,8 @@ public sealed class AnalysisRunner
             primaryFeaturePath,
             rawCells,
             primarySchema,
-            sampleRows: 10000,
-            usedDataSampling: !maxRows.HasValue);
+            sampleRowLimit: 10000,
+            exactRowCount: !maxRows.HasValue);
         AddTiming(stageTimings, stage, "Profile loaded rows", $"Profiled {profile.SampledRowCount:N0} loaded row(s), {profile.ColumnCount:N0} source column(s).");
 
         stage.Restart();
@@ -426,7 +426,7 @@ public sealed class AnalysisRunner
                 featurePath,
                 maxRows: remainingRows,
                 requiredColumns: requiredColumns,
-                includeAllColumnsWhenCsvHasNoHeader: true,
+                applyDefaultColumnExclusions: true,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
             tables.Add(table);
             if (remainingRows.HasValue)
