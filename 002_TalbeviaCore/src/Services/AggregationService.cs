@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text;
-using Talbevia.Core.Features;
 using Talbevia.Core.Models;
 
 namespace Talbevia.Core.Services;

@@ -1766,7 +1766,7 @@ public sealed class AnalysisRunner
     /// Any character that is not a letter or digit becomes '_', e.g. "CD4+ high" gives "CD4__high".
     /// Whitespace is replaced too, so the fallback name applies only to empty input.
     /// </summary>
-    private static string SanitizeColumnPart(string value)
+    internal static string SanitizeColumnPart(string value)
     {
         var sanitized = new string(value.Select(character => char.IsLetterOrDigit(character) ? character : '_').ToArray());
         return string.IsNullOrWhiteSpace(sanitized)
