@@ -71,7 +71,7 @@ public sealed class ExportService
         {
             var path = Begin(fileName);
             await using var writer = new StreamWriter(path, append: false, Utf8WithoutBom, bufferSize: 1 << 16);
-            await WriteCsvAsync(table, writer, cancellationToken).ConfigureAwait(false);
+            await WriteTableAsync(table, writer, cancellationToken).ConfigureAwait(false);
             files.Add(path);
         }
 
@@ -95,7 +95,7 @@ public sealed class ExportService
     /// Header row, then one line per row with CRLF endings. Missing cells are empty, numbers are
     /// written in invariant culture by the table itself.
     /// </summary>
-    private static async Task WriteCsvAsync(AnalysisTable table, TextWriter writer, CancellationToken cancellationToken)
+    private static async Task WriteTableAsync(AnalysisTable table, TextWriter writer, CancellationToken cancellationToken)
     {
         var line = new StringBuilder();
         for (var column = 0; column < table.ColumnCount; column++)
