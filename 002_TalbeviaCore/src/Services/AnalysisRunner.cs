@@ -15,13 +15,13 @@ namespace Talbevia.Core.Services;
 /// </summary>
 public sealed class AnalysisRunner
 {
-    private const string PlateOutputColumn = "Talbevia_Plate";
-    private const string WellOutputColumn = "Talbevia_Well";
-    private const string RowOutputColumn = "Talbevia_Row";
-    private const string ColumnOutputColumn = "Talbevia_Column";
-    private const string FovOutputColumn = "Talbevia_FOV";
-    private const string DefaultPopulationColumn = "Population_NuclearGate";
-    private const string IncludeColumn = "IncludeInAnalysis";
+    internal const string PlateOutputColumn = "Talbevia_Plate";
+    internal const string WellOutputColumn = "Talbevia_Well";
+    internal const string RowOutputColumn = "Talbevia_Row";
+    internal const string ColumnOutputColumn = "Talbevia_Column";
+    internal const string FovOutputColumn = "Talbevia_FOV";
+    internal const string DefaultPopulationColumn = "Population_NuclearGate";
+    internal const string IncludeColumn = "IncludeInAnalysis";
 
     private readonly FeatureTableProfiler _profiler;
     private readonly FeatureTableLoader _featureTableLoader;

@@ -8,14 +8,6 @@ namespace Talbevia.Core.Services;
 /// </summary>
 public sealed class DataHierarchyInferenceService
 {
-    private const string PlateOutputColumn = "Talbevia_Plate";
-    private const string WellOutputColumn = "Talbevia_Well";
-    private const string RowOutputColumn = "Talbevia_Row";
-    private const string ColumnOutputColumn = "Talbevia_Column";
-    private const string FovOutputColumn = "Talbevia_FOV";
-    private const string DefaultPopulationColumn = "Population_NuclearGate";
-    private const string IncludeColumn = "IncludeInAnalysis";
-
     /// <summary>
     /// A population column offers at most this many values as fraction measures.
     /// </summary>
@@ -185,16 +177,16 @@ public sealed class DataHierarchyInferenceService
         // the mapping inferred from the column names.
         var inferred = FeatureTableSchemaInferer.Infer(table.Columns);
         var configured = settings?.FeatureColumns;
-        var plate = FirstExisting(table, PlateOutputColumn, configured?.PlateColumn, inferred.PlateColumn);
-        var well = FirstExisting(table, WellOutputColumn, configured?.WellColumn, inferred.WellColumn);
-        var fov = FirstExisting(table, FovOutputColumn, configured?.FieldColumn, inferred.FieldColumn);
+        var plate = FirstExisting(table, AnalysisRunner.PlateOutputColumn, configured?.PlateColumn, inferred.PlateColumn);
+        var well = FirstExisting(table, AnalysisRunner.WellOutputColumn, configured?.WellColumn, inferred.WellColumn);
+        var fov = FirstExisting(table, AnalysisRunner.FovOutputColumn, configured?.FieldColumn, inferred.FieldColumn);
 
         var identityLevels = new Dictionary<string, DatasetHierarchyLevel>(StringComparer.OrdinalIgnoreCase);
-        AddIdentity(identityLevels, DatasetHierarchyLevel.Plate, PlateOutputColumn, configured?.PlateColumn, inferred.PlateColumn);
-        AddIdentity(identityLevels, DatasetHierarchyLevel.Well, WellOutputColumn, RowOutputColumn, ColumnOutputColumn,
+        AddIdentity(identityLevels, DatasetHierarchyLevel.Plate, AnalysisRunner.PlateOutputColumn, configured?.PlateColumn, inferred.PlateColumn);
+        AddIdentity(identityLevels, DatasetHierarchyLevel.Well, AnalysisRunner.WellOutputColumn, AnalysisRunner.RowOutputColumn, AnalysisRunner.ColumnOutputColumn,
             configured?.WellColumn, configured?.RowColumn, configured?.ColumnColumn,
             inferred.WellColumn, inferred.RowColumn, inferred.ColumnColumn);
-        AddIdentity(identityLevels, DatasetHierarchyLevel.FieldOfView, FovOutputColumn, configured?.FieldColumn, inferred.FieldColumn);
+        AddIdentity(identityLevels, DatasetHierarchyLevel.FieldOfView, AnalysisRunner.FovOutputColumn, configured?.FieldColumn, inferred.FieldColumn);
         AddIdentity(identityLevels, DatasetHierarchyLevel.Cell, configured?.ImageColumn, inferred.ImageColumn);
 
         var levels = new List<DataHierarchyLevelDefinition>();
@@ -500,9 +492,9 @@ public sealed class DataHierarchyInferenceService
     /// </summary>
     private sealed class KnownColumns
     {
-        public HashSet<string> Binary { get; } = new(StringComparer.OrdinalIgnoreCase) { IncludeColumn };
+        public HashSet<string> Binary { get; } = new(StringComparer.OrdinalIgnoreCase) { AnalysisRunner.IncludeColumn };
 
-        public HashSet<string> Population { get; } = new(StringComparer.OrdinalIgnoreCase) { DefaultPopulationColumn };
+        public HashSet<string> Population { get; } = new(StringComparer.OrdinalIgnoreCase) { AnalysisRunner.DefaultPopulationColumn };
 
         public HashSet<string> Metadata { get; } = new(StringComparer.OrdinalIgnoreCase);
 
@@ -511,8 +503,8 @@ public sealed class DataHierarchyInferenceService
         /// <summary>Engine output column to the step that wrote it.</summary>
         public Dictionary<string, string> Derived { get; } = new(StringComparer.OrdinalIgnoreCase)
         {
-            [IncludeColumn] = "gate",
-            [DefaultPopulationColumn] = "gate"
+            [AnalysisRunner.IncludeColumn] = "gate",
+            [AnalysisRunner.DefaultPopulationColumn] = "gate"
         };
 
         public static KnownColumns From(AnalysisSettings? settings, IEnumerable<string>? metadataColumns)
