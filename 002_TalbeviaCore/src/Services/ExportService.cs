@@ -1,4 +1,3 @@
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Talbevia.Core.Models;
@@ -12,7 +11,7 @@ namespace Talbevia.Core.Services;
 public sealed class ExportService
 {
     private const string ExportStage = "Write exports";
-    private static readonly UTF8Encoding Utf8WithoutBom = new(false);
+    private static readonly AnalysisTableCsvExporter CsvExporter = new();
 
     /// <summary>
     /// Same JSON form as the other settings files (camelCase, enums as names), so the exported
@@ -72,8 +71,7 @@ public sealed class ExportService
         async Task WriteCsvAsync(AnalysisTable table, string fileName)
         {
             var path = Begin(fileName);
-            await using var writer = new StreamWriter(path, append: false, Utf8WithoutBom, bufferSize: 1 << 16);
-            await WriteTableAsync(table, writer, cancellationToken).ConfigureAwait(false);
+            await CsvExporter.ExportAsync(table, path).ConfigureAwait(false);
             files.Add(path);
         }
 
@@ -91,54 +89,5 @@ public sealed class ExportService
             progress?.Report(new AnalysisProgressUpdate(ExportStage, $"Writing {fileName}..."));
             return Path.Combine(outputFolder, fileName);
         }
-    }
-
-    /// <summary>
-    /// Header row, then one line per row with CRLF endings. Missing cells are empty, numbers are
-    /// written in invariant culture by the table itself.
-    /// </summary>
-    private static async Task WriteTableAsync(AnalysisTable table, TextWriter writer, CancellationToken cancellationToken)
-    {
-        var line = new StringBuilder();
-        for (var column = 0; column < table.ColumnCount; column++)
-        {
-            AppendField(line, column, table.Columns[column]);
-        }
-
-        await writer.WriteAsync(line.Append("\r\n"), cancellationToken).ConfigureAwait(false);
-        for (var row = 0; row < table.RowCount; row++)
-        {
-            line.Clear();
-            for (var column = 0; column < table.ColumnCount; column++)
-            {
-                AppendField(line, column, table.TableColumns[column].GetStringUnchecked(row));
-            }
-
-            await writer.WriteAsync(line.Append("\r\n"), cancellationToken).ConfigureAwait(false);
-        }
-    }
-
-    /// <summary>
-    /// A field is quoted only if it holds a comma, quote, CR or LF, and inner quotes are doubled.
-    /// </summary>
-    private static void AppendField(StringBuilder line, int column, string? value)
-    {
-        if (column > 0)
-        {
-            line.Append(',');
-        }
-
-        if (string.IsNullOrEmpty(value))
-        {
-            return;
-        }
-
-        if (value.AsSpan().IndexOfAny(",\"\r\n") < 0)
-        {
-            line.Append(value);
-            return;
-        }
-
-        line.Append('"').Append(value.Replace("\"", "\"\"", StringComparison.Ordinal)).Append('"');
     }
 }
