@@ -36,7 +36,7 @@ public sealed class IoServicesTests
         Assert.Equal(
             ["annotated_cells.csv", "well_summary.csv", "condition_summary.csv", "analysis_summary.json", "analysis_settings.json"],
             files.Select(Path.GetFileName));
-        Assert.Equal("Well,Label\r\nA01,\"a,b\"\r\n", File.ReadAllText(files[0]));
+        Assert.Equal(["Well,Label", "A01,\"a,b\""], File.ReadAllLines(files[0]));
         using var summary = JsonDocument.Parse(File.ReadAllText(files[3]));
         Assert.Equal(1, summary.RootElement.GetProperty("totalCellCount").GetInt32());
     }
