@@ -129,7 +129,7 @@ public sealed class PredictionEngineTests
             new ClassificationEvaluationOptions { MinimumRowsPerClass = 2 });
 
         Assert.Equal(["A", "B"], result.ClassLabels);
-        Assert.Contains(result.SkippedRows, row => row.RowIndex == 160 && row.Reason == ClassificationRowSkipReason.ClassBelowMinimumRows);
+        Assert.Contains(result.SkippedRows, row => row.SourceRowIndex == 160 && row.Reason == ClassificationRowSkipReason.ClassBelowMinimumRows);
         Assert.Contains(result.Warnings, warning => warning.Contains("'Rare'"));
     }
 

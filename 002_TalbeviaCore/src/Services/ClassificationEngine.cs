@@ -127,7 +127,7 @@ public sealed class ClassificationEngine
             string? label = classValues!.GetString(row)?.Trim();
             if (string.IsNullOrEmpty(label))
             {
-                skippedRows.Add(new ClassificationSkippedRowDiagnostic { RowIndex = row, Reason = ClassificationRowSkipReason.MissingClassValue });
+                skippedRows.Add(new ClassificationSkippedRowDiagnostic { SourceRowIndex = row, Reason = ClassificationRowSkipReason.MissingClassValue });
                 continue;
             }
 
@@ -138,7 +138,7 @@ public sealed class ClassificationEngine
 
             if (featureColumns.Any(column => !column.TryGetDouble(row, out double value) || !double.IsFinite(value)))
             {
-                skippedRows.Add(new ClassificationSkippedRowDiagnostic { RowIndex = row, Reason = ClassificationRowSkipReason.InvalidFeatureValue });
+                skippedRows.Add(new ClassificationSkippedRowDiagnostic { SourceRowIndex = row, Reason = ClassificationRowSkipReason.InvalidFeatureValue });
                 continue;
             }
 
@@ -156,7 +156,7 @@ public sealed class ClassificationEngine
             {
                 if (smallSet.Contains(labels[i]))
                 {
-                    skippedRows.Add(new ClassificationSkippedRowDiagnostic { RowIndex = rows[i], Reason = ClassificationRowSkipReason.ClassBelowMinimumRows });
+                    skippedRows.Add(new ClassificationSkippedRowDiagnostic { SourceRowIndex = rows[i], Reason = ClassificationRowSkipReason.ClassBelowMinimumRows });
                 }
             }
 
@@ -528,7 +528,7 @@ internal sealed record ModelApplication(
             actual,
             classLabels.ToArray(),
             Enumerable.Range(0, values.Length).Except(rows)
-                .Select(row => new ClassificationSkippedRowDiagnostic { RowIndex = row, Reason = ClassificationRowSkipReason.InvalidFeatureValue })
+                .Select(row => new ClassificationSkippedRowDiagnostic { SourceRowIndex = row, Reason = ClassificationRowSkipReason.InvalidFeatureValue })
                 .ToArray(),
             [],
             []);
