@@ -15,13 +15,13 @@ namespace Talbevia.Core.Services;
 /// </summary>
 public sealed class AnalysisRunner
 {
-    private const string PlateOutputColumn = "Talbevia_Plate";
-    private const string WellOutputColumn = "Talbevia_Well";
-    private const string RowOutputColumn = "Talbevia_Row";
-    private const string ColumnOutputColumn = "Talbevia_Column";
-    private const string FovOutputColumn = "Talbevia_FOV";
-    private const string DefaultPopulationColumn = "Population_NuclearGate";
-    private const string IncludeColumn = "IncludeInAnalysis";
+    internal const string PlateOutputColumn = "Talbevia_Plate";
+    internal const string WellOutputColumn = "Talbevia_Well";
+    internal const string RowOutputColumn = "Talbevia_Row";
+    internal const string ColumnOutputColumn = "Talbevia_Column";
+    internal const string FovOutputColumn = "Talbevia_FOV";
+    internal const string DefaultPopulationColumn = "Population_NuclearGate";
+    internal const string IncludeColumn = "IncludeInAnalysis";
 
     private readonly FeatureTableProfiler _profiler;
     private readonly FeatureTableLoader _featureTableLoader;
@@ -147,8 +147,8 @@ public sealed class AnalysisRunner
             primaryFeaturePath,
             rawCells,
             primarySchema,
-            sampleRows: 10000,
-            usedDataSampling: !maxRows.HasValue);
+            sampleRowLimit: 10000,
+            exactRowCount: !maxRows.HasValue);
         AddTiming(stageTimings, stage, "Profile loaded rows", $"Profiled {profile.SampledRowCount:N0} loaded row(s), {profile.ColumnCount:N0} source column(s).");
 
         stage.Restart();
@@ -426,7 +426,7 @@ public sealed class AnalysisRunner
                 featurePath,
                 maxRows: remainingRows,
                 requiredColumns: requiredColumns,
-                includeAllColumnsWhenCsvHasNoHeader: true,
+                applyDefaultColumnExclusions: true,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
             tables.Add(table);
             if (remainingRows.HasValue)
@@ -1766,7 +1766,7 @@ public sealed class AnalysisRunner
     /// Any character that is not a letter or digit becomes '_', e.g. "CD4+ high" gives "CD4__high".
     /// Whitespace is replaced too, so the fallback name applies only to empty input.
     /// </summary>
-    private static string SanitizeColumnPart(string value)
+    internal static string SanitizeColumnPart(string value)
     {
         var sanitized = new string(value.Select(character => char.IsLetterOrDigit(character) ? character : '_').ToArray());
         return string.IsNullOrWhiteSpace(sanitized)
