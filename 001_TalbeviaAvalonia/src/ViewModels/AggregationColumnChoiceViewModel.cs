@@ -33,10 +33,10 @@ public sealed class AggregationColumnChoiceViewModel : ObservableObject
     {
         DataColumnRole.Identity => $"Identity at {Descriptor.Level} level",
         DataColumnRole.Metadata => "Metadata retained when constant within each output row",
-        DataColumnRole.CellMetric => "Numeric feature summarized across selected cells",
-        DataColumnRole.DerivedFeature => "Binary derived column summarized as a fraction",
-        DataColumnRole.PopulationNominal => "Population labels expanded into fraction columns",
-        DataColumnRole.NonPopulationNominal => "Below the selected level; excluded from grouping",
+        DataColumnRole.Measurement => "Numeric feature summarized across selected cells",
+        DataColumnRole.BinaryIndicator => "Binary derived column summarized as a fraction",
+        DataColumnRole.PopulationCategory => "Population labels expanded into fraction columns",
+        DataColumnRole.LowerLevelIdentifier => "Below the selected level; excluded from grouping",
         _ => "Technical provenance column"
     };
 

@@ -103,7 +103,7 @@ public sealed class AnalysisWorkspaceViewModel : ObservableObject
                 Export = new PlotExportConfiguration
                 {
                     FileNameStem = id,
-                    Formats = new[] { PlotExportFormat.Png, PlotExportFormat.Svg, PlotExportFormat.Pdf },
+                    Formats = new[] { PlotExportFormat.Bitmap, PlotExportFormat.Svg },
                     IncludeInFigureDeck = true
                 }
             },

@@ -239,7 +239,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// </summary>
     private static string GetPredictionRecipeBackend(ClassificationModelFamily family) => family switch
     {
-        ClassificationModelFamily.NearestCentroid => "nearest_centroid",
+        ClassificationModelFamily.StandardizedNearestCentroid => "nearest_centroid",
         ClassificationModelFamily.LogisticRegression => "logistic_regression",
         ClassificationModelFamily.XGBoost => "xgboost",
         ClassificationModelFamily.NeuralNetwork => "neural_network",
@@ -261,7 +261,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             || normalized.Equals("onnx", StringComparison.Ordinal) || normalized.Equals("tabularonnx", StringComparison.Ordinal))
             return ClassificationModelFamily.NeuralNetwork;
         if (normalized.Contains("centroid", StringComparison.Ordinal))
-            return ClassificationModelFamily.NearestCentroid;
+            return ClassificationModelFamily.StandardizedNearestCentroid;
         return null;
     }
 

@@ -1,14 +1,9 @@
 using System.Runtime.InteropServices;
-using Talbevia.Avalonia.Analysis;
-using Talbevia.Avalonia.Declarations;
 using System.Text.Json;
 using Talbevia.Avalonia.Mvvm;
 using Talbevia.Avalonia.Services;
 using Talbevia.Core;
-using Talbevia.Core.Analysis;
-using Talbevia.Core.IO;
 using Talbevia.Core.Models;
-using Talbevia.Core.Serialization;
 using Talbevia.Core.Services;
 using OpenCvSharp;
 
@@ -632,12 +627,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // limits.
         switch (ThresholdDirection)
         {
-            case ThresholdDirection.XAbove:
-            case ThresholdDirection.Above:
+            case ThresholdDirection.GreaterThanOrEqual:
+            case ThresholdDirection.GreaterThan:
                 xMinimum = thresholdText;
                 break;
-            case ThresholdDirection.XBelow:
-            case ThresholdDirection.Below:
+            case ThresholdDirection.LessThanOrEqual:
+            case ThresholdDirection.LessThan:
                 xMaximum = thresholdText;
                 break;
         }

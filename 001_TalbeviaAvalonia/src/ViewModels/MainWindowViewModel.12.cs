@@ -3,17 +3,10 @@ using System.ComponentModel;
 using System.Globalization;
 using System.IO.Compression;
 using System.Text.Json;
-using Talbevia.Analysis;
-using Talbevia.Avalonia.Models;
 using Talbevia.Avalonia.Mvvm;
 using Talbevia.Avalonia.Services;
 using Talbevia.Avalonia.Views;
-using Talbevia.Core.Analysis;
-using Talbevia.Core.Talbevia;
-using Talbevia.Core.Massrix;
 using Talbevia.Core.Models;
-using Talbevia.Export;
-using Talbevia.Import;
 using Avalonia.Controls;
 using Avalonia.Media;
 

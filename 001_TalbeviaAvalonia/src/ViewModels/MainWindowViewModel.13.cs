@@ -63,7 +63,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 SelectedAnalyses.Add(new SelectedAnalysisViewModel(item));
             }
             SetStep("Import", WorkflowStepState.Done, "Manifest loaded");
-            SetStep("Plate layout", string.IsNullOrWhiteSpace(FeatureTablePath) ? WorkflowStepState.Blocked : WorkflowStepState.Active, CanLoadMetadata() ? "Loading plate map" : string.IsNullOrWhiteSpace(FeatureTablePath) ? "Feature table missing" : "Inspecting feature preview");
+            SetStep("Plate layout", string.IsNullOrWhiteSpace(FeatureTablePath) ? WorkflowStepState.Waiting : WorkflowStepState.Active, CanLoadMetadata() ? "Loading plate map" : string.IsNullOrWhiteSpace(FeatureTablePath) ? "Feature table missing" : "Inspecting feature preview");
             StatusMessage = string.IsNullOrWhiteSpace(restoredFromPath)
                 ? $"Loaded manifest with {summary.SelectedAnalysisCount} analysis item(s)."
                 : $"Loaded manifest and restored Talbevia settings from {restoredFromPath}.";
@@ -160,7 +160,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             StatusMessage = "Inspecting feature table preview...";
 
             var previewResult = await LoadFeatureTablePreviewSetAsync(featurePaths, previewLimit);
-            TraceInspectStage("Loaded feature preview", inspectStageClock);
+            LogInspectStage("Loaded feature preview", inspectStageClock, inspectClock);
 
             var profile = previewResult.Profile;
             StatusMessage = "Loading preview cells...";
@@ -184,14 +184,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
             CellDataLoadStatus = shouldLoadDensityPreviewInBackground
                 ? $"Loaded a {table.RowCount:N0}-cell preview; exact FOV density is queued."
                 : $"Loaded all {table.RowCount:N0} preview cell row(s).";
-            TraceInspectStage("Applied preview table state", inspectStageClock);
+            LogInspectStage("Applied preview table state", inspectStageClock, inspectClock);
 
             ReplaceCollection(FeatureColumnOptions, table.Columns, clear: false);
             RefreshThresholdPlotColumnOptions();
             RefreshPredictionAnnotationOptions();
-            TraceInspectStage("Published feature columns", inspectStageClock);
+            LogInspectStage("Published feature columns", inspectStageClock, inspectClock);
             ApplyProfile(profile);
-            TraceInspectStage("Applied feature profile", inspectStageClock);
+            LogInspectStage("Applied feature profile", inspectStageClock, inspectClock);
             if (shouldLoadDensityPreviewInBackground)
             {
                 // The "+" marks the sampled row count as a lower bound while deferred rows are
@@ -199,36 +199,36 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 TableShape = $"{profile.SampledRowCount:N0}+ sampled rows | {profile.ColumnCount:N0} columns | {FormatDelimiter(profile.Delimiter)}";
             }
             BuildPlateGrid(profile);
-            TraceInspectStage("Built plate grid", inspectStageClock);
+            LogInspectStage("Built plate grid", inspectStageClock, inspectClock);
             BuildFeatureGroups(profile);
-            TraceInspectStage("Built feature groups", inspectStageClock);
+            LogInspectStage("Built feature groups", inspectStageClock, inspectClock);
             ReconcileSegmentedMaskGates(profile, table);
-            TraceInspectStage("Reconciled segmented-mask gates", inspectStageClock);
+            LogInspectStage("Reconciled segmented-mask gates", inspectStageClock, inspectClock);
             EnsureInferredHealthGates(table);
-            TraceInspectStage("Ensured inferred health gates", inspectStageClock);
+            LogInspectStage("Ensured inferred health gates", inspectStageClock, inspectClock);
             BuildScatterSample(table, profile.InferredMapping);
-            TraceInspectStage("Built scatter sample", inspectStageClock);
+            LogInspectStage("Built scatter sample", inspectStageClock, inspectClock);
             BuildHealthGatePreview();
             BuildHealthGateStepPlot();
-            TraceInspectStage("Built health gate preview", inspectStageClock);
+            LogInspectStage("Built health gate preview", inspectStageClock, inspectClock);
             EnsureDefaultPopulationGate();
-            TraceInspectStage("Ensured default population gate", inspectStageClock);
+            LogInspectStage("Ensured default population gate", inspectStageClock, inspectClock);
             BuildPopulationPreview();
-            TraceInspectStage("Built population preview", inspectStageClock);
+            LogInspectStage("Built population preview", inspectStageClock, inspectClock);
             BuildMetadataQa();
-            TraceInspectStage("Built metadata QA", inspectStageClock);
+            LogInspectStage("Built metadata QA", inspectStageClock, inspectClock);
             BuildForegroundThresholdCandidateOptions(true);
-            TraceInspectStage("Built threshold candidate options", inspectStageClock);
+            LogInspectStage("Built threshold candidate options", inspectStageClock, inspectClock);
             BuildPredictionDefaults(true);
-            TraceInspectStage("Built prediction defaults", inspectStageClock);
+            LogInspectStage("Built prediction defaults", inspectStageClock, inspectClock);
             RefreshDoseResponseDefaults(true);
-            TraceInspectStage("Refreshed dose-response defaults", inspectStageClock);
+            LogInspectStage("Refreshed dose-response defaults", inspectStageClock, inspectClock);
             BuildDensityPreview();
-            TraceInspectStage("Built density preview", inspectStageClock);
+            LogInspectStage("Built density preview", inspectStageClock, inspectClock);
             BuildThresholdPreview();
-            TraceInspectStage("Built threshold preview", inspectStageClock);
+            LogInspectStage("Built threshold preview", inspectStageClock, inspectClock);
             SavePlateMapMemoryIfReady(true);
-            TraceInspectStage("Saved plate-map memory", inspectStageClock);
+            LogInspectStage("Saved plate-map memory", inspectStageClock, inspectClock);
             SetStep("Import", WorkflowStepState.Done, "Feature table inspected");
             SetStep("Plate layout", WorkflowStepState.Done, $"{profile.NormalizedWells.Count} wells found");
             SetStep("Health", WorkflowStepState.Active, $"{GatePlotPoints.Count} sampled cells");
@@ -242,7 +242,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 : $"Inspected {profile.DataRowCount:N0} cells across {profile.NormalizedWells.Count:N0} wells.";
             System.Diagnostics.Trace.WriteLine($"[Talbevia Inspect] {featurePaths.Length:N0} feature table(s) preview complete in {inspectClock.Elapsed.TotalSeconds:0.000}s; rows={table.RowCount:N0}; columns={table.Columns.Count:N0}; deferred={shouldLoadDensityPreviewInBackground}.");
             UpdateNavigationAvailability();
-            TraceInspectStage("Updated navigation availability", inspectStageClock);
+            LogInspectStage("Updated navigation availability", inspectStageClock, inspectClock);
             // Cache writes are queued only after the whole preview was applied without error. They
             // run unawaited, and their failures are only traced.
             foreach (var cacheWrite in pendingWrites)

@@ -3,11 +3,7 @@ using Talbevia.Avalonia.Mvvm;
 using Talbevia.Avalonia;
 using Talbevia.Avalonia.Views;
 using Talbevia.Core;
-using Talbevia.Core.Analysis;
-using Talbevia.Core.Gates;
 using Talbevia.Core.Models;
-using Talbevia.Core.Prediction;
-using Talbevia.Core.Serialization;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -515,7 +511,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var hasMissingFeatureFile = !string.IsNullOrWhiteSpace(FeatureTablePath) && !File.Exists(FeatureTablePath);
         SetNavigationStep(
             "Import",
-            hasInspectionFailure || hasMissingFeatureFile ? WorkflowStepState.Error : _lastProfile is not null ? WorkflowStepState.Complete : hasFeatureFile ? WorkflowStepState.Ready : WorkflowStepState.NotConfigured,
+            hasInspectionFailure || hasMissingFeatureFile ? WorkflowStepState.Error : _lastProfile is not null ? WorkflowStepState.Done : hasFeatureFile ? WorkflowStepState.Active : WorkflowStepState.Waiting,
             hasInspectionFailure ? "Inspection failed" : hasMissingFeatureFile ? "Feature file not found" : _lastProfile is not null ? "Feature table inspected" : hasFeatureFile ? "Ready to inspect" : "Choose inputs");
 
         var hasPlateMap = _metadataTable is not null || _manualPlateMap.Count > 0;
@@ -524,7 +520,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var hasMissingMetadataFile = !string.IsNullOrWhiteSpace(MetadataPath) && !File.Exists(MetadataPath);
         SetNavigationStep(
             "Plate map",
-            hasMetadataLoadFailure || hasMissingMetadataFile ? WorkflowStepState.Error : hasPlateMap ? WorkflowStepState.Complete : !string.IsNullOrWhiteSpace(MetadataPath) ? WorkflowStepState.Ready : WorkflowStepState.NotConfigured,
+            hasMetadataLoadFailure || hasMissingMetadataFile ? WorkflowStepState.Error : hasPlateMap ? WorkflowStepState.Done : !string.IsNullOrWhiteSpace(MetadataPath) ? WorkflowStepState.Active : WorkflowStepState.Waiting,
             hasMetadataLoadFailure ? "Load failed" : hasMissingMetadataFile ? "Metadata file not found" : hasPlateMap ? _metadataTable is not null ? "Plate map assigned" : "Manual classes assigned" : !string.IsNullOrWhiteSpace(MetadataPath) ? "Ready to load" : "Not assigned");
 
         var primaryGateError = GetPrimaryGateError();
@@ -535,7 +531,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         SetNavigationStep(
             "Health",
             _lastProfile is null || primaryGateError is null || !HasPrimaryGateInput()
-                ? hasPrimaryGate ? WorkflowStepState.Complete : _lastProfile is null ? WorkflowStepState.NotConfigured : WorkflowStepState.Ready
+                ? hasPrimaryGate ? WorkflowStepState.Done : _lastProfile is null ? WorkflowStepState.Waiting : WorkflowStepState.Active
                 : WorkflowStepState.Error,
             _lastProfile is not null && primaryGateError is not null && HasPrimaryGateInput()
                 ? primaryGateError
@@ -545,7 +541,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         SetNavigationStep(
             "Health gates",
             healthGateError is null
-                ? HealthGateSteps.Count > 0 ? WorkflowStepState.Complete : _lastProfile is not null ? WorkflowStepState.Ready : WorkflowStepState.NotConfigured
+                ? HealthGateSteps.Count > 0 ? WorkflowStepState.Done : _lastProfile is not null ? WorkflowStepState.Active : WorkflowStepState.Waiting
                 : WorkflowStepState.Error,
             healthGateError ?? (HealthGateSteps.Count > 0 ? $"{HealthGateSteps.Count:N0} gate(s) configured" : "Optional; not configured"));
 
@@ -553,7 +549,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         SetNavigationStep(
             "Populations",
             populationGateError is null
-                ? PopulationGates.Count > 0 ? WorkflowStepState.Complete : _lastProfile is not null ? WorkflowStepState.Ready : WorkflowStepState.NotConfigured
+                ? PopulationGates.Count > 0 ? WorkflowStepState.Done : _lastProfile is not null ? WorkflowStepState.Active : WorkflowStepState.Waiting
                 : WorkflowStepState.Error,
             populationGateError ?? (PopulationGates.Count > 0 ? $"{PopulationGates.Count:N0} gate(s) configured" : "Optional; not configured"));
 
@@ -566,7 +562,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         SetNavigationStep(
             "Density",
             densityConfigurationError is not null || hasDensityLoadFailure ? WorkflowStepState.Error
-                : hasDensityConfiguration ? WorkflowStepState.Complete : _lastProfile is not null ? WorkflowStepState.Ready : WorkflowStepState.NotConfigured,
+                : hasDensityConfiguration ? WorkflowStepState.Done : _lastProfile is not null ? WorkflowStepState.Active : WorkflowStepState.Waiting,
             densityConfigurationError ?? (hasDensityLoadFailure ? "FOV density load failed" : hasDensityConfiguration ? "QC range configured" : _lastProfile is not null ? "Optional; preview pending" : "Not configured"));
 
         var thresholdConfigurationError = GetThresholdConfigurationError();
@@ -576,13 +572,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
         SetNavigationStep(
             "Thresholds",
             thresholdConfigurationError is null
-                ? configuredThresholds > 0 ? WorkflowStepState.Complete : _lastProfile is not null ? WorkflowStepState.Ready : WorkflowStepState.NotConfigured
+                ? configuredThresholds > 0 ? WorkflowStepState.Done : _lastProfile is not null ? WorkflowStepState.Active : WorkflowStepState.Waiting
                 : WorkflowStepState.Error,
             thresholdConfigurationError ?? (configuredThresholds > 0 ? $"{configuredThresholds:N0} scheme(s) configured" : "Optional; not configured"));
 
         SetNavigationStep(
             "Analysis",
-            AnalysisWorkspace.Blocks.Count > 0 ? WorkflowStepState.Complete : _lastProfile is not null ? WorkflowStepState.Ready : WorkflowStepState.NotConfigured,
+            AnalysisWorkspace.Blocks.Count > 0 ? WorkflowStepState.Done : _lastProfile is not null ? WorkflowStepState.Active : WorkflowStepState.Waiting,
             AnalysisWorkspace.Blocks.Count > 0
                 ? $"{AnalysisWorkspace.Blocks.Count:N0} block(s)"
                 : "No blocks");
@@ -592,31 +588,31 @@ public sealed partial class MainWindowViewModel : ObservableObject
             "Aggregation",
             AggregationStatus.StartsWith("Aggregation failed:", StringComparison.OrdinalIgnoreCase)
                 || AggregationStatus.StartsWith("Aggregation preparation failed:", StringComparison.OrdinalIgnoreCase) ? WorkflowStepState.Error
-                : IsAggregationCurrent ? WorkflowStepState.Complete
-                : preparedSourceCurrent ? WorkflowStepState.Ready
-                : HasPreparedAggregationSource ? WorkflowStepState.AdvisoryWarning
-                : _lastProfile is not null ? WorkflowStepState.Ready : WorkflowStepState.NotConfigured,
+                : IsAggregationCurrent ? WorkflowStepState.Done
+                : preparedSourceCurrent ? WorkflowStepState.Active
+                : HasPreparedAggregationSource ? WorkflowStepState.Warning
+                : _lastProfile is not null ? WorkflowStepState.Active : WorkflowStepState.Waiting,
             IsAggregationCurrent ? $"{_aggregationResult!.Dataset.Table.RowCount:N0} {_aggregationResult.Dataset.Level} row(s)"
                 : preparedSourceCurrent ? "Review keys and create"
                 : HasPreparedAggregationSource ? "Source is stale" : "Not prepared");
 
         SetNavigationStep(
             "Aggregated analysis",
-            IsAggregationCurrent ? AggregatedAnalysisWorkspace.Blocks.Count > 0 ? WorkflowStepState.Complete : WorkflowStepState.Ready
-                : HasAggregationResult ? WorkflowStepState.AdvisoryWarning : _lastProfile is not null ? WorkflowStepState.NotConfigured : WorkflowStepState.NotConfigured,
+            IsAggregationCurrent ? AggregatedAnalysisWorkspace.Blocks.Count > 0 ? WorkflowStepState.Done : WorkflowStepState.Active
+                : HasAggregationResult ? WorkflowStepState.Warning : _lastProfile is not null ? WorkflowStepState.Waiting : WorkflowStepState.Waiting,
             IsAggregationCurrent ? AggregatedAnalysisWorkspace.Blocks.Count > 0 ? $"{AggregatedAnalysisWorkspace.Blocks.Count:N0} block(s)" : "Ready for plots"
                 : HasAggregationResult ? "Aggregate is stale" : "No aggregate");
 
         // These statuses are reset only while no fits or metrics exist. Otherwise the existing
         // step state is left as it is.
         if (DoseResponseFits.Count == 0)
-            SetNavigationStep("Dose response", IsAggregationCurrent ? WorkflowStepState.Ready : WorkflowStepState.NotConfigured, IsAggregationCurrent ? "Not run" : "No aggregate");
+            SetNavigationStep("Dose response", IsAggregationCurrent ? WorkflowStepState.Active : WorkflowStepState.Waiting, IsAggregationCurrent ? "Not run" : "No aggregate");
         if (PredictionClassMetrics.Count == 0)
-            SetNavigationStep("Prediction", _lastProfile is not null ? WorkflowStepState.Ready : WorkflowStepState.NotConfigured, "Not run");
+            SetNavigationStep("Prediction", _lastProfile is not null ? WorkflowStepState.Active : WorkflowStepState.Waiting, "Not run");
         SetNavigationStep(
             "Export",
             StatusMessage.StartsWith("Analysis run failed:", StringComparison.OrdinalIgnoreCase) || HasBlockingConfigurationError() ? WorkflowStepState.Error
-                : ExportedFiles.Count > 0 ? WorkflowStepState.Complete : _lastProfile is not null ? WorkflowStepState.Ready : WorkflowStepState.NotConfigured,
+                : ExportedFiles.Count > 0 ? WorkflowStepState.Done : _lastProfile is not null ? WorkflowStepState.Active : WorkflowStepState.Waiting,
             StatusMessage.StartsWith("Analysis run failed:", StringComparison.OrdinalIgnoreCase) ? "Run failed"
                 : GetBlockingConfigurationError() ?? (ExportedFiles.Count > 0 ? $"{ExportedFiles.Count:N0} file(s) written" : "Not run"));
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using Talbevia.Avalonia.Models;
 using Talbevia.Avalonia.Mvvm;
 using Talbevia.Avalonia.Services;
 using Talbevia.Core.Models;
@@ -223,7 +222,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             EnsureBuiltInPlotConfiguration(PopulationFractionsChartKey, "Population fractions", PlotType.Bar, colorColumn: NormalizeOptionalPlotColumn(MetadataClassLayoutColumn)),
             BuildPopulationPreview);
         DensityDistributionPlotSettings = CreateBuiltInPlotSettings(
-            EnsureBuiltInPlotConfiguration(DensityDistributionChartKey, "FOV density distribution", PlotType.Distribution, xColumn: "CELLSPERFIELD"),
+            EnsureBuiltInPlotConfiguration(DensityDistributionChartKey, "FOV density distribution", PlotType.Histogram, xColumn: "CELLSPERFIELD"),
             BuildDensityPreview);
         DensityBarsPlotSettings = CreateBuiltInPlotSettings(
             EnsureBuiltInPlotConfiguration(DensityBarsChartKey, "FOV density by metadata", PlotType.Bar, xColumn: DensityGroupingColumn, yColumn: "CELLSPERFIELD"),
@@ -282,7 +281,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             Export = new PlotExportConfiguration
             {
                 FileNameStem = id,
-                Formats = [PlotExportFormat.Svg, PlotExportFormat.Png, PlotExportFormat.Pdf],
+                Formats = [PlotExportFormat.Svg, PlotExportFormat.Bitmap],
                 IncludeInFigureDeck = true
             }
         });
@@ -303,13 +302,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             Id = ThresholdCphChartKey,
             Title = "Threshold CPH",
-            PlotType = PlotType.Cph,
+            PlotType = PlotType.CumulativeProbability,
             XColumn = NormalizeOptionalPlotColumn(ThresholdSourceColumn),
             ColorColumn = NormalizeThresholdPlotColorColumn(_thresholdColorColumn),
             Export = new PlotExportConfiguration
             {
                 FileNameStem = ThresholdCphChartKey,
-                Formats = [PlotExportFormat.Svg, PlotExportFormat.Png, PlotExportFormat.Pdf],
+                Formats = [PlotExportFormat.Svg, PlotExportFormat.Bitmap],
                 IncludeInFigureDeck = true
             }
         });

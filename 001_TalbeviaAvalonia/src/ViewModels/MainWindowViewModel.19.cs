@@ -4,10 +4,8 @@ using System.Linq;
 using Talbevia.Avalonia.Mvvm;
 using Talbevia.Avalonia.Services;
 using Talbevia.Core;
-using Talbevia.Core.Generators;
 using Talbevia.Core.Models;
 using Talbevia.Core.Services;
-using Talbevia.Core.Stores;
 using Avalonia.Media;
 
 namespace Talbevia.Avalonia.ViewModels;

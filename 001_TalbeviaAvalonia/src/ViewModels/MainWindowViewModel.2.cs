@@ -7,7 +7,6 @@ using OpenCvSharp;
 using AppCore = Talbevia.Core;
 using Talbevia.Avalonia.Mvvm;
 using Talbevia.Avalonia.Services;
-using Talbevia.Core.Batch;
 using Talbevia.Core.Models;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;

@@ -1,12 +1,6 @@
 using System.ComponentModel;
 using Talbevia.Avalonia.Mvvm;
-using Talbevia.Core.Documents;
-using Talbevia.Core.DualChannel;
-using Talbevia.Core.HealthGate;
-using Talbevia.Core.HealthGate.Configuration;
-using Talbevia.Core.Imaging;
 using Talbevia.Core.Models;
-using Talbevia.Core.Vision.Detectors;
 using Avalonia.Controls;
 using Avalonia.Media;
 

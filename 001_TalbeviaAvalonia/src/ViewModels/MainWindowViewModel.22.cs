@@ -1,5 +1,4 @@
 using Talbevia.Avalonia.Mvvm;
-using Talbevia.Avalonia.PlateMap;
 using Talbevia.Core.Models;
 using Talbevia.Core.Services;
 using Avalonia.Controls;

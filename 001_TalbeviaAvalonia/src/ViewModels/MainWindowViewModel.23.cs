@@ -18,13 +18,7 @@ using Avalonia.Collections;
 using Avalonia.Media;
 using Talbevia.Avalonia.Mvvm;
 using Talbevia.Core;
-using Talbevia.Core.Analysis;
-using Talbevia.Core.FlowCytometry;
-using Talbevia.Core.FlowCytometry.Import;
-using Talbevia.Core.Gating;
 using Talbevia.Core.Models;
-using Talbevia.Core.Plotting;
-using Talbevia.Core.Settings;
 using Velopack;
 using Avalonia;
 

@@ -72,12 +72,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     private void ShowPositiveClassProbabilities()
     {
-        PredictionProbabilityDisplayMode = ClassificationProbabilityDisplayMode.PositiveClass;
+        PredictionProbabilityDisplayMode = ClassificationProbabilityDisplayMode.Density;
     }
 
     private void ShowMicroAveragedProbabilities()
     {
-        PredictionProbabilityDisplayMode = ClassificationProbabilityDisplayMode.MicroAveraged;
+        PredictionProbabilityDisplayMode = ClassificationProbabilityDisplayMode.Cumulative;
     }
 
     private void ShowConfusionCounts()
@@ -87,7 +87,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     private void ShowConfusionPercent()
     {
-        PredictionConfusionDisplayMode = ClassificationConfusionDisplayMode.Percent;
+        PredictionConfusionDisplayMode = ClassificationConfusionDisplayMode.RowPercent;
     }
 
     /// <summary>

@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using OpenCvSharp;
 using Velopack;
-using Talbevia.Analysis;
 using Talbevia.Avalonia.Mvvm;
 using Talbevia.Avalonia.Services;
 
@@ -18,8 +17,6 @@ namespace Talbevia.Avalonia.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject
 {
-    private sealed partial record ThresholdColumnCandidate(string Wavelength, string SourceColumn, double Score, int ValueCount);
-
     private sealed record DoseResponseFeatureCandidateScore(
         string ResponseColumn,
         string Wavelength,
@@ -65,6 +62,4 @@ public sealed partial class MainWindowViewModel : ObservableObject
         string Well,
         string FieldOfView,
         int CellCount);
-
-    private readonly partial record struct PreviewSampleRow(int Index, ulong Score);
 }

@@ -45,5 +45,5 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// Record equality compares Candidates by reference, so templates with identical names in
     /// separate arrays are unequal.
     /// </summary>
-    private sealed record MetadataPointerColumnTemplate(string Name, string[] Candidates);
+    private sealed partial record MetadataPointerColumnTemplate(string Name, string[] Candidates);
 }

@@ -1,14 +1,9 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Talbevia.Avalonia.Dialogs;
-using Talbevia.Avalonia.Localization;
 using Talbevia.Avalonia.Mvvm;
 using Talbevia.Avalonia.Services;
-using Talbevia.Core.Contracts;
-using Talbevia.Core.Enhancement;
 using Talbevia.Core.Models;
-using Talbevia.Core.Pipeline;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
@@ -26,6 +21,8 @@ namespace Talbevia.Avalonia.ViewModels
             /// Well and Class start empty and Source starts as "manual", so an entry read back from
             /// JSON without those fields keeps these values.
             /// </summary>
+            private string aaw, aax, aay;
+
             public PlateMapMemoryManualClass()
             {
                 aaw = string.Empty;

@@ -11,8 +11,6 @@ namespace Talbevia.Avalonia.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject
 {
-    public BulkObservableCollection<ScatterPlotPoint> HealthGateStepPlotPoints { get; } = [];
-
     /// <summary>
     /// Each threshold chart is rendered once per scheme that has a source column, with that scheme
     /// selected, so one deck holds slides for every scheme.

@@ -43,11 +43,4 @@ public sealed partial class MainWindowViewModel : ObservableObject
         bool[] XIsValid,
         double[] YValues,
         bool[] YIsValid);
-    private sealed partial record HealthGatePreviewSnapshot(
-        AnalysisTable Table,
-        bool[] PrimaryMembership,
-        bool[] IncludedMembership,
-        IReadOnlyList<bool[]> RowsBeforeSteps,
-        int PrimaryCount,
-        int IncludedCount);
 }

@@ -1,6 +1,5 @@
 using Talbevia.Avalonia.Mvvm;
 using Talbevia.Avalonia.Services;
-using Talbevia.Core.Analysis;
 using Talbevia.Core.Models;
 using System.Globalization;
 using System.Linq;

@@ -1,13 +1,8 @@
 using Avalonia;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using Talbevia.Avalonia.Assets;
 using Talbevia.Avalonia.Mvvm;
-using Talbevia.Core.Gating;
-using Talbevia.Core.IO;
 using Talbevia.Core.Models;
-using Talbevia.Core.Stats;
-using Talbevia.Core.Reports;
 using TalbeviaCore = Talbevia.Core;
 using System;
 using System.Collections.Generic;

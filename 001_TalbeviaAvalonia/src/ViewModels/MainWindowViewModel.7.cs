@@ -1,8 +1,6 @@
 using System.Data;
 using Talbevia.Avalonia.Mvvm;
 using Talbevia.Core;
-using Talbevia.Core.Gating;
-using Talbevia.Core.IO;
 using Talbevia.Core.Models;
 using AvaloniaBitmap = global::Avalonia.Media.Imaging.Bitmap;
 

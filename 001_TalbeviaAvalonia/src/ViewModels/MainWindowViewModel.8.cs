@@ -128,8 +128,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
 			ReplaceCollection(DoseResponseFits, fits.Select((DoseResponseFitResult fit) => new DoseResponseFitResultViewModel(fit)));
 			// Selects the first successful fit, or else the first fit of any status. The selection
 			// is null when no fits came back.
-			SelectedDoseResponseFit = Enumerable.FirstOrDefault(DoseResponseFits, (DoseResponseFitResultViewModel fit) => fit.Result.Status == DoseResponseFitStatus.Succeeded) ?? Enumerable.FirstOrDefault(DoseResponseFits);
-			int num = Enumerable.Count(DoseResponseFits, (DoseResponseFitResultViewModel fit) => fit.Result.Status == DoseResponseFitStatus.Succeeded);
+			SelectedDoseResponseFit = Enumerable.FirstOrDefault(DoseResponseFits, (DoseResponseFitResultViewModel fit) => fit.Result.Status == DoseResponseFitStatus.Success) ?? Enumerable.FirstOrDefault(DoseResponseFits);
+			int num = Enumerable.Count(DoseResponseFits, (DoseResponseFitResultViewModel fit) => fit.Result.Status == DoseResponseFitStatus.Success);
 			DoseResponseSummary = ((DoseResponseFits.Count == 0) ? "No WV response columns were available for dose-response fitting." : $"Fit {num:N0} / {DoseResponseFits.Count:N0} response column(s) using {DoseResponseDoseColumn}; ranked by quality score and R2.");
 			SetStep("Dose response", (num > 0) ? WorkflowStepState.Done : WorkflowStepState.Warning, (num > 0) ? "Fit" : "No fit");
 			StatusMessage = ((num > 0) ? $"Dose-response fitting complete: {num:N0} successful curve(s)." : "Dose-response fitting finished without a successful curve.");
@@ -159,7 +159,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 			{
 			case ClassificationModelFamily.LogisticRegression:
 			case ClassificationModelFamily.XGBoost:
-			case ClassificationModelFamily.Onnx:
+			case ClassificationModelFamily.NeuralNetwork:
 				if (!HasLoadedPredictionModel || !HasLoadedPredictionMetadata)
 				{
 					PredictionSummary = "Train a model or load both its model file and Talbevia metadata before running prediction.";
@@ -196,7 +196,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 			// repeated runs use the same train/test split, and each class needs at least 2 rows.
 			ClassificationEvaluationResult evaluation = await Task.Run(() => _classificationEngine.Evaluate(table, PredictionClassColumn, features, new ClassificationEvaluationOptions
 			{
-				ModelFamily = (SelectedPredictionModelOption?.Family ?? ClassificationModelFamily.NearestCentroid),
+				ModelFamily = (SelectedPredictionModelOption?.Family ?? ClassificationModelFamily.StandardizedNearestCentroid),
 				TestFraction = PredictionHoldoutFractionValue,
 				SplitSeed = 17,
 				MinimumRowsPerClass = 2,

@@ -463,7 +463,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             var options = new PredictionFeatureSelectionOptions
             {
                 RankingMethod = SelectedPredictionRankingMethod?.Method ??
-                    PredictionFeatureRankingMethod.Runtime,
+                    PredictionFeatureRankingMethod.KruskalWallis,
                 AutomaticPruning = PredictionAutomaticPruning,
                 IncludePipelineScoring = PredictionIncludePipelineScoring,
                 TopFeatureCount = PredictionTopFeatureCountValue,

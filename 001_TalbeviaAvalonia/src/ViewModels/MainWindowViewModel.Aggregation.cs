@@ -99,10 +99,9 @@ public sealed partial class MainWindowViewModel
             _restoredAggregationDefinition = null;
         }
         _aggregationPlan = plan;
-        // Only numeric, sparse-numeric and dose-concentration columns can be grouping keys or
-        // retained metadata.
+        // Only identity and metadata columns can be grouping keys or retained metadata.
         ReplaceCollection(AggregationColumnChoices, plan.SourceColumns
-            .Where(descriptor => descriptor.Role is DataColumnRole.Numeric or DataColumnRole.SparseNumeric or DataColumnRole.DoseConcentration)
+            .Where(descriptor => descriptor.Role is DataColumnRole.Identity or DataColumnRole.Metadata)
             .Select(descriptor => new AggregationColumnChoiceViewModel(
                 descriptor,
                 plan.Definition.GroupingColumns.Contains(descriptor.Name, StringComparer.OrdinalIgnoreCase),
@@ -158,7 +157,7 @@ public sealed partial class MainWindowViewModel
             RetainedMetadataColumns = AggregationColumnChoices.Where(choice => choice.IsRetainedMetadata && !choice.IsGroupingKey).Select(choice => choice.Name).ToArray(),
             RowSelection = new AggregationRowSelection
             {
-                Combination = AggregationFilterCombination.And,
+                Combination = AggregationFilterCombination.All,
                 Clauses = clauses
             }
         };
@@ -174,7 +173,7 @@ public sealed partial class MainWindowViewModel
         if (_preparedCellTable is not null)
         {
             foreach (var descriptor in plan.SourceColumns.Where(descriptor =>
-                         descriptor.Role == DataColumnRole.Boolean))
+                         descriptor.Role == DataColumnRole.BinaryIndicator))
             {
                 options.Add(new AggregationPopulationFilterOptionViewModel(
                     $"Only {descriptor.Name} = true",
@@ -186,7 +185,7 @@ public sealed partial class MainWindowViewModel
             }
 
             foreach (var descriptor in plan.SourceColumns.Where(descriptor =>
-                         descriptor.Role == DataColumnRole.Categorical))
+                         descriptor.Role == DataColumnRole.PopulationCategory))
             {
                 // Values are trimmed, blanks are skipped, and values are sorted ignoring case.
                 // Debris values are left out, and each column offers at most 32 values.
@@ -202,7 +201,7 @@ public sealed partial class MainWindowViewModel
                         new AggregationFilterClause
                         {
                             Column = descriptor.Name,
-                            Operator = AggregationFilterOperator.Includes,
+                            Operator = AggregationFilterOperator.In,
                             Values = [value]
                         }));
                 }
@@ -224,7 +223,7 @@ public sealed partial class MainWindowViewModel
         {
             var displayValues = result.Dataset.Table.Columns
                 .Select(column => result.Dataset.Table.TryGetString(row, column, out var value) ? value ?? string.Empty : string.Empty)
-                .Select((value, index) => FormatAggregationPreviewValue(value, descriptorByName.GetValueOrDefault(result.Dataset.Table.Columns[index])?.DisplaySemantic ?? DataColumnDisplaySemantic.OrdinalCategory))
+                .Select((value, index) => FormatAggregationPreviewValue(value, descriptorByName.GetValueOrDefault(result.Dataset.Table.Columns[index])?.DisplaySemantic ?? DataColumnDisplaySemantic.Text))
                 .Select(value => value.Length <= 32 ? value : value[..31] + "…");
             previewRows.Add(new AggregationPreviewRowViewModel(row + 1, string.Join(" | ", displayValues)));
         }

@@ -286,10 +286,10 @@ public sealed partial class MainWindowViewModel
         {
             baseStatus = resolved.SourceKind switch
             {
-                ScanLayoutMetadataSourceKind.LaunchManifestSnapshot => "Loaded plate metadata from the launch manifest snapshot.",
-                ScanLayoutMetadataSourceKind.EnrichedScanLayout =>
+                ScanLayoutMetadataSourceKind.Manifest => "Loaded plate metadata from the launch manifest snapshot.",
+                ScanLayoutMetadataSourceKind.External =>
                     $"Loaded scan layout metadata from {resolved.SourcePath}; linked plate map {resolved.MetadataFilePath}.",
-                ScanLayoutMetadataSourceKind.LegacyPlateMap => "Loaded legacy plate-map metadata from " + resolved.SourcePath + ".",
+                ScanLayoutMetadataSourceKind.Legacy => "Loaded legacy plate-map metadata from " + resolved.SourcePath + ".",
                 _ => "Loaded inline scan layout metadata from " + resolved.SourcePath + ".",
             };
         }

@@ -32,7 +32,7 @@ public sealed partial class MainWindowViewModel
         // the train/validation split the same between runs.
         var options = _predictionFeatureSelectionResult?.Options ?? new PredictionFeatureSelectionOptions
         {
-            RankingMethod = SelectedPredictionRankingMethod?.Method ?? PredictionFeatureRankingMethod.Ensemble,
+            RankingMethod = SelectedPredictionRankingMethod?.Method ?? PredictionFeatureRankingMethod.KruskalWallis,
             AutomaticPruning = PredictionAutomaticPruning,
             IncludePipelineScoring = PredictionIncludePipelineScoring,
             TopFeatureCount = PredictionTopFeatureCountValue,
@@ -93,7 +93,7 @@ public sealed partial class MainWindowViewModel
 
         // Mutual-information ranking is offered only when the outcome is numeric. All other
         // methods skip that check.
-        return SelectedPredictionRankingMethod?.Method != PredictionFeatureRankingMethod.MutualInformation ||
+        return SelectedPredictionRankingMethod?.Method != PredictionFeatureRankingMethod.LinearRegression ||
                IsPredictionOutcomeNumeric();
     }
 
@@ -112,8 +112,8 @@ public sealed partial class MainWindowViewModel
         }
         switch (outcome.Kind)
         {
-            case TableColumnKind.Integer:
-            case TableColumnKind.Float:
+            case TableColumnKind.Int:
+            case TableColumnKind.Double:
                 return true;
         }
 
@@ -146,10 +146,10 @@ public sealed partial class MainWindowViewModel
     private static string FormatPredictionFeatureFamily(PredictionFeatureFamily family) => family switch
     {
         PredictionFeatureFamily.Autocorrelation => "Autocorrelation",
-        PredictionFeatureFamily.RunLength => "Run Length Matrix",
-        PredictionFeatureFamily.Colocalization => "Colocalization / Pearson",
-        PredictionFeatureFamily.Count => "Counts / Density",
-        PredictionFeatureFamily.Metadata => "Metadata / Identifiers",
+        PredictionFeatureFamily.RunLengthMatrix => "Run Length Matrix",
+        PredictionFeatureFamily.ColocalizationPearson => "Colocalization / Pearson",
+        PredictionFeatureFamily.CountsDensity => "Counts / Density",
+        PredictionFeatureFamily.MetadataIdentifiers => "Metadata / Identifiers",
         _ => family.ToString()
     };
 

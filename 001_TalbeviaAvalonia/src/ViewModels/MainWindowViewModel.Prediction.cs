@@ -243,7 +243,7 @@ public sealed partial class MainWindowViewModel
                 _predictionNormalizationOptions = _predictionNormalizationOptions with
                 {
                     Kind = value.Kind,
-                    FittedFeatureParameters = value.Kind == PredictionNormalizationKind.TrainingFittedRobust
+                    FittedFeatureParameters = value.Kind == PredictionNormalizationKind.TrainingFittedRobustScaling
                         ? _predictionNormalizationOptions.FittedFeatureParameters
                         : []
                 };
@@ -257,7 +257,7 @@ public sealed partial class MainWindowViewModel
     }
 
     public bool PredictionUsesTrainingFittedRobustScaling =>
-        SelectedPredictionNormalizationOption?.Kind == PredictionNormalizationKind.TrainingFittedRobust;
+        SelectedPredictionNormalizationOption?.Kind == PredictionNormalizationKind.TrainingFittedRobustScaling;
 
     public string PredictionRobustClipIqr
     {
@@ -643,7 +643,7 @@ public sealed partial class MainWindowViewModel
             {
                 ClassificationVisualizationSource.HeldOutValidation =>
                     $"Held-out validation | {PredictionVisualizationData.RowCount:N0} reserved row(s)",
-                ClassificationVisualizationSource.LabeledRowsInSample =>
+                ClassificationVisualizationSource.CurrentDataset =>
                     $"Current labeled dataset | {PredictionVisualizationData.RowCount:N0} scored row(s)",
                 _ => "No probability diagnostics are available for this result."
             };
@@ -746,9 +746,9 @@ public sealed partial class MainWindowViewModel
     /// </summary>
     public string PredictionRunButtonLabel =>
         SelectedPredictionModelOption?.Family
-            is ClassificationModelFamily.ExistingPerClassPytorch
-            or ClassificationModelFamily.BundledGbdt
-            or ClassificationModelFamily.LotoMlp
+            is ClassificationModelFamily.LogisticRegression
+            or ClassificationModelFamily.XGBoost
+            or ClassificationModelFamily.NeuralNetwork
             ? "Run loaded model"
             : "Evaluate preview";
 

@@ -109,7 +109,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private string _markerName = string.Empty;
     private string _thresholdSourceColumn = string.Empty;
     private string _thresholdValue = DefaultThresholdValue;
-    private ThresholdDirection _thresholdDirection = ThresholdDirection.AtLeast;
+    private ThresholdDirection _thresholdDirection = ThresholdDirection.GreaterThanOrEqual;
     private bool _thresholdUseLog10;
     private string _thresholdColorColumn = string.Empty;
     private string _thresholdSummary = "Threshold view is waiting for feature data.";
@@ -149,8 +149,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private PredictionFeatureSelectionResult? _predictionFeatureSelectionResult;
     private ClassificationVisualizationData? _predictionVisualizationData;
     private ClassificationConfusionMatrix? _predictionConfusionMatrix;
-    private ClassificationProbabilityDisplayMode _predictionProbabilityDisplayMode = ClassificationProbabilityDisplayMode.MostProbableClass;
-    private ClassificationConfusionDisplayMode _predictionConfusionDisplayMode = ClassificationConfusionDisplayMode.Normalised;
+    private ClassificationProbabilityDisplayMode _predictionProbabilityDisplayMode = ClassificationProbabilityDisplayMode.Density;
+    private ClassificationConfusionDisplayMode _predictionConfusionDisplayMode = ClassificationConfusionDisplayMode.RowPercent;
     private string _doseResponseDoseColumn = string.Empty;
     private string _doseResponseResponseColumns = string.Empty;
     private string _doseResponseFixedFloor = "0";
@@ -310,8 +310,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         DatasetHierarchyLevel.FieldOfView,
         DatasetHierarchyLevel.Well,
         DatasetHierarchyLevel.Plate,
-        DatasetHierarchyLevel.Replicate,
-        DatasetHierarchyLevel.Cluster
+        DatasetHierarchyLevel.Custom
     ];
     public IReadOnlyList<AggregationFilterOperator> AggregationFilterOperators { get; } = Enum.GetValues<AggregationFilterOperator>();
     /// <summary>
@@ -331,11 +330,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private string _aggregationStatus = "Prepare cell data to create a reproducible cluster aggregation.";
     private string _aggregationSummary = "No aggregation has been created yet.";
     private string _aggregationPreviewColumns = string.Empty;
-    private DatasetHierarchyLevel _aggregationTargetLevel = DatasetHierarchyLevel.Cluster;
+    private DatasetHierarchyLevel _aggregationTargetLevel = DatasetHierarchyLevel.Custom;
     private bool _useDefaultAggregationSelection = true;
     private bool _excludeDebris = true;
     private string _additionalAggregationFilterColumn = string.Empty;
-    private AggregationFilterOperator _additionalAggregationFilterOperator = AggregationFilterOperator.Equal;
+    private AggregationFilterOperator _additionalAggregationFilterOperator = AggregationFilterOperator.Equals;
     private string _additionalAggregationFilterValues = string.Empty;
     private readonly AnalysisWorkspacePlotPreviewService _analysisWorkspacePreviewService;
     private AnalysisTable? _analysisWorkspaceTable;

@@ -170,8 +170,8 @@ public sealed class PlotConfigurationViewModel : ObservableObject
     /// </summary>
     public bool ExportBitmap
     {
-        get => ExportFormats.Contains(PlotExportFormat.Png);
-        set => SetExportFormat(PlotExportFormat.Png, value);
+        get => ExportFormats.Contains(PlotExportFormat.Bitmap);
+        set => SetExportFormat(PlotExportFormat.Bitmap, value);
     }
 
     /// <summary>

@@ -1,6 +1,4 @@
 using Avalonia.Media;
-using Talbevia.Core.Analysis;
-using Talbevia.Core.Imaging;
 using Talbevia.Core.Models;
 
 namespace Talbevia.Avalonia.ViewModels;

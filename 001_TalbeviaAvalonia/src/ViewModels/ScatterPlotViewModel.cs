@@ -114,9 +114,9 @@ internal static class ThresholdDirectionDisplay
   /// </summary>
   public static string Format(ThresholdDirection direction) => direction switch
   {
-    ThresholdDirection.AtLeast => ">=",
+    ThresholdDirection.GreaterThanOrEqual => ">=",
     ThresholdDirection.GreaterThan => ">",
-    ThresholdDirection.AtMost => "<=",
+    ThresholdDirection.LessThanOrEqual => "<=",
     ThresholdDirection.LessThan => "<",
     _ => direction.ToString()
   };
@@ -130,7 +130,7 @@ public sealed class ThresholdSchemeViewModel : ObservableObject
   private string _thresholdValue;
   private ThresholdDirection _direction;
 
-  public ThresholdSchemeViewModel(string name, string wavelength, string sourceColumn, string thresholdValue, ThresholdDirection direction = ThresholdDirection.AtLeast)
+  public ThresholdSchemeViewModel(string name, string wavelength, string sourceColumn, string thresholdValue, ThresholdDirection direction = ThresholdDirection.GreaterThanOrEqual)
   {
     _name = name;
     _wavelength = wavelength;

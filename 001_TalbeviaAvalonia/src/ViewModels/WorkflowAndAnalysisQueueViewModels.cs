@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Avalonia.Media;
 using System.Text.Json;
-using Talbevia.Avalonia.Models;
 using Talbevia.Avalonia.Mvvm;
 using Talbevia.Avalonia.Services;
 using Talbevia.Core.Models;
