@@ -311,7 +311,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             role.PropertyChanged += PredictionClassRole_PropertyChanged;
 
         // Order was already fixed by the caller, so no re-sort here.
-        ReplaceCollection(PredictionClassRoles, replacements, sort: false);
+        ReplaceCollection(PredictionClassRoles, replacements);
         RefreshPredictionTrainingClassIndices();
         NotifyPredictionClassRoleStateChanged();
     }
@@ -421,7 +421,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // maps them to FieldOfView.
         options.Add(new PredictionHoldoutUnitOptionViewModel(PredictionHoldoutUnit.CellObject, "Cell / object"));
 
-        ReplaceCollection(PredictionHoldoutUnitOptions, options, sort: false);
+        ReplaceCollection(PredictionHoldoutUnitOptions, options);
         SetProperty(ref _selectedPredictionHoldoutUnit, options.First(option => option.Unit == currentUnit), nameof(SelectedPredictionHoldoutUnit));
         NotifyPredictionHoldoutStateChanged(invalidateFeatureSelection: false);
     }

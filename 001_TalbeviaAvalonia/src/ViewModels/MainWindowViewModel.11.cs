@@ -142,8 +142,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         PredictionObservedClassSummary = BuildObservedClassSummary(observedLabels);
         ReplaceCollection(
             PredictionClassMetrics,
-            result.ClassMetrics.Select(metric => new PredictionClassMetricViewModel(metric)),
-            raiseClipboardRefresh: false);
+            result.ClassMetrics.Select(metric => new PredictionClassMetricViewModel(metric)));
         // Only non-zero cells are shown, at most 100. The full matrix is still kept in
         // PredictionConfusionMatrix.
         ReplaceCollection(
@@ -151,15 +150,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
             result.ConfusionMatrix.Cells
                 .Where(cell => cell.Count > 0)
                 .Take(100)
-                .Select(cell => new PredictionConfusionCellViewModel(cell)),
-            raiseClipboardRefresh: false);
+                .Select(cell => new PredictionConfusionCellViewModel(cell)));
         // Only the first 16 feature statistics are shown.
         ReplaceCollection(
             PredictionFeatureStatistics,
             result.FeatureStatistics
                 .Take(16)
-                .Select(statistic => new PredictionFeatureStatisticViewModel(statistic)),
-            raiseClipboardRefresh: false);
+                .Select(statistic => new PredictionFeatureStatisticViewModel(statistic)));
         PredictionVisualizationData = result.Visualizations;
         PredictionConfusionMatrix = result.ConfusionMatrix;
         // The leading space lets the warnings follow the summary's final period.
@@ -181,8 +178,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         ReplaceCollection(
             PredictionScoreOnlyClassSummaries,
             summaries.Select(
-                summary => new PredictionScoreOnlyClassSummaryViewModel(summary)),
-            raiseClipboardRefresh: false);
+                summary => new PredictionScoreOnlyClassSummaryViewModel(summary)));
     }
     private void ClearPredictionResults()
     {
@@ -305,8 +301,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             ReplaceCollection(
                 SelectedScatterPoints,
                 SelectedScatterPoints.Where(selected =>
-                    !string.Equals(BuildSelectedCellKey(selected), key, StringComparison.OrdinalIgnoreCase)),
-                raiseClipboardRefresh: false);
+                    !string.Equals(BuildSelectedCellKey(selected), key, StringComparison.OrdinalIgnoreCase)));
             StatusMessage = "Removed selected cell " + existing.Title + ".";
         }
         else

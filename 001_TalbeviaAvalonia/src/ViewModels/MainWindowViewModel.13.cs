@@ -116,7 +116,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var metadataLoaded = false;
         if (CanLoadMetadata())
         {
-            await LoadMetadataAsync(silent: true);
+            await LoadMetadataAsync(preserveStatusMessage: true);
             metadataLoaded = _metadataTable is not null;
         }
         if (CanInspectFeatureTable())
@@ -266,7 +266,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         if (shouldLoadRememberedMetadata && CanLoadMetadata())
         {
-            await LoadMetadataAsync(silent: true);
+            await LoadMetadataAsync(preserveStatusMessage: true);
         }
 
         // The profile is only set after a successful inspection, so a failed one never starts the

@@ -460,7 +460,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             Trace.WriteLine($"[Talbevia Cache] Metadata preview {(cacheLoad.CacheHit ? "hit" : "miss")} for {Path.GetFileName(MetadataPath)}.");
             MarkStage($"Loaded file {Path.GetFileName(MetadataPath)} ({table.RowCount:N0} rows, {table.Columns.Count:N0} columns)");
             _metadataTable = table;
-            ReplaceCollection(MetadataColumns, table.Columns, sort: false);
+            ReplaceCollection(MetadataColumns, table.Columns);
             // Pseudo columns are invalidated right after the column list changes, before any
             // defaults or previews read them.
             InvalidateMetadataPseudoColumns();
@@ -480,11 +480,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
             MarkStage("Built plate grid");
             BuildMetadataQa();
             MarkStage("Built metadata QA");
-            BuildForegroundThresholdCandidateOptions(preserveSelection: true);
+            BuildForegroundThresholdCandidateOptions(chooseBestIfMissing: true);
             MarkStage("Built threshold candidate options");
             BuildPredictionDefaults(preserveSelection: true);
             MarkStage("Built prediction defaults");
-            RefreshDoseResponseDefaults(preserveSelection: true);
+            RefreshDoseResponseDefaults(onlyIfEmpty: true);
             MarkStage("Refreshed dose-response defaults");
             BuildDensityPreview();
             MarkStage("Built density preview");
@@ -566,10 +566,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             BuildPlateGrid(_lastProfile);
             BuildMetadataQa();
             // Selection is not preserved because the color column has just changed.
-            BuildForegroundThresholdCandidateOptions(preserveSelection: false);
+            BuildForegroundThresholdCandidateOptions(chooseBestIfMissing: true);
             BuildThresholdPreview();
             BuildPredictionDefaults(preserveSelection: true);
-            RefreshDoseResponseDefaults(preserveSelection: true);
+            RefreshDoseResponseDefaults(onlyIfEmpty: true);
             var columnCount = mapping.PseudoColumns.Count;
             MlClassCompleteStatus = string.IsNullOrWhiteSpace(outputPath)
                 ? $"Prepared {columnCount:N0} metadata pseudo column(s) in session memory."

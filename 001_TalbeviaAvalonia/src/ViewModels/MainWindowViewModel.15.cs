@@ -25,7 +25,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         if(definition is null)
         {
-            RefreshMlClassCompleteDefaults(force: true);
+            RefreshMlClassCompleteDefaults(onlyIfEmpty: false);
             return;
         }
 
@@ -191,7 +191,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var items = columns
             .Select((column, index) => new MlClassCompleteSelectedColumnViewModel(index + 1, column))
             .ToArray();
-        ReplaceCollection(MlClassCompleteSelectedColumnItems, items, raiseReset: false);
+        ReplaceCollection(MlClassCompleteSelectedColumnItems, items);
         OnPropertyChanged(nameof(MlClassCompleteSelectedColumnsSummary));
     }
 

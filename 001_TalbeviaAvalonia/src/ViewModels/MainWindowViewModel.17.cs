@@ -236,7 +236,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 }
             }
 
-            BuildFastThresholdCandidateOptions(profile, replaceExisting: true);
+            BuildFastThresholdCandidateOptions(profile, chooseBestIfMissing: true);
         }
         finally
         {
@@ -266,8 +266,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // With neither a feature table nor metadata loaded, the grid and legend are emptied.
         if (profile is null && _metadataTable is null)
         {
-            ReplaceCollection(PlateWells, Array.Empty<WellTileViewModel>(), raiseReset: true);
-            ReplaceCollection(PlateMapLegend, Array.Empty<PlateMapLegendItemViewModel>(), raiseReset: true);
+            ReplaceCollection(PlateWells, Array.Empty<WellTileViewModel>());
+            ReplaceCollection(PlateMapLegend, Array.Empty<PlateMapLegendItemViewModel>());
             return;
         }
 
@@ -366,8 +366,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         // The legend is replaced before the tiles, so a tile's colour always has a legend entry
         // when the grid updates.
-        ReplaceCollection(PlateMapLegend, legend, raiseReset: false);
-        ReplaceCollection(PlateWells, tiles, raiseReset: false);
+        ReplaceCollection(PlateMapLegend, legend);
+        ReplaceCollection(PlateWells, tiles);
         ApplyManualClassToSelectedWellsCommand.RaiseCanExecuteChanged();
         ClearPlateSelectionCommand.RaiseCanExecuteChanged();
     }
@@ -523,8 +523,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         // The option lists must be replaced before the selection is synced, because the sync
         // searches MetadataClassLayoutOptions.
-        ReplaceCollection(MetadataClassLayoutOptions, options.Values, raiseReset: false);
-        ReplaceCollection(MetadataClassLayoutColumnOptions, options.Keys, raiseReset: false);
+        ReplaceCollection(MetadataClassLayoutOptions, options.Values);
+        ReplaceCollection(MetadataClassLayoutColumnOptions, options.Keys);
         SyncSelectedMetadataClassLayoutOption();
         RefreshDensityGroupingColumnOptions();
         RefreshThresholdPlotColumnOptions();
@@ -537,7 +537,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             .Where(column => !string.IsNullOrWhiteSpace(column))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
-        ReplaceCollection(DensityGroupingColumnOptions, candidates, raiseReset: false);
+        ReplaceCollection(DensityGroupingColumnOptions, candidates);
         // Keeps the current grouping if it is still a column. Otherwise it uses the class layout
         // column, then the first column, and is null when there are none.
         var resolvedGrouping = candidates.Contains(currentGrouping, StringComparer.OrdinalIgnoreCase)
@@ -648,9 +648,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 BuildMetadataQa();
                 if (rebuildThresholdCandidates)
                 {
-                    BuildForegroundThresholdCandidateOptions(replaceExisting: false);
+                    BuildForegroundThresholdCandidateOptions(chooseBestIfMissing: false);
                     BuildPredictionDefaults(replaceExcludedEditorText: true);
-                    RefreshDoseResponseDefaults(replaceExisting: true);
+                    RefreshDoseResponseDefaults(onlyIfEmpty: false);
                 }
 
                 BuildPopulationPreview();
@@ -668,7 +668,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         if (_lastSampleTable is null || _lastProfile is null || _metadataTable is null)
         {
-            ReplaceCollection(MetadataQaItems, Array.Empty<MetadataQaItemViewModel>(), raiseReset: true);
+            ReplaceCollection(MetadataQaItems, Array.Empty<MetadataQaItemViewModel>());
             MetadataQaSummary = "Load a feature table and plate map to preview metadata join diagnostics.";
             return;
         }
@@ -680,7 +680,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var metadataWell = FirstNonBlank(MetadataWellColumn, "Well");
         if (string.IsNullOrWhiteSpace(featureWell) || string.IsNullOrWhiteSpace(metadataWell))
         {
-            ReplaceCollection(MetadataQaItems, Array.Empty<MetadataQaItemViewModel>(), raiseReset: true);
+            ReplaceCollection(MetadataQaItems, Array.Empty<MetadataQaItemViewModel>());
             MetadataQaSummary = "Choose feature and metadata well columns to preview join diagnostics.";
             return;
         }
@@ -752,11 +752,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     ? "No likely controlled-vocabulary columns were found."
                     : string.Join("; ", candidates.Select(item => $"{item.Column} ({item.DistinctValueCount:N0} values, score {item.Score:0.#})")));
 
-            ReplaceCollection(MetadataQaItems, items, raiseReset: false);
+            ReplaceCollection(MetadataQaItems, items);
         }
         catch (Exception ex)
         {
-            ReplaceCollection(MetadataQaItems, Array.Empty<MetadataQaItemViewModel>(), raiseReset: true);
+            ReplaceCollection(MetadataQaItems, Array.Empty<MetadataQaItemViewModel>());
             MetadataQaSummary = "Metadata QA preview failed: " + ex.Message;
         }
     }

@@ -424,7 +424,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             _thresholdPlotSubsetColumn = string.Empty;
             _thresholdPlotSubsetValue = string.Empty;
             GetThresholdCphPlotConfiguration().ClearSubset();
-            ReplaceCollection(ThresholdPlotSubsetValueOptions, Array.Empty<string>(), notifyReset: true);
+            ReplaceCollection(ThresholdPlotSubsetValueOptions, Array.Empty<string>());
             OnPropertyChanged(nameof(ThresholdPlotSubsetColumn));
             OnPropertyChanged(nameof(ThresholdPlotSubsetValue));
         }
@@ -579,7 +579,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         if (_lastSampleTable is null || _lastProfile is null || string.IsNullOrWhiteSpace(ThresholdPlotSubsetColumn))
         {
-            ReplaceCollection(ThresholdPlotSubsetValueOptions, Array.Empty<string>(), notifyReset: true);
+            ReplaceCollection(ThresholdPlotSubsetValueOptions, Array.Empty<string>());
             return;
         }
 
@@ -602,8 +602,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var orderedValues = values.ToArray();
         ReplaceCollection(
             ThresholdPlotSubsetValueOptions,
-            orderedValues,
-            notifyReset: false);
+            orderedValues);
     }
 
     /// <summary>
@@ -646,7 +645,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         if (_lastSampleTable is null || _lastProfile is null)
         {
-            ReplaceCollection(HealthScatterFacets, Array.Empty<ScatterPlotFacetViewModel>(), notifyReset: true);
+            ReplaceCollection(HealthScatterFacets, Array.Empty<ScatterPlotFacetViewModel>());
             return;
         }
 
@@ -656,8 +655,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var imageReferenceColumn = ResolveImageReferenceColumn(sampleTable.Columns, mapping.ImageColumn);
         if (!sampleTable.TryGetNumericColumn(GateXColumn, out var xColumn) || !sampleTable.TryGetNumericColumn(GateYColumn, out var yColumn))
         {
-            ReplaceCollection(HealthScatterFacets, Array.Empty<ScatterPlotFacetViewModel>(), notifyReset: true);
-            ReplaceCollection(GatePlotPoints, Array.Empty<ScatterPlotPoint>(), notifyReset: true);
+            ReplaceCollection(HealthScatterFacets, Array.Empty<ScatterPlotFacetViewModel>());
+            ReplaceCollection(GatePlotPoints, Array.Empty<ScatterPlotPoint>());
             return;
         }
 

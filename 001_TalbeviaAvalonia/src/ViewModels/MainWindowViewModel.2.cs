@@ -14,7 +14,6 @@ using DocumentFormat.OpenXml.Presentation;
 using DocumentFormat.OpenXml.ExtendedProperties;
 using DocumentFormat.OpenXml.VariantTypes;
 using OpenXmlApplication = DocumentFormat.OpenXml.ExtendedProperties.Application;
-using DrawingBackgroundFillMode = DocumentFormat.OpenXml.Drawing.BackgroundFillModeValues;
 using Avalonia;
 using Avalonia.Media;
 using Avalonia.Platform;

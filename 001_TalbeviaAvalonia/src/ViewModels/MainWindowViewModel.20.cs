@@ -41,7 +41,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // selected here.
         SelectedPopulationGate = duplicate;
         BuildPopulationPreview();
-        SavePlateMapMemoryIfReady(forceSave: true);
+        SavePlateMapMemoryIfReady(force: true);
         StatusMessage = $"Copied population gate {source.Name}.";
     }
 
@@ -62,7 +62,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             ? null
             : PopulationGates[Math.Clamp(removedIndex, 0, PopulationGates.Count - 1)];
         BuildPopulationPreview();
-        SavePlateMapMemoryIfReady(forceSave: true);
+        SavePlateMapMemoryIfReady(force: true);
     }
 
     private void MovePopulationGateUp()
@@ -114,7 +114,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // The can-move commands depend on the list position, and that position changed without any
         // change to the selected gate.
         UpdatePopulationGateCommandState();
-        SavePlateMapMemoryIfReady(forceSave: true);
+        SavePlateMapMemoryIfReady(force: true);
         // Priority is shown one-based, so index 0 appears as priority 1.
         StatusMessage = $"Moved {selected.Name} to priority {targetIndex + 1:N0}.";
     }
@@ -562,7 +562,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             polygonPoints,
             useLog10,
             isPrimary,
-            canEdit: true);
+            IsVisible: true);
         // A polygon needs at least three points to enclose an area.
         return shape == PopulationGateShape.Polygon
             ? polygonPoints.Count >= 3
@@ -618,7 +618,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         SelectedPopulationGate.YMinimum = FormatUserNumber(Math.Min(yMinimum, yMaximum));
         SelectedPopulationGate.YMaximum = FormatUserNumber(Math.Max(yMinimum, yMaximum));
         BuildPopulationPreview();
-        SavePlateMapMemoryIfReady(forceSave: true);
+        SavePlateMapMemoryIfReady(force: true);
     }
 
     public void SetPopulationGatePolygon(IReadOnlyList<PopulationGatePoint> points)
@@ -632,7 +632,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         SelectedPopulationGate.Shape = PopulationGateShape.Polygon;
         SelectedPopulationGate.ReplacePolygon(points);
         BuildPopulationPreview();
-        SavePlateMapMemoryIfReady(forceSave: true);
+        SavePlateMapMemoryIfReady(force: true);
         RefreshConfigurationStatuses();
     }
 
@@ -644,9 +644,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         if (_lastSampleTable is null || _lastProfile is null)
         {
-            ReplaceCollection(PopulationPlotPoints, Array.Empty<ScatterPlotPoint>(), throttleNotifications: true);
-            ReplaceCollection(PopulationClassBars, Array.Empty<PopulationClassBarViewModel>(), throttleNotifications: true);
-            ReplaceCollection(PopulationLegend, Array.Empty<PopulationSegmentViewModel>(), throttleNotifications: true);
+            ReplaceCollection(PopulationPlotPoints, Array.Empty<ScatterPlotPoint>());
+            ReplaceCollection(PopulationClassBars, Array.Empty<PopulationClassBarViewModel>());
+            ReplaceCollection(PopulationLegend, Array.Empty<PopulationSegmentViewModel>());
             PopulationSummary = "Inspect a feature table to define populations.";
             return;
         }
@@ -656,7 +656,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var gate = SelectedPopulationGate;
         if (gate is null || string.IsNullOrWhiteSpace(gate.XColumn) || string.IsNullOrWhiteSpace(gate.YColumn))
         {
-            ReplaceCollection(PopulationPlotPoints, Array.Empty<ScatterPlotPoint>(), throttleNotifications: true);
+            ReplaceCollection(PopulationPlotPoints, Array.Empty<ScatterPlotPoint>());
             PopulationSummary = "Choose a population gate and X/Y columns.";
             return;
         }
@@ -749,7 +749,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     private CompiledPopulationGate CompilePopulationGate(PopulationGateViewModel gate, int priority)
     {
-        var definition = BuildPopulationGateDefinition(gate, priority, gate.GetOutputColumn(), childGroup: null);
+        var definition = BuildPopulationGateDefinition(gate, priority, gate.GetOutputColumn());
         double[]? xValues = null;
         bool[]? xValid = null;
         double[]? yValues = null;
@@ -808,8 +808,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         if (_lastSampleTable is null || _lastProfile is null)
         {
-            ReplaceCollection(PopulationClassBars, Array.Empty<PopulationClassBarViewModel>(), throttleNotifications: true);
-            ReplaceCollection(PopulationLegend, Array.Empty<PopulationSegmentViewModel>(), throttleNotifications: true);
+            ReplaceCollection(PopulationClassBars, Array.Empty<PopulationClassBarViewModel>());
+            ReplaceCollection(PopulationLegend, Array.Empty<PopulationSegmentViewModel>());
             return;
         }
 

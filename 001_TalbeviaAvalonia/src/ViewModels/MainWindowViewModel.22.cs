@@ -533,7 +533,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         _isSyncingThresholdScheme = false;
         // Raised here explicitly after the scheme's wavelength is copied into MarkerName.
         OnPropertyChanged(nameof(ThresholdWavelength));
-        UpdateThresholdSourceColumnOptions();
+        UpdateThresholdSourceColumnOptions(chooseBestIfMissing: false);
         BuildThresholdPreview();
     }
 

@@ -579,8 +579,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 OnPropertyChanged(nameof(MlClassCompletePrimaryPlateMapDisplay));
                 BuildMetadataQa();
                 InvalidateMlClassCompleteDefinition();
-                RefreshMlClassCompleteDefaults(preserveManualValues: true);
-                SavePlateMapMemoryIfReady(refreshDefaults: false);
+                RefreshMlClassCompleteDefaults(onlyIfEmpty: true);
+                SavePlateMapMemoryIfReady();
                 RefreshConfigurationStatuses();
             }
         }
@@ -598,10 +598,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (SetProperty(ref _metadataPlateColumn, value))
             {
                 BuildPlateGrid(_lastProfile);
-                QueueMetadataPreviewRefresh(refreshLayoutCounts: false);
+                QueueMetadataPreviewRefresh(rebuildThresholdCandidates: false);
                 InvalidateMlClassCompleteDefinition();
-                RefreshMlClassCompleteDefaults(preserveManualValues: false);
-                SavePlateMapMemoryIfReady(refreshDefaults: false);
+                RefreshMlClassCompleteDefaults(onlyIfEmpty: false);
+                SavePlateMapMemoryIfReady();
             }
         }
     }
@@ -614,10 +614,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (SetProperty(ref _metadataWellColumn, value))
             {
                 BuildPlateGrid(_lastProfile);
-                QueueMetadataPreviewRefresh(refreshLayoutCounts: false);
+                QueueMetadataPreviewRefresh(rebuildThresholdCandidates: false);
                 InvalidateMlClassCompleteDefinition();
-                RefreshMlClassCompleteDefaults(preserveManualValues: false);
-                SavePlateMapMemoryIfReady(refreshDefaults: false);
+                RefreshMlClassCompleteDefaults(onlyIfEmpty: false);
+                SavePlateMapMemoryIfReady();
             }
         }
     }
@@ -630,10 +630,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (SetProperty(ref _metadataRowColumn, value))
             {
                 BuildPlateGrid(_lastProfile);
-                QueueMetadataPreviewRefresh(refreshLayoutCounts: false);
+                QueueMetadataPreviewRefresh(rebuildThresholdCandidates: false);
                 InvalidateMlClassCompleteDefinition();
-                RefreshMlClassCompleteDefaults(preserveManualValues: false);
-                SavePlateMapMemoryIfReady(refreshDefaults: false);
+                RefreshMlClassCompleteDefaults(onlyIfEmpty: false);
+                SavePlateMapMemoryIfReady();
             }
         }
     }
@@ -646,10 +646,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (SetProperty(ref _metadataColumnColumn, value))
             {
                 BuildPlateGrid(_lastProfile);
-                QueueMetadataPreviewRefresh(refreshLayoutCounts: false);
+                QueueMetadataPreviewRefresh(rebuildThresholdCandidates: false);
                 InvalidateMlClassCompleteDefinition();
-                RefreshMlClassCompleteDefaults(preserveManualValues: false);
-                SavePlateMapMemoryIfReady(refreshDefaults: false);
+                RefreshMlClassCompleteDefaults(onlyIfEmpty: false);
+                SavePlateMapMemoryIfReady();
             }
         }
     }
@@ -675,8 +675,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 RefreshDensityGroupingColumnOptions();
                 BuildPlateGrid(_lastProfile);
                 // Layout counts are refreshed here, unlike the key-column setters.
-                QueueMetadataPreviewRefresh(refreshLayoutCounts: true);
-                SavePlateMapMemoryIfReady(refreshDefaults: false);
+                QueueMetadataPreviewRefresh(rebuildThresholdCandidates: true);
+                SavePlateMapMemoryIfReady();
             }
         }
     }
@@ -714,7 +714,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             {
                 InvalidateMlClassCompleteDefinition();
                 RefreshMlClassCompleteCurrentStatus();
-                SavePlateMapMemoryIfReady(refreshDefaults: true);
+                SavePlateMapMemoryIfReady();
             }
         }
     }
@@ -738,7 +738,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 RefreshMlClassCompleteCurrentStatus();
                 GenerateMlClassCompleteCommand.RaiseCanExecuteChanged();
                 AddMlClassCompleteColumnCommand.RaiseCanExecuteChanged();
-                SavePlateMapMemoryIfReady(refreshDefaults: true);
+                SavePlateMapMemoryIfReady();
             }
         }
     }

@@ -843,7 +843,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     return;
                 }
 
-                UpdateThresholdSourceColumnOptions(updateThresholdValue: !_isSyncingThresholdScheme);
+                UpdateThresholdSourceColumnOptions(chooseBestIfMissing: !_isSyncingThresholdScheme);
                 BuildThresholdPreview();
             }
         }

@@ -138,7 +138,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             testFraction > 0.0 && testFraction < 1.0
                 ? testFraction
                 : 0.33,
-            useProposedObjects: false,
+            invalidateFeatureSelection: false,
             useCellObjectHoldout: useCellObjectHoldout);
         _predictionNormalizationOptions = normalization;
         // The backing field is written directly and the change raised by hand below. The invariant
@@ -178,8 +178,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             .ToArray();
         ReplaceCollection(
             DoseResponseDoseColumnOptions,
-            doseColumnOptions,
-            raiseChanged: false);
+            doseColumnOptions);
 
         if (!onlyIfEmpty || string.IsNullOrWhiteSpace(DoseResponseDoseColumn))
         {
@@ -278,7 +277,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             options.Add(option);
         }
 
-        ReplaceCollection(DoseResponseFeatureOptions, options, raiseChanged: false);
+        ReplaceCollection(DoseResponseFeatureOptions, options);
         SyncDoseResponseSelectedColumnsText();
     }
 

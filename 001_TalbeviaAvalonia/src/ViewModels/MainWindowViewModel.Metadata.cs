@@ -618,6 +618,6 @@ public sealed partial class MainWindowViewModel
             return text;
         }
 
-        return TransformGateBoundText(text, applyLog10: false, treatValueAsLog10: true);
+        return TransformGateBoundText(text, fromLog10: false, toLog10: true);
     }
 }

@@ -219,7 +219,7 @@ public sealed partial class MainWindowViewModel
 
     private void ClearDoseResponseResults()
     {
-        ReplaceCollection(DoseResponseFits, [], raiseListChanged: true);
+        ReplaceCollection(DoseResponseFits, []);
         SelectedDoseResponseFit = null;
     }
 
@@ -462,8 +462,7 @@ public sealed partial class MainWindowViewModel
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .OrderBy(column =>
                     string.Equals(column, ImageCheckColumnName, StringComparison.OrdinalIgnoreCase) ? 0 : 1)
-                .ThenBy(column => column, StringComparer.OrdinalIgnoreCase),
-            raiseListChanged: false);
+                .ThenBy(column => column, StringComparer.OrdinalIgnoreCase));
         // The effective scope is always offered and always listed first.
         List<string> availableScopes =
         [
@@ -502,7 +501,7 @@ public sealed partial class MainWindowViewModel
 
         // Options are replaced before normalizing, because normalizing looks the scope up in the
         // new list.
-        ReplaceCollection(PredictionAnnotationScopeOptions, availableScopes, raiseListChanged: false);
+        ReplaceCollection(PredictionAnnotationScopeOptions, availableScopes);
         var normalizedScope = NormalizePredictionAnnotationScope(_predictionAnnotationScope);
         if (!string.Equals(_predictionAnnotationScope, normalizedScope, StringComparison.Ordinal))
         {

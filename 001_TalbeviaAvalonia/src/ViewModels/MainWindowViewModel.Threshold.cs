@@ -42,7 +42,7 @@ public sealed partial class MainWindowViewModel
         }
 
         // Must be filled before reconciling, which reads ThresholdWavelengths.
-        ReplaceCollection(ThresholdWavelengths, wavelengthOptions.Keys, suppressChanges: false);
+        ReplaceCollection(ThresholdWavelengths, wavelengthOptions.Keys);
         ReconcileThresholdSchemesWithCurrentColumns();
         if (SelectedThresholdScheme is not null)
         {
@@ -70,8 +70,8 @@ public sealed partial class MainWindowViewModel
     /// </summary>
     private void ClearThresholdCandidateOptions(string summary)
     {
-        ReplaceCollection(ThresholdWavelengths, Array.Empty<string>(), suppressChanges: true);
-        ReplaceCollection(ThresholdSourceColumnOptions, Array.Empty<string>(), suppressChanges: true);
+        ReplaceCollection(ThresholdWavelengths, Array.Empty<string>());
+        ReplaceCollection(ThresholdSourceColumnOptions, Array.Empty<string>());
         _thresholdColumnCandidates = Array.Empty<ThresholdColumnCandidate>();
         _thresholdCandidateProfile = null;
 
@@ -256,7 +256,7 @@ public sealed partial class MainWindowViewModel
             }
         }
 
-        ReplaceCollection(ThresholdSourceColumnOptions, options.Keys, suppressChanges: false);
+        ReplaceCollection(ThresholdSourceColumnOptions, options.Keys);
         // The current column is only replaced when asked to, and only if it is blank or no longer
         // offered.
         if (chooseBestIfMissing
@@ -495,12 +495,12 @@ public sealed partial class MainWindowViewModel
 
     private void ClearThresholdPreviewCollections()
     {
-        ReplaceCollection(ThresholdCphValues, Array.Empty<double>(), suppressChanges: true);
-        ReplaceCollection(ThresholdCphSeries, Array.Empty<ThresholdCphSeriesViewModel>(), suppressChanges: true);
-        ReplaceCollection(ThresholdGroupBars, Array.Empty<ThresholdGroupBarViewModel>(), suppressChanges: true);
-        ReplaceCollection(ThresholdWells, Array.Empty<ThresholdWellTileViewModel>(), suppressChanges: true);
-        ReplaceCollection(ThresholdCphFacets, Array.Empty<ThresholdCphFacetViewModel>(), suppressChanges: true);
-        ReplaceCollection(ThresholdBarFacets, Array.Empty<ThresholdBarFacetViewModel>(), suppressChanges: true);
+        ReplaceCollection(ThresholdCphValues, Array.Empty<double>());
+        ReplaceCollection(ThresholdCphSeries, Array.Empty<ThresholdCphSeriesViewModel>());
+        ReplaceCollection(ThresholdGroupBars, Array.Empty<ThresholdGroupBarViewModel>());
+        ReplaceCollection(ThresholdWells, Array.Empty<ThresholdWellTileViewModel>());
+        ReplaceCollection(ThresholdCphFacets, Array.Empty<ThresholdCphFacetViewModel>());
+        ReplaceCollection(ThresholdBarFacets, Array.Empty<ThresholdBarFacetViewModel>());
     }
 
     private void ApplyMedianThresholdProposalIfNeeded(double[] sourceValues, int sourceValueCount)

@@ -29,7 +29,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private readonly MetadataLoader _metadataLoader;
     private readonly ScanLayoutMetadataService _scanLayoutMetadataService;
     private readonly MetadataJoinDiagnosticsService _metadataJoinDiagnosticsService;
-    private readonly MlClassCompleteService _mlClassCompleteService;
     private readonly AnalysisRunner _analysisRunner;
     private readonly ClassificationEngine _classificationEngine;
     private readonly LogisticRegressionOnnxService _logisticRegressionOnnxService;
@@ -551,14 +550,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
             result = result with { Dataset = result.Dataset with { Id = cacheKey, ParentId = sourceId } };
             _aggregationResult = result;
             _aggregationPlan = plan;
-            // requestSelection makes the new aggregation the selected dataset, matching the status
+            // makeActive makes the new aggregation the selected dataset, matching the status
             // text that calls it the active downstream dataset.
-            _datasetWorkspace.SetAggregatedDataset(result.Dataset, requestSelection: true);
+            _datasetWorkspace.SetAggregatedDataset(result.Dataset, makeActive: true);
             await _localAnalysisCache.WriteAsync(cacheKey, result.Dataset.Table);
             PublishAggregationResult(result);
             EnsureDefaultAggregatedBarChart();
             RefreshAggregatedAnalysisWorkspacePreviews();
-            RefreshDoseResponseDefaults(clearExistingSelections: false);
+            RefreshDoseResponseDefaults(onlyIfEmpty: false);
             AggregationStatus = $"Created {result.Summary.TargetLevel} dataset with {result.Summary.AggregatedRowCount:N0} rows; it is now the active downstream dataset.";
             OnAggregationStateChanged();
         }
