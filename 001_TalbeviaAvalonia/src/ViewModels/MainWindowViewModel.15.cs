@@ -212,7 +212,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private IReadOnlyList<MlClassCompleteDerivedColumn> BuildMlClassCompleteDerivedColumns()
     {
         return ParseDelimitedValues(MlClassCompleteDerivedColumns)
-            .Select(column => new MlClassCompleteDerivedColumn(column, "empty", null, [], null))
+            .Select(column => new MlClassCompleteDerivedColumn { Name = column, Kind = "empty" })
             .ToArray();
     }
 

@@ -152,32 +152,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 PanelsPerPage = PopulationFractionsPlotSettings.PanelsPerPage
             });
         var facets = layout.VisiblePanels
-            .Select(panel =>
-            {
-                var rows = panel.RowIndices;
-                // Counting ignores case, so labels that differ only in case merge under the
-                // spelling seen first.
-                var counts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-                foreach (var rowIndex in rows)
-                {
-                    var assignment = getAssignment(rowIndex);
-                    counts[assignment.Label] = counts.TryGetValue(assignment.Label, out var current) ? current + 1 : 1;
-                }
-
-                var model = new PopulationBarFacetViewModel(panel.Label);
-                // Largest counts come first. Ties are ordered by label, so segment order does not
-                // depend on dictionary order.
-                foreach (var item in counts.OrderByDescending(item => item.Value).ThenBy(item => item.Key, StringComparer.OrdinalIgnoreCase))
-                {
-                    model.Segments.Add(new PopulationSegmentViewModel(
-                        item.Key,
-                        item.Value,
-                        (int)Math.Round(item.Value * 100d / Math.Max(1, rows.Count)),
-                        populationColors.TryGetValue(item.Key, out var color) ? color : PopulationPalette(item.Key.GetHashCode())));
-                }
-
-                return model;
-            })
+            .Select(panel => new PopulationBarFacetViewModel(
+                panel.Label,
+                BuildPopulationClassBars(panel.RowIndices, projection, configuration, populationColors, getAssignment)))
             .ToArray();
 
         ReplaceCollection(PopulationFractionFacets, facets);
@@ -194,8 +171,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             PopulationLegend,
             populationColors
                 .OrderBy(item => item.Key, StringComparer.OrdinalIgnoreCase)
-                .Where(item => allBars.Any(bar => bar.Value.Segments.Any(segment =>
-                    string.Equals(segment.Label, item.Key, StringComparison.OrdinalIgnoreCase))))
+                .Where(item => allBars.Any(bar => bar.Segments.Any(segment =>
+                    string.Equals(segment.Name, item.Key, StringComparison.OrdinalIgnoreCase))))
                 .Select(item => new PopulationSegmentViewModel(item.Key, 0, 0, item.Value)));
         ApplyLayoutStatus(PopulationFractionsPlotSettings, layout);
     }
@@ -245,13 +222,16 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var panels = layout.VisiblePanels
             .Select(panel => new DistributionPlotFacetViewModel(
                 panel.Label,
+                panel.RowIndices.Select(index => (double)previewCells[index].CellCount).ToArray(),
                 panel.Series
                     .Where(series => !string.Equals(series.Label, PlotFacetLayoutService.AllDataLabel, StringComparison.OrdinalIgnoreCase))
-                    .Select(series => new DistributionPlotSeriesViewModel(
+                    .Select(series => new DensityDistributionSeriesViewModel(
                         series.Label,
-                        colors.TryGetValue(series.Label, out var color) ? color : GroupPalette[0],
-                        series.Values))
-                    .ToArray()))
+                        series.RowIndices.Select(index => (double)previewCells[index].CellCount).ToArray(),
+                        colors.TryGetValue(series.Label, out var color) ? color : GroupPalette[0]))
+                    .ToArray(),
+                layout.XAxisRange?.Minimum,
+                layout.XAxisRange?.Maximum))
             .ToArray();
         ReplaceCollection(DensityDistributionFacets, panels);
         ReplaceCollection(
@@ -442,17 +422,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 var basePoint = pointFactory(rowIndex);
                 pointCache[rowIndex] = basePoint is null
                     ? null
-                    : new ScatterPlotPoint(
-                        basePoint.X,
-                        basePoint.Y,
-                        preservePointColors && basePoint.IsDesignated,
-                        basePoint.ImageName,
-                        basePoint.Well,
-                        basePoint.Field,
-                        basePoint.ToolTip,
-                        preservePointColors
+                    : basePoint with
+                    {
+                        ColorHex = preservePointColors
                             ? basePoint.ColorHex
-                            : ToHex(pointColor));
+                            : ToHex(pointColor)
+                    };
                 pointCacheInitialized[rowIndex] = true;
             }
 

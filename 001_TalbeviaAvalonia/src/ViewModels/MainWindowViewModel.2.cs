@@ -115,7 +115,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // The curve area spans y 90..390 and the bar area spans y 455..645, which leaves room for
         // the axis text and the bar labels drawn 18 below it.
         SvgRect cphRect = new(70, 90, GraphCanvasWidth - 120, 300);
-        RenderedThresholdSeries[] transformedSeries = BuildTransformedThresholdSeries();
+        RenderedThresholdSeries[] transformedSeries = BuildTransformedThresholdSeries().ToArray();
         double[] transformedValues = transformedSeries.SelectMany(series => series.Values).ToArray();
         // With no values the frame still gets a 0..1 axis.
         double cphMin = 0;
@@ -202,7 +202,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         PixelRect cphRect = new(70, 90, GraphCanvasWidth - 120, 300);
         canvas.DrawRectangle(cphRect, Color.Parse("#303942"));
         canvas.DrawRectangleOutline(cphRect, Color.Parse("#D6DCE3"));
-        RenderedThresholdSeries[] transformedSeries = BuildTransformedThresholdSeries();
+        RenderedThresholdSeries[] transformedSeries = BuildTransformedThresholdSeries().ToArray();
         double[] transformedValues = transformedSeries.SelectMany(series => series.Values).ToArray();
         if (transformedValues.Length > 0)
         {

@@ -673,6 +673,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var selectedCompiledGate = compiledGates.FirstOrDefault(candidate => candidate.ViewModel == gate)
             ?? CompilePopulationGate(gate, priority: 0);
         var assignmentCache = new PopulationPreviewAssignment[_lastSampleTable.RowCount];
+        // Each row is assigned once per preview and reused by the bars, the scatter and the counts.
+        PopulationPreviewAssignment GetAssignment(int rowIndex) =>
+            assignmentCache[rowIndex] ??= AssignPreviewPopulation(rowIndex, compiledGates);
         BuildPopulationClassBars(compiledGates, GetAssignment);
         var colorLookup = BuildPopulationColors(gates);
         var sourceCount = 0;

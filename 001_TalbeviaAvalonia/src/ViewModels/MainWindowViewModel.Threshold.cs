@@ -444,12 +444,12 @@ public sealed partial class MainWindowViewModel
         var transformedSharedMinimum = TransformThresholdAxis(layout.XAxisRange?.Minimum);
         var transformedSharedMaximum = TransformThresholdAxis(layout.XAxisRange?.Maximum);
         var cphFacets = layout.VisiblePanels
-            .Select(panel => CreateThresholdCphFacet(panel, ThresholdValueNumber, thresholdDefinition.Direction, transformedSharedMinimum, transformedSharedMaximum, facetColors))
+            .Select(panel => CreateThresholdCphFacet(panel, transformedSharedMinimum, transformedSharedMaximum, facetColors))
             .ToArray();
         var barFacets = layout.VisiblePanels
             .Select(panel => CreateThresholdBarFacet(panel, facetColors))
             .ToArray();
-        var plateWells = IsAllPreviewPlatesSelected()
+        IEnumerable<string> plateWells = IsAllPreviewPlatesSelected()
             ? metadataByWell.Keys
             : GetMetadataWellsForPreviewPlate(SelectedPreviewPlate);
         // Wells with data are merged with every metadata well for the shown plate or plates, so
@@ -484,6 +484,34 @@ public sealed partial class MainWindowViewModel
         ThresholdSummary = sampled.Length == 0
             ? "No numeric marker values found for the selected column."
             : $"{positiveCount:N0} / {sampled.Length:N0} sampled cells positive ({positiveRate:P1}) using {ThresholdDirectionSymbol} {ThresholdValue} across {wellAccumulators.Count:N0} well tile(s). {BuildPlateAggregationNote()} Colored by {FirstNonBlank(plotConfiguration.ColorColumn, "All data")}.{subsetNote}{warningNote}";
+
+        // One facet per visible panel: its values, one curve or bar per colour series, and the
+        // shared x range already moved onto the threshold axis scale.
+        ThresholdCphFacetViewModel CreateThresholdCphFacet(PlotPanelSelection panel, double? xMinimum, double? xMaximum, IReadOnlyDictionary<string, Color> colors) =>
+            new(panel.Label,
+                panel.RowIndices.Select(rowIndex => previewValues[rowIndex]).ToArray(),
+                panel.Series
+                    .Select(series => new ThresholdCphSeriesViewModel(
+                        series.Label,
+                        series.RowIndices.Select(rowIndex => previewValues[rowIndex]).ToArray(),
+                        colors.TryGetValue(series.Label, out var color) ? color : GroupPalette[0]))
+                    .ToArray(),
+                xMinimum,
+                xMaximum);
+
+        ThresholdBarFacetViewModel CreateThresholdBarFacet(PlotPanelSelection panel, IReadOnlyDictionary<string, Color> colors) =>
+            new(panel.Label,
+                panel.Series
+                    .Select(series =>
+                    {
+                        var values = series.RowIndices.Select(rowIndex => previewValues[rowIndex]).ToArray();
+                        return new ThresholdGroupBarViewModel(
+                            series.Label,
+                            values.Length,
+                            values.Count(thresholdDefinition.IsPositive),
+                            colors.TryGetValue(series.Label, out var color) ? color : GroupPalette[0]);
+                    })
+                    .ToArray());
     }
 
     private double? TransformThresholdAxis(double? value)
