@@ -186,7 +186,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 : $"Loaded all {table.RowCount:N0} preview cell row(s).";
             LogInspectStage("Applied preview table state", inspectStageClock, inspectClock);
 
-            ReplaceCollection(FeatureColumnOptions, table.Columns, clear: false);
+            ReplaceCollection(FeatureColumnOptions, table.Columns, clearCollection: false);
             RefreshThresholdPlotColumnOptions();
             RefreshPredictionAnnotationOptions();
             LogInspectStage("Published feature columns", inspectStageClock, inspectClock);

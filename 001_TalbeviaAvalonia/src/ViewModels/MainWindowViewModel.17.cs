@@ -649,7 +649,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 if (rebuildThresholdCandidates)
                 {
                     BuildForegroundThresholdCandidateOptions(chooseBestIfMissing: false);
-                    BuildPredictionDefaults(replaceExcludedEditorText: true);
+                    BuildPredictionDefaults(preserveSelection: true);
                     RefreshDoseResponseDefaults(onlyIfEmpty: false);
                 }
 

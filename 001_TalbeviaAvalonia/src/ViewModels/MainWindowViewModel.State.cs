@@ -1,3 +1,4 @@
+using System.Globalization;
 using Talbevia.Avalonia.Mvvm;
 using Talbevia.Core.Models;
 
@@ -87,6 +88,30 @@ public sealed partial class MainWindowViewModel
         get => _numericPrecision;
         set => SetProperty(ref _numericPrecision, value);
     }
+
+    /// <summary>
+    /// The digits of PreviewCellLimit, so "Preview first 5,000 cells" gives 5000; text without
+    /// digits gives the default limit.
+    /// </summary>
+    private int PreviewCellLimitValue
+    {
+        get
+        {
+            var digits = new string(PreviewCellLimit.Where(char.IsAsciiDigit).ToArray());
+            return int.TryParse(digits, NumberStyles.None, CultureInfo.InvariantCulture, out var limit)
+                ? limit
+                : DefaultPreviewCellLimit;
+        }
+    }
+
+    /// <summary>
+    /// Significant digits for displayed numbers: NumericPrecision parsed invariantly and held to
+    /// 1..15; unparsable text gives the default.
+    /// </summary>
+    private int NumericPrecisionValue =>
+        int.TryParse(NumericPrecision, NumberStyles.Integer, CultureInfo.InvariantCulture, out var precision)
+            ? Math.Clamp(precision, 1, 15)
+            : DefaultNumericPrecision;
 
     private void RaiseCommandStates()
     {
