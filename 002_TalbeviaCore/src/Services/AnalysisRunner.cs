@@ -147,8 +147,8 @@ public sealed class AnalysisRunner
             primaryFeaturePath,
             rawCells,
             primarySchema,
-            sampleRows: 10000,
-            usedDataSampling: !maxRows.HasValue);
+            sampleRowLimit: 10000,
+            exactRowCount: !maxRows.HasValue);
         AddTiming(stageTimings, stage, "Profile loaded rows", $"Profiled {profile.SampledRowCount:N0} loaded row(s), {profile.ColumnCount:N0} source column(s).");
 
         stage.Restart();
@@ -426,7 +426,7 @@ public sealed class AnalysisRunner
                 featurePath,
                 maxRows: remainingRows,
                 requiredColumns: requiredColumns,
-                includeAllColumnsWhenCsvHasNoHeader: true,
+                applyDefaultColumnExclusions: true,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
             tables.Add(table);
             if (remainingRows.HasValue)
@@ -1766,7 +1766,7 @@ public sealed class AnalysisRunner
     /// Any character that is not a letter or digit becomes '_', e.g. "CD4+ high" gives "CD4__high".
     /// Whitespace is replaced too, so the fallback name applies only to empty input.
     /// </summary>
-    private static string SanitizeColumnPart(string value)
+    internal static string SanitizeColumnPart(string value)
     {
         var sanitized = new string(value.Select(character => char.IsLetterOrDigit(character) ? character : '_').ToArray());
         return string.IsNullOrWhiteSpace(sanitized)
