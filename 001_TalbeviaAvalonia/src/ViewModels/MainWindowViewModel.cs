@@ -303,7 +303,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public AnalysisWorkspaceViewModel AggregatedAnalysisWorkspace { get; }
     /// <summary>
     /// Lists the levels offered as aggregation targets, from finest to coarsest. The default target
-    /// is Cluster.
+    /// is Custom (the summary grouping columns).
     /// </summary>
     public IReadOnlyList<DatasetHierarchyLevel> AggregationTargetLevels { get; } = [
         DatasetHierarchyLevel.FieldOfView,
@@ -485,10 +485,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // IsAggregationCurrent false, so ActiveDownstreamTable returns null until a new
             // aggregation is created.
             _aggregationResult = null;
-            // The annotated cells are registered at FieldOfView level, with the analysis cache key
+            // The annotated cells are registered at Cell level, with the analysis cache key
             // as their Id. That Id becomes ParentId of later aggregations.
             var cellInference = _dataHierarchyInferenceService.Infer(table, settings, null);
-            _datasetWorkspace.SetCellDataset(new AnalysisDataset { Id = cacheKey, Name = "Annotated cells", Level = DatasetHierarchyLevel.FieldOfView, Table = table, Columns = cellInference.Columns });
+            _datasetWorkspace.SetCellDataset(new AnalysisDataset { Id = cacheKey, Name = "Annotated cells", Level = DatasetHierarchyLevel.Cell, Table = table, Columns = cellInference.Columns });
             RefreshAggregationPlan();
             // Recomputed after RefreshAggregationPlan so the stored fingerprint matches what
             // IsPreparedAggregationSourceCurrent compares against. If the plan refresh changed any
