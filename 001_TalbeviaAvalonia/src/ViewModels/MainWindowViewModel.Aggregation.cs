@@ -180,7 +180,7 @@ public sealed partial class MainWindowViewModel
                     new AggregationFilterClause
                     {
                         Column = descriptor.Name,
-                        Operator = AggregationFilterOperator.Equals
+                        Operator = AggregationFilterOperator.IsTrue
                     }));
             }
 
