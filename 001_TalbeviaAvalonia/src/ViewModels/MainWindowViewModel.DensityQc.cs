@@ -113,7 +113,6 @@ public sealed partial class MainWindowViewModel
         }
 
         _densityRangeHasUserEdited = true;
-        _densityRangeAutoProposalActive = false;
         OnPropertyChanged(nameof(DensityMinimumCellCountValue));
         OnPropertyChanged(nameof(DensityMaximumCellCountValue));
         OnPropertyChanged(nameof(DensityMinimumThresholdValue));

@@ -41,21 +41,28 @@ public sealed partial class MainWindowViewModel
     }
 
     /// <summary>
-    /// Picks the outcome column from the offered options (ImageCheck first) when none is set, when
-    /// the current one is no longer offered, or when the selection is not to be preserved.
+    /// Picks the outcome column when none is set, when the current one is no longer offered, or
+    /// when the selection is not to be preserved: ImageCheck when offered, else the class layout
+    /// column, else the first real column ("All metadata" is not an outcome).
     /// </summary>
     private void BuildPredictionDefaults(bool preserveSelection)
     {
-        if (PredictionClassColumnOptions.Count == 0)
+        var options = PredictionClassColumnOptions
+            .Where(column => !IsAllMetadataClassLayout(column))
+            .ToArray();
+        if (options.Length == 0)
         {
             return;
         }
 
         if (!preserveSelection
             || string.IsNullOrWhiteSpace(PredictionClassColumn)
-            || !PredictionClassColumnOptions.Contains(PredictionClassColumn, StringComparer.OrdinalIgnoreCase))
+            || !options.Contains(PredictionClassColumn, StringComparer.OrdinalIgnoreCase))
         {
-            PredictionClassColumn = PredictionClassColumnOptions[0];
+            PredictionClassColumn = FirstNonBlank(
+                FindColumn(options, ImageCheckColumnName),
+                FindColumn(options, MetadataClassLayoutColumn),
+                options[0]);
         }
     }
 
