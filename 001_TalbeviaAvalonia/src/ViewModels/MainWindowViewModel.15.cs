@@ -13,9 +13,6 @@ using Talbevia.Avalonia.Services;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
-using Talbevia.Core.Formats;
-using Talbevia.Core.Analysis;
-using Talbevia.Core.Configuration;
 using Talbevia.Core.Models;
 using Talbevia.Core.Services;
 using Avalonia.Platform.Storage;
@@ -28,7 +25,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         if(definition is null)
         {
-            RefreshMlClassCompleteDefaults(force: true);
+            RefreshMlClassCompleteDefaults(onlyIfEmpty: false);
             return;
         }
 
@@ -194,7 +191,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var items = columns
             .Select((column, index) => new MlClassCompleteSelectedColumnViewModel(index + 1, column))
             .ToArray();
-        ReplaceCollection(MlClassCompleteSelectedColumnItems, items, raiseReset: false);
+        ReplaceCollection(MlClassCompleteSelectedColumnItems, items);
         OnPropertyChanged(nameof(MlClassCompleteSelectedColumnsSummary));
     }
 
@@ -215,7 +212,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private IReadOnlyList<MlClassCompleteDerivedColumn> BuildMlClassCompleteDerivedColumns()
     {
         return ParseDelimitedValues(MlClassCompleteDerivedColumns)
-            .Select(column => new MlClassCompleteDerivedColumn(column, "empty", null, [], null))
+            .Select(column => new MlClassCompleteDerivedColumn { Name = column, Kind = "empty" })
             .ToArray();
     }
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using Talbevia.Avalonia.Models;
 using Talbevia.Avalonia.Mvvm;
 using Talbevia.Avalonia.Services;
 using Talbevia.Core.Models;
@@ -223,7 +222,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             EnsureBuiltInPlotConfiguration(PopulationFractionsChartKey, "Population fractions", PlotType.Bar, colorColumn: NormalizeOptionalPlotColumn(MetadataClassLayoutColumn)),
             BuildPopulationPreview);
         DensityDistributionPlotSettings = CreateBuiltInPlotSettings(
-            EnsureBuiltInPlotConfiguration(DensityDistributionChartKey, "FOV density distribution", PlotType.Distribution, xColumn: "CELLSPERFIELD"),
+            EnsureBuiltInPlotConfiguration(DensityDistributionChartKey, "FOV density distribution", PlotType.Histogram, xColumn: "CELLSPERFIELD"),
             BuildDensityPreview);
         DensityBarsPlotSettings = CreateBuiltInPlotSettings(
             EnsureBuiltInPlotConfiguration(DensityBarsChartKey, "FOV density by metadata", PlotType.Bar, xColumn: DensityGroupingColumn, yColumn: "CELLSPERFIELD"),
@@ -282,7 +281,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             Export = new PlotExportConfiguration
             {
                 FileNameStem = id,
-                Formats = [PlotExportFormat.Svg, PlotExportFormat.Png, PlotExportFormat.Pdf],
+                Formats = [PlotExportFormat.Svg, PlotExportFormat.Bitmap],
                 IncludeInFigureDeck = true
             }
         });
@@ -303,13 +302,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             Id = ThresholdCphChartKey,
             Title = "Threshold CPH",
-            PlotType = PlotType.Cph,
+            PlotType = PlotType.CumulativeProbability,
             XColumn = NormalizeOptionalPlotColumn(ThresholdSourceColumn),
             ColorColumn = NormalizeThresholdPlotColorColumn(_thresholdColorColumn),
             Export = new PlotExportConfiguration
             {
                 FileNameStem = ThresholdCphChartKey,
-                Formats = [PlotExportFormat.Svg, PlotExportFormat.Png, PlotExportFormat.Pdf],
+                Formats = [PlotExportFormat.Svg, PlotExportFormat.Bitmap],
                 IncludeInFigureDeck = true
             }
         });
@@ -425,7 +424,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             _thresholdPlotSubsetColumn = string.Empty;
             _thresholdPlotSubsetValue = string.Empty;
             GetThresholdCphPlotConfiguration().ClearSubset();
-            ReplaceCollection(ThresholdPlotSubsetValueOptions, Array.Empty<string>(), notifyReset: true);
+            ReplaceCollection(ThresholdPlotSubsetValueOptions, Array.Empty<string>());
             OnPropertyChanged(nameof(ThresholdPlotSubsetColumn));
             OnPropertyChanged(nameof(ThresholdPlotSubsetValue));
         }
@@ -580,7 +579,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         if (_lastSampleTable is null || _lastProfile is null || string.IsNullOrWhiteSpace(ThresholdPlotSubsetColumn))
         {
-            ReplaceCollection(ThresholdPlotSubsetValueOptions, Array.Empty<string>(), notifyReset: true);
+            ReplaceCollection(ThresholdPlotSubsetValueOptions, Array.Empty<string>());
             return;
         }
 
@@ -603,8 +602,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var orderedValues = values.ToArray();
         ReplaceCollection(
             ThresholdPlotSubsetValueOptions,
-            orderedValues,
-            notifyReset: false);
+            orderedValues);
     }
 
     /// <summary>
@@ -647,7 +645,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         if (_lastSampleTable is null || _lastProfile is null)
         {
-            ReplaceCollection(HealthScatterFacets, Array.Empty<ScatterPlotFacetViewModel>(), notifyReset: true);
+            ReplaceCollection(HealthScatterFacets, Array.Empty<ScatterPlotFacetViewModel>());
             return;
         }
 
@@ -657,8 +655,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var imageReferenceColumn = ResolveImageReferenceColumn(sampleTable.Columns, mapping.ImageColumn);
         if (!sampleTable.TryGetNumericColumn(GateXColumn, out var xColumn) || !sampleTable.TryGetNumericColumn(GateYColumn, out var yColumn))
         {
-            ReplaceCollection(HealthScatterFacets, Array.Empty<ScatterPlotFacetViewModel>(), notifyReset: true);
-            ReplaceCollection(GatePlotPoints, Array.Empty<ScatterPlotPoint>(), notifyReset: true);
+            ReplaceCollection(HealthScatterFacets, Array.Empty<ScatterPlotFacetViewModel>());
+            ReplaceCollection(GatePlotPoints, Array.Empty<ScatterPlotPoint>());
             return;
         }
 

@@ -7,7 +7,6 @@ using OpenCvSharp;
 using AppCore = Talbevia.Core;
 using Talbevia.Avalonia.Mvvm;
 using Talbevia.Avalonia.Services;
-using Talbevia.Core.Batch;
 using Talbevia.Core.Models;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
@@ -15,7 +14,6 @@ using DocumentFormat.OpenXml.Presentation;
 using DocumentFormat.OpenXml.ExtendedProperties;
 using DocumentFormat.OpenXml.VariantTypes;
 using OpenXmlApplication = DocumentFormat.OpenXml.ExtendedProperties.Application;
-using DrawingBackgroundFillMode = DocumentFormat.OpenXml.Drawing.BackgroundFillModeValues;
 using Avalonia;
 using Avalonia.Media;
 using Avalonia.Platform;
@@ -117,7 +115,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // The curve area spans y 90..390 and the bar area spans y 455..645, which leaves room for
         // the axis text and the bar labels drawn 18 below it.
         SvgRect cphRect = new(70, 90, GraphCanvasWidth - 120, 300);
-        RenderedThresholdSeries[] transformedSeries = BuildTransformedThresholdSeries();
+        RenderedThresholdSeries[] transformedSeries = BuildTransformedThresholdSeries().ToArray();
         double[] transformedValues = transformedSeries.SelectMany(series => series.Values).ToArray();
         // With no values the frame still gets a 0..1 axis.
         double cphMin = 0;
@@ -204,7 +202,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         PixelRect cphRect = new(70, 90, GraphCanvasWidth - 120, 300);
         canvas.DrawRectangle(cphRect, Color.Parse("#303942"));
         canvas.DrawRectangleOutline(cphRect, Color.Parse("#D6DCE3"));
-        RenderedThresholdSeries[] transformedSeries = BuildTransformedThresholdSeries();
+        RenderedThresholdSeries[] transformedSeries = BuildTransformedThresholdSeries().ToArray();
         double[] transformedValues = transformedSeries.SelectMany(series => series.Values).ToArray();
         if (transformedValues.Length > 0)
         {

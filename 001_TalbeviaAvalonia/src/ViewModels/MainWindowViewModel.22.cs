@@ -1,5 +1,4 @@
 using Talbevia.Avalonia.Mvvm;
-using Talbevia.Avalonia.PlateMap;
 using Talbevia.Core.Models;
 using Talbevia.Core.Services;
 using Avalonia.Controls;
@@ -534,7 +533,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         _isSyncingThresholdScheme = false;
         // Raised here explicitly after the scheme's wavelength is copied into MarkerName.
         OnPropertyChanged(nameof(ThresholdWavelength));
-        UpdateThresholdSourceColumnOptions();
+        UpdateThresholdSourceColumnOptions(chooseBestIfMissing: false);
         BuildThresholdPreview();
     }
 

@@ -1,8 +1,6 @@
 using System.Data;
 using Talbevia.Avalonia.Mvvm;
 using Talbevia.Core;
-using Talbevia.Core.Gating;
-using Talbevia.Core.IO;
 using Talbevia.Core.Models;
 using AvaloniaBitmap = global::Avalonia.Media.Imaging.Bitmap;
 
@@ -845,7 +843,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     return;
                 }
 
-                UpdateThresholdSourceColumnOptions(updateThresholdValue: !_isSyncingThresholdScheme);
+                UpdateThresholdSourceColumnOptions(chooseBestIfMissing: !_isSyncingThresholdScheme);
                 BuildThresholdPreview();
             }
         }

@@ -32,7 +32,7 @@ public sealed partial class MainWindowViewModel
         // the train/validation split the same between runs.
         var options = _predictionFeatureSelectionResult?.Options ?? new PredictionFeatureSelectionOptions
         {
-            RankingMethod = SelectedPredictionRankingMethod?.Method ?? PredictionFeatureRankingMethod.Ensemble,
+            RankingMethod = SelectedPredictionRankingMethod?.Method ?? PredictionFeatureRankingMethod.KruskalWallis,
             AutomaticPruning = PredictionAutomaticPruning,
             IncludePipelineScoring = PredictionIncludePipelineScoring,
             TopFeatureCount = PredictionTopFeatureCountValue,
@@ -93,7 +93,7 @@ public sealed partial class MainWindowViewModel
 
         // Mutual-information ranking is offered only when the outcome is numeric. All other
         // methods skip that check.
-        return SelectedPredictionRankingMethod?.Method != PredictionFeatureRankingMethod.MutualInformation ||
+        return SelectedPredictionRankingMethod?.Method != PredictionFeatureRankingMethod.LinearRegression ||
                IsPredictionOutcomeNumeric();
     }
 
@@ -112,8 +112,8 @@ public sealed partial class MainWindowViewModel
         }
         switch (outcome.Kind)
         {
-            case TableColumnKind.Integer:
-            case TableColumnKind.Float:
+            case TableColumnKind.Int:
+            case TableColumnKind.Double:
                 return true;
         }
 
@@ -146,10 +146,10 @@ public sealed partial class MainWindowViewModel
     private static string FormatPredictionFeatureFamily(PredictionFeatureFamily family) => family switch
     {
         PredictionFeatureFamily.Autocorrelation => "Autocorrelation",
-        PredictionFeatureFamily.RunLength => "Run Length Matrix",
-        PredictionFeatureFamily.Colocalization => "Colocalization / Pearson",
-        PredictionFeatureFamily.Count => "Counts / Density",
-        PredictionFeatureFamily.Metadata => "Metadata / Identifiers",
+        PredictionFeatureFamily.RunLengthMatrix => "Run Length Matrix",
+        PredictionFeatureFamily.ColocalizationPearson => "Colocalization / Pearson",
+        PredictionFeatureFamily.CountsDensity => "Counts / Density",
+        PredictionFeatureFamily.MetadataIdentifiers => "Metadata / Identifiers",
         _ => family.ToString()
     };
 
@@ -219,7 +219,7 @@ public sealed partial class MainWindowViewModel
 
     private void ClearDoseResponseResults()
     {
-        ReplaceCollection(DoseResponseFits, [], raiseListChanged: true);
+        ReplaceCollection(DoseResponseFits, []);
         SelectedDoseResponseFit = null;
     }
 
@@ -462,8 +462,7 @@ public sealed partial class MainWindowViewModel
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .OrderBy(column =>
                     string.Equals(column, ImageCheckColumnName, StringComparison.OrdinalIgnoreCase) ? 0 : 1)
-                .ThenBy(column => column, StringComparer.OrdinalIgnoreCase),
-            raiseListChanged: false);
+                .ThenBy(column => column, StringComparer.OrdinalIgnoreCase));
         // The effective scope is always offered and always listed first.
         List<string> availableScopes =
         [
@@ -502,7 +501,7 @@ public sealed partial class MainWindowViewModel
 
         // Options are replaced before normalizing, because normalizing looks the scope up in the
         // new list.
-        ReplaceCollection(PredictionAnnotationScopeOptions, availableScopes, raiseListChanged: false);
+        ReplaceCollection(PredictionAnnotationScopeOptions, availableScopes);
         var normalizedScope = NormalizePredictionAnnotationScope(_predictionAnnotationScope);
         if (!string.Equals(_predictionAnnotationScope, normalizedScope, StringComparison.Ordinal))
         {

@@ -29,7 +29,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private readonly MetadataLoader _metadataLoader;
     private readonly ScanLayoutMetadataService _scanLayoutMetadataService;
     private readonly MetadataJoinDiagnosticsService _metadataJoinDiagnosticsService;
-    private readonly MlClassCompleteService _mlClassCompleteService;
     private readonly AnalysisRunner _analysisRunner;
     private readonly ClassificationEngine _classificationEngine;
     private readonly LogisticRegressionOnnxService _logisticRegressionOnnxService;
@@ -109,7 +108,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private string _markerName = string.Empty;
     private string _thresholdSourceColumn = string.Empty;
     private string _thresholdValue = DefaultThresholdValue;
-    private ThresholdDirection _thresholdDirection = ThresholdDirection.AtLeast;
+    private ThresholdDirection _thresholdDirection = ThresholdDirection.GreaterThanOrEqual;
     private bool _thresholdUseLog10;
     private string _thresholdColorColumn = string.Empty;
     private string _thresholdSummary = "Threshold view is waiting for feature data.";
@@ -149,8 +148,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private PredictionFeatureSelectionResult? _predictionFeatureSelectionResult;
     private ClassificationVisualizationData? _predictionVisualizationData;
     private ClassificationConfusionMatrix? _predictionConfusionMatrix;
-    private ClassificationProbabilityDisplayMode _predictionProbabilityDisplayMode = ClassificationProbabilityDisplayMode.MostProbableClass;
-    private ClassificationConfusionDisplayMode _predictionConfusionDisplayMode = ClassificationConfusionDisplayMode.Normalised;
+    private ClassificationProbabilityDisplayMode _predictionProbabilityDisplayMode = ClassificationProbabilityDisplayMode.Density;
+    private ClassificationConfusionDisplayMode _predictionConfusionDisplayMode = ClassificationConfusionDisplayMode.RowPercent;
     private string _doseResponseDoseColumn = string.Empty;
     private string _doseResponseResponseColumns = string.Empty;
     private string _doseResponseFixedFloor = "0";
@@ -304,14 +303,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public AnalysisWorkspaceViewModel AggregatedAnalysisWorkspace { get; }
     /// <summary>
     /// Lists the levels offered as aggregation targets, from finest to coarsest. The default target
-    /// is Cluster.
+    /// is Custom (the summary grouping columns).
     /// </summary>
     public IReadOnlyList<DatasetHierarchyLevel> AggregationTargetLevels { get; } = [
         DatasetHierarchyLevel.FieldOfView,
         DatasetHierarchyLevel.Well,
         DatasetHierarchyLevel.Plate,
-        DatasetHierarchyLevel.Replicate,
-        DatasetHierarchyLevel.Cluster
+        DatasetHierarchyLevel.Custom
     ];
     public IReadOnlyList<AggregationFilterOperator> AggregationFilterOperators { get; } = Enum.GetValues<AggregationFilterOperator>();
     /// <summary>
@@ -331,11 +329,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private string _aggregationStatus = "Prepare cell data to create a reproducible cluster aggregation.";
     private string _aggregationSummary = "No aggregation has been created yet.";
     private string _aggregationPreviewColumns = string.Empty;
-    private DatasetHierarchyLevel _aggregationTargetLevel = DatasetHierarchyLevel.Cluster;
+    private DatasetHierarchyLevel _aggregationTargetLevel = DatasetHierarchyLevel.Custom;
     private bool _useDefaultAggregationSelection = true;
     private bool _excludeDebris = true;
     private string _additionalAggregationFilterColumn = string.Empty;
-    private AggregationFilterOperator _additionalAggregationFilterOperator = AggregationFilterOperator.Equal;
+    private AggregationFilterOperator _additionalAggregationFilterOperator = AggregationFilterOperator.Equals;
     private string _additionalAggregationFilterValues = string.Empty;
     private readonly AnalysisWorkspacePlotPreviewService _analysisWorkspacePreviewService;
     private AnalysisTable? _analysisWorkspaceTable;
@@ -487,10 +485,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // IsAggregationCurrent false, so ActiveDownstreamTable returns null until a new
             // aggregation is created.
             _aggregationResult = null;
-            // The annotated cells are registered at FieldOfView level, with the analysis cache key
+            // The annotated cells are registered at Cell level, with the analysis cache key
             // as their Id. That Id becomes ParentId of later aggregations.
             var cellInference = _dataHierarchyInferenceService.Infer(table, settings, null);
-            _datasetWorkspace.SetCellDataset(new AnalysisDataset { Id = cacheKey, Name = "Annotated cells", Level = DatasetHierarchyLevel.FieldOfView, Table = table, Columns = cellInference.Columns });
+            _datasetWorkspace.SetCellDataset(new AnalysisDataset { Id = cacheKey, Name = "Annotated cells", Level = DatasetHierarchyLevel.Cell, Table = table, Columns = cellInference.Columns });
             RefreshAggregationPlan();
             // Recomputed after RefreshAggregationPlan so the stored fingerprint matches what
             // IsPreparedAggregationSourceCurrent compares against. If the plan refresh changed any
@@ -552,14 +550,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
             result = result with { Dataset = result.Dataset with { Id = cacheKey, ParentId = sourceId } };
             _aggregationResult = result;
             _aggregationPlan = plan;
-            // requestSelection makes the new aggregation the selected dataset, matching the status
+            // makeActive makes the new aggregation the selected dataset, matching the status
             // text that calls it the active downstream dataset.
-            _datasetWorkspace.SetAggregatedDataset(result.Dataset, requestSelection: true);
+            _datasetWorkspace.SetAggregatedDataset(result.Dataset, makeActive: true);
             await _localAnalysisCache.WriteAsync(cacheKey, result.Dataset.Table);
             PublishAggregationResult(result);
             EnsureDefaultAggregatedBarChart();
             RefreshAggregatedAnalysisWorkspacePreviews();
-            RefreshDoseResponseDefaults(clearExistingSelections: false);
+            RefreshDoseResponseDefaults(onlyIfEmpty: false);
             AggregationStatus = $"Created {result.Summary.TargetLevel} dataset with {result.Summary.AggregatedRowCount:N0} rows; it is now the active downstream dataset.";
             OnAggregationStateChanged();
         }
