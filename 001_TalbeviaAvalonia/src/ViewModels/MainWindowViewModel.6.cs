@@ -246,20 +246,20 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// </summary>
     public ObservableCollection<NavigationItemViewModel> NavigationItems { get; } = new()
     {
-        new NavigationItemViewModel("Import", "Feature Table Data Import", "Load feature table exports, confirm cell and well IDs, and inspect exact scope."),
-        new NavigationItemViewModel("Plate map", "Metadata & Plate Map Association", "Associate imported well IDs with metadata tables and plate-map layouts."),
-        new NavigationItemViewModel("Health", "Cell Image Gating", "Apply image-quality thresholds before downstream analysis."),
-        new NavigationItemViewModel("Health gates", "Review Gate Plots", "Review cell-health gate overlays on linked scatter plots."),
-        new NavigationItemViewModel("Populations", "Cell Population Gating", "Define investigator-selected population gates and classes."),
-        new NavigationItemViewModel("Density", "Plate Heatmaps", "Compare post-control-gating cell counts across plate layouts."),
-        new NavigationItemViewModel("Thresholds", "Positivity Thresholds", "Apply thresholds to selected populations or marker channels; reuse schemes across density, aggregation, dose response, and prediction."),
-        new NavigationItemViewModel("Analysis", "Feature Statistics", "Review per-feature per-well summaries from discovered feature columns."),
-        new NavigationItemViewModel("Aggregation", "Feature Aggregation + Normalization", "Aggregate cells to wells with optional normalization."),
-        new NavigationItemViewModel("Aggregated analysis", "Feature Statistics", "Review post-aggregation feature statistics."),
-        new NavigationItemViewModel("Dose response", "Dose-Response Curve Fits", "Dose-response fitting over numeric featurewise summaries."),
-        new NavigationItemViewModel("Prediction", "Neural-Network Prediction", "Data, training, parameters, and neural network review."),
-        new NavigationItemViewModel("Export", "Export + Reproducibility", "Export and reproducibility summary over exported files."),
-        new NavigationItemViewModel("Settings", "Diagnostics & Settings", "Diagnostics and settings settings."),
+        new NavigationItemViewModel("Import", "Feature Table Data Import", "Load feature table exports, confirm cell and well IDs, and inspect exact scope.") { Glyph = "↥" },
+        new NavigationItemViewModel("Plate map", "Metadata & Plate Map Association", "Associate imported well IDs with metadata tables and plate-map layouts.") { Glyph = "▦" },
+        new NavigationItemViewModel("Health", "Cell Image Gating", "Apply image-quality thresholds before downstream analysis.") { Glyph = "⌁" },
+        new NavigationItemViewModel("Health gates", "Review Gate Plots", "Review cell-health gate overlays on linked scatter plots.") { Glyph = "▧" },
+        new NavigationItemViewModel("Populations", "Cell Population Gating", "Define investigator-selected population gates and classes.") { Glyph = "◌" },
+        new NavigationItemViewModel("Density", "Plate Heatmaps", "Compare post-control-gating cell counts across plate layouts.") { Glyph = "◍" },
+        new NavigationItemViewModel("Thresholds", "Positivity Thresholds", "Apply thresholds to selected populations or marker channels; reuse schemes across density, aggregation, dose response, and prediction.") { Glyph = "T" },
+        new NavigationItemViewModel("Analysis", "Feature Statistics", "Review per-feature per-well summaries from discovered feature columns.") { Glyph = "∫" },
+        new NavigationItemViewModel("Aggregation", "Feature Aggregation + Normalization", "Aggregate cells to wells with optional normalization.") { Glyph = "Σ" },
+        new NavigationItemViewModel("Aggregated analysis", "Feature Statistics", "Review post-aggregation feature statistics.") { Glyph = "∑" },
+        new NavigationItemViewModel("Dose response", "Dose-Response Curve Fits", "Dose-response fitting over numeric featurewise summaries.") { Glyph = "≈" },
+        new NavigationItemViewModel("Prediction", "Neural-Network Prediction", "Data, training, parameters, and neural network review.") { Glyph = "✦" },
+        new NavigationItemViewModel("Export", "Export + Reproducibility", "Export and reproducibility summary over exported files.") { Glyph = "⇥" },
+        new NavigationItemViewModel("Settings", "Diagnostics & Settings", "Diagnostics and settings settings.") { Glyph = "⚙" },
     };
 
     public ObservableCollection<NavigationItemViewModel> WorkflowNavigationItems { get; }

@@ -33,6 +33,9 @@ public sealed class NavigationItemViewModel : ObservableObject
 
     public string Description { get; }
 
+    /// <summary>The sidebar badge's symbol.</summary>
+    public string Glyph { get; init; } = string.Empty;
+
     /// <summary>
     /// The disabled reason replaces the description only while the step is disabled and the reason
     /// is not blank. Tooltip applies the same rule.
