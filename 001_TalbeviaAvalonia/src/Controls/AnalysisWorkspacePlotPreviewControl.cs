@@ -294,7 +294,7 @@ public sealed class AnalysisWorkspacePlotPreviewControl : Control
     /// Longer text keeps maximumLength - 1 characters plus an ellipsis. At the default 13, that is
     /// 12 characters and "…".
     /// </summary>
-    private static string Trim(string value, int maximumLength = 13) =>
+    internal static string Trim(string value, int maximumLength = 13) =>
         value.Length <= maximumLength ? value : value[..Math.Max(1, maximumLength - 1)] + "…";
 
     /// <summary>

@@ -360,7 +360,7 @@ public sealed class CphPlotControl : Control
         return value.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
     }
 
-    private static void DrawText(DrawingContext context, string text, Point origin, IBrush brush, Typeface typeface, double size, bool centered = false)
+    internal static void DrawText(DrawingContext context, string text, Point origin, IBrush brush, Typeface typeface, double size, bool centered = false)
     {
         var formatted = new FormattedText(
             text,
@@ -377,7 +377,7 @@ public sealed class CphPlotControl : Control
         context.DrawText(formatted, point);
     }
 
-    private static void DrawVerticalText(DrawingContext context, string text, Point center, IBrush brush, Typeface typeface, double size)
+    internal static void DrawVerticalText(DrawingContext context, string text, Point center, IBrush brush, Typeface typeface, double size)
     {
         var formatted = new FormattedText(
             text,

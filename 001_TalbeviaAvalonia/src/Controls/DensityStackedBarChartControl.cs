@@ -1,7 +1,5 @@
-using System.Collections.Specialized;
 using Talbevia.Avalonia.ViewModels;
 using Avalonia;
-using Avalonia.Controls;
 using Avalonia.Media;
 
 namespace Talbevia.Avalonia.Controls;
@@ -11,72 +9,25 @@ namespace Talbevia.Avalonia.Controls;
 /// cell count on a scale shared by every bar. Groups with no cells are left out, as in the
 /// exported figure.
 /// </summary>
-public sealed class DensityStackedBarChartControl : Control
+public sealed class DensityStackedBarChartControl : StackedBarChartControl<DensityGroupBarViewModel>
 {
-    public static readonly StyledProperty<IEnumerable<DensityGroupBarViewModel>?> BarsProperty =
-        AvaloniaProperty.Register<DensityStackedBarChartControl, IEnumerable<DensityGroupBarViewModel>?>(nameof(Bars));
+    // 64 px on the left for the cell counts, 32 at the bottom for the group names.
+    protected override double LeftMargin => 64;
 
-    static DensityStackedBarChartControl()
+    protected override string EmptyMessage => "No density groups.";
+
+    protected override int TotalCells(DensityGroupBarViewModel bar) => bar.TotalCells;
+
+    protected override (Point Start, Point End, Point LabelOrigin, string Label) GridLine(Rect plotRect, double fraction, DensityGroupBarViewModel[] bars)
     {
-        AffectsRender<DensityStackedBarChartControl>(BarsProperty);
+        var y = plotRect.Top + plotRect.Height * fraction;
+        return (new Point(plotRect.Left, y), new Point(plotRect.Right, y), new Point(8, y - 7),
+            (Maximum(bars) * (1 - fraction)).ToString("N0", System.Globalization.CultureInfo.InvariantCulture));
     }
 
-    public IEnumerable<DensityGroupBarViewModel>? Bars
+    protected override void DrawBars(DrawingContext context, Rect plotRect, DensityGroupBarViewModel[] bars, IBrush textBrush, IBrush mutedTextBrush, Typeface typeface)
     {
-        get => GetValue(BarsProperty);
-        set => SetValue(BarsProperty, value);
-    }
-
-    private INotifyCollectionChanged? _collectionChanged;
-
-    protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
-    {
-        base.OnPropertyChanged(change);
-
-        if (change.Property != BarsProperty)
-            return;
-
-        if (_collectionChanged is not null)
-            _collectionChanged.CollectionChanged -= OnBarsCollectionChanged;
-
-        _collectionChanged = change.NewValue as INotifyCollectionChanged;
-
-        if (_collectionChanged is not null)
-            _collectionChanged.CollectionChanged += OnBarsCollectionChanged;
-    }
-
-    public override void Render(DrawingContext context)
-    {
-        base.Render(context);
-
-        var bounds = Bounds;
-        // 64 px on the left for the cell counts, 32 at the bottom for the group names.
-        var plotRect = new Rect(64, 8, Math.Max(20, bounds.Width - 80), Math.Max(20, bounds.Height - 40));
-        var plotFill = new SolidColorBrush(Color.Parse("#303942"));
-        var gridPen = new Pen(new SolidColorBrush(Color.Parse("#62707B")), 1);
-        var textBrush = new SolidColorBrush(Color.Parse("#F3F5F7"));
-        var mutedTextBrush = new SolidColorBrush(Color.Parse("#AAB4BE"));
-        var typeface = new Typeface("Inter");
-
-        context.DrawRectangle(plotFill, null, plotRect);
-
-        var bars = Bars?.Where(bar => bar.TotalCells > 0).ToArray() ?? [];
-        var maximum = Math.Max(1, bars.Select(bar => bar.TotalCells).DefaultIfEmpty(1).Max());
-
-        for (var i = 0; i <= 4; i++)
-        {
-            var fraction = i / 4d;
-            var y = plotRect.Top + plotRect.Height * fraction;
-            context.DrawLine(gridPen, new Point(plotRect.Left, y), new Point(plotRect.Right, y));
-            ChartText.Draw(context, (maximum * (1 - fraction)).ToString("N0", System.Globalization.CultureInfo.InvariantCulture), new Point(8, y - 7), mutedTextBrush, typeface, 10);
-        }
-
-        if (bars.Length == 0)
-        {
-            ChartText.Draw(context, "No density groups.", plotRect.Center, textBrush, typeface, 12, centered: true);
-            return;
-        }
-
+        var maximum = Maximum(bars);
         var slotWidth = plotRect.Width / bars.Length;
         var barWidth = Math.Max(4, slotWidth * 0.62);
         for (var index = 0; index < bars.Length; index++)
@@ -91,9 +42,10 @@ public sealed class DensityStackedBarChartControl : Control
                 bottom -= height;
             }
 
-            ChartText.Draw(context, ChartText.Trim(bars[index].Name, 14), new Point(x - 4, plotRect.Bottom + 8), mutedTextBrush, typeface, 10);
+            CphPlotControl.DrawText(context, AnalysisWorkspacePlotPreviewControl.Trim(bars[index].Name, 14), new Point(x - 4, plotRect.Bottom + 8), mutedTextBrush, typeface, 10);
         }
     }
 
-    private void OnBarsCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e) => InvalidateVisual();
+    private static int Maximum(DensityGroupBarViewModel[] bars) =>
+        Math.Max(1, bars.Select(bar => bar.TotalCells).DefaultIfEmpty(1).Max());
 }
