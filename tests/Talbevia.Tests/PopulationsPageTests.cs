@@ -1,0 +1,24 @@
+using Avalonia.Headless.XUnit;
+using Talbevia.Core.Models;
+using Xunit;
+
+namespace Talbevia.Tests;
+
+public sealed class PopulationsPageTests
+{
+    [AvaloniaFact]
+    public void PolygonGate_ClassifiesThePointsInside_AndClassBarsCountThemPerTreatment()
+    {
+        var viewModel = ViewModelHarness.Launch();
+        viewModel.SelectedPopulationSourceOption = viewModel.PopulationSourceOptions.Single(option => option.Key == "all");
+        viewModel.SelectedPopulationShapeOption = viewModel.PopulationShapeOptions.Single(option => option.Shape == PopulationGateShape.Polygon);
+        viewModel.PopulationFractionsPlotSettings.ColorColumn = "Treatment";
+
+        // A triangle on nuclear area (x) and intensity (y); its bounding box would hold 94 cells.
+        viewModel.SetPopulationGatePolygon([new(50, 250), new(200, 250), new(50, 550)]);
+
+        Assert.StartsWith("44 / 96 loaded preview cells assigned to Population 1", viewModel.PopulationSummary);
+        Assert.Equal(["DMSO 25 / 48", "Drug 19 / 48"], viewModel.PopulationClassBars.Select(bar =>
+            $"{bar.ClassName} {bar.Segments.Single(segment => segment.Name == "Population 1").Cells} / {bar.TotalCells}"));
+    }
+}
