@@ -1,0 +1,26 @@
+using System.Globalization;
+using Avalonia.Headless.XUnit;
+using Talbevia.Core.Models;
+using Xunit;
+
+namespace Talbevia.Tests;
+
+public sealed class AggregationPageTests
+{
+    [AvaloniaFact]
+    public void PerWell_GivesOneRowAWellWithTheMeansOfItsCells()
+    {
+        var viewModel = ViewModelHarness.Launch();
+        viewModel.AggregationTargetLevel = DatasetHierarchyLevel.Well;
+        viewModel.PrepareAggregationSourceCommand.Execute(null);
+        ViewModelHarness.WaitUntil(() => !viewModel.IsBusy && viewModel.CreateAggregationCommand.CanExecute(null));
+
+        viewModel.CreateAggregationCommand.Execute(null);
+        ViewModelHarness.WaitUntil(() => !viewModel.IsBusy && viewModel.AggregationPreviewRows.Count > 0);
+
+        Assert.Equal(8, viewModel.AggregationPreviewRows.Count);
+        var column = Array.IndexOf(viewModel.AggregationPreviewColumns.Split(" | "), "CELL AREA WV2");
+        var row = viewModel.AggregationPreviewRows.Single(row => row.ValuesText.StartsWith("P1 | B02 | ")).ValuesText.Split(" | ");
+        Assert.Equal(450.2083, double.Parse(row[column], CultureInfo.InvariantCulture), 4);
+    }
+}
