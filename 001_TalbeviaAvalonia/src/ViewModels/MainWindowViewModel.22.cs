@@ -116,6 +116,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             ThresholdSchemes.Add(new ThresholdSchemeViewModel("Marker", MarkerName, ThresholdSourceColumn, ThresholdValue, ThresholdDirection));
         }
+        // As after an inspection: a restored threshold is kept, not replaced by the median proposal.
+        _thresholdHasUserEdited = HasThresholdOverride();
         SelectedThresholdScheme = ThresholdSchemes.FirstOrDefault();
 
         var firstDensityRule = settings.DensityQcRules.FirstOrDefault();
