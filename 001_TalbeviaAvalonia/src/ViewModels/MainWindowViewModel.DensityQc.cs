@@ -1,4 +1,5 @@
 using System.Globalization;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Talbevia.Core.Models;
 
@@ -12,8 +13,104 @@ public sealed partial class MainWindowViewModel
     /// </summary>
     private void BuildDensityPreview()
     {
-        // The density QC preview is not built yet; a later change fills the page.
+        var table = _lastProfile is null ? null : _lastDensityTable ?? _lastSampleTable;
+        var counts = new Dictionary<string, DensityAccumulator>(StringComparer.OrdinalIgnoreCase);
+        var cellCounts = new Dictionary<(string Plate, string Well, string FieldOfView), int>();
+        if (table is not null)
+        {
+            var columns = GetResolvedPreviewFeatureColumns(table, _lastProfile!.InferredMapping);
+            for (var row = 0; row < table.RowCount; row++)
+            {
+                // Exact FOV rows carry their own count; cell rows count only inside the current
+                // gate scope, as the run does.
+                var plate = columns.ReadPlate(row);
+                var well = columns.ReadWell(row);
+                if (string.IsNullOrWhiteSpace(well) || !IsPreviewPlateMatch(plate)
+                    || !_densityPreviewUsesExactFovCounts && !IsRowIncludedByCurrentScope(table, row))
+                {
+                    continue;
+                }
+
+                if (!counts.TryGetValue(well, out var accumulator))
+                {
+                    accumulator = new DensityAccumulator(well);
+                    counts[well] = accumulator;
+                }
+
+                // The field key carries the plate, so one well across all plates keeps each
+                // plate's FOVs apart.
+                var fieldOfView = columns.ReadFov(row);
+                var key = (plate, well, fieldOfView);
+                cellCounts.TryGetValue(key, out var cellCount);
+                if (_densityPreviewUsesExactFovCounts && columns.ReadCellCount(row) is { } reported)
+                {
+                    accumulator.Add(plate + "::" + fieldOfView, reported);
+                    cellCounts[key] = Math.Max(cellCount, reported);
+                }
+                else
+                {
+                    accumulator.Add(plate + "::" + fieldOfView);
+                    cellCounts[key] = cellCount + 1;
+                }
+            }
+        }
+
+        var minimum = DensityMinimumCellCountValue;
+        var maximum = DensityMaximumCellCountValue;
+        var metadataByWell = BuildMetadataByWell();
+        IEnumerable<string> plateWells = IsAllPreviewPlatesSelected()
+            ? metadataByWell.Keys
+            : GetMetadataWellsForPreviewPlate(SelectedPreviewPlate);
+        var wells = table is null
+            ? Array.Empty<string>()
+            : BuildWellGrid(_lastProfile, counts.Keys.Concat(plateWells), IsAllPreviewPlatesSelected());
+        DensityGridColumnCount = InferPlateColumnCount(wells);
+        // Class names and colours are the plate map's own tiles, built for the same plate.
+        var plateTiles = PlateWells.ToDictionary(tile => tile.Well, StringComparer.OrdinalIgnoreCase);
+        var tiles = new DensityWellTileViewModel[wells.Count];
+        for (var wellIndex = 0; wellIndex < wells.Count; wellIndex++)
+        {
+            var well = wells[wellIndex];
+            var accumulator = counts.TryGetValue(well, out var value) ? value : new DensityAccumulator(well);
+            var stats = accumulator.BuildFieldStats(minimum, maximum);
+            plateTiles.TryGetValue(well, out var plateTile);
+            var color = DensityUseQcColors
+                ? DensityCategoryColor(stats.Category)
+                : plateTile?.ClassColor ?? DensityGroupSegmentViewModel.ColorFor(string.Empty);
+            tiles[wellIndex] = new DensityWellTileViewModel(
+                well,
+                accumulator.TotalCells,
+                stats.TotalFields,
+                stats.IncludedFields,
+                stats.SparseFields,
+                stats.DenseFields,
+                stats.Category,
+                plateTile?.ClassLayout ?? string.Empty,
+                color);
+        }
+
+        ReplaceCollection(DensityWells, tiles);
+        var cells = cellCounts
+            .Select(item => new DensityPreviewCell(item.Key.Plate, item.Key.Well, item.Key.FieldOfView, item.Value))
+            .ToArray();
+        RebuildDensityPlotFacets(cells, counts, BuildMetadataByPlateWell(), metadataByWell, minimum, maximum);
+        ReplaceCollection(DensityDistributionValues, counts.Values.SelectMany(accumulator => accumulator.FieldCellCounts).Select(count => (double)count));
+        DensitySummary = table is null
+            ? "Density QC labels are waiting for spatial data."
+            : $"{counts.Count:N0} well(s) and {cells.Length:N0} FOV(s) shown: {tiles.Sum(tile => tile.IncludedFieldCount):N0} FOV(s) within the limits, " +
+                $"{tiles.Sum(tile => tile.SparseFieldCount):N0} sparse, {tiles.Sum(tile => tile.DenseFieldCount):N0} dense. {BuildPlateAggregationNote()}";
     }
+
+    /// <summary>
+    /// A well's QC category in the group bar colours: Acceptable as Normal, Mixed between the
+    /// sparse and dense colours, and NoData grey.
+    /// </summary>
+    private static Color DensityCategoryColor(string category) => category switch
+    {
+        "Acceptable" => DensityGroupSegmentViewModel.ColorFor("Normal"),
+        "Mixed" => Color.Parse("#D98C7A"),
+        _ => DensityGroupSegmentViewModel.ColorFor(category)
+    };
 
     /// <summary>
     /// The FOV cells are grouped by their value in DensityGroupingColumn ("All" without one) and
