@@ -18,10 +18,10 @@ public sealed class ExportPageTests
         Assert.Contains(path, viewModel.ExportedFiles);
         using var deck = PresentationDocument.Open(path, false);
         var slides = deck.PresentationPart!.SlideParts.ToArray();
-        // The example's figures: no health gate steps, no density spatial data, no dose response
-        // fit yet; the threshold figures are per scheme (WV2+).
+        // The example's figures: no health gate steps, no dose response fit yet; the threshold
+        // figures are per scheme (WV2+).
         Assert.Equal(
-            ["Health scatter", "Population fractions", "Population scatter", "Threshold CPH - WV2+", "Threshold bars - WV2+", "Threshold plate view - WV2+"],
+            ["FOV density by metadata", "FOV density distribution", "FOV density heatmap", "Health scatter", "Population fractions", "Population scatter", "Threshold CPH - WV2+", "Threshold bars - WV2+", "Threshold plate view - WV2+"],
             slides.Select(slide => slide.Slide!.InnerText).Order(StringComparer.Ordinal));
         Assert.All(slides, slide => Assert.Equal("image/svg+xml", Assert.Single(slide.ImageParts).ContentType));
     }
