@@ -116,6 +116,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (SetProperty(ref _outputFolderPath, value))
             {
                 RunAnalysisCommand.RaiseCanExecuteChanged();
+                RaiseAggregationCommandState();
                 UpdateNavigationAvailability();
             }
         }
