@@ -686,6 +686,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
         get => _selectedMetadataClassLayoutOption;
         set
         {
+            // The combo box writes back null when the options are replaced and no longer hold the
+            // selected item. That null is ignored, so the layout column stays and is synced again.
+            if (value is null && !MetadataClassLayoutOptions.Contains(_selectedMetadataClassLayoutOption!))
+            {
+                return;
+            }
+
             if (SetProperty(ref _selectedMetadataClassLayoutOption, value))
             {
                 // A null option clears the layout column to an empty string.
