@@ -419,7 +419,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     pointColor = GroupPalette[0];
                 }
 
-                var basePoint = pointFactory(rowIndex);
+                var basePoint = pointFactory(projection.GetSourceRowIndex(rowIndex));
                 pointCache[rowIndex] = basePoint is null
                     ? null
                     : basePoint with

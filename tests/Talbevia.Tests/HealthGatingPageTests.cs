@@ -1,0 +1,21 @@
+using Avalonia.Headless.XUnit;
+using Xunit;
+
+namespace Talbevia.Tests;
+
+public sealed class HealthGatingPageTests
+{
+    /// <summary>With a primary gate set, the step plot shows the cells that pass it.</summary>
+    [AvaloniaFact]
+    public void AddedStep_AfterPrimaryGate_PlotsOnlyCellsInsideThePrimaryGate()
+    {
+        var viewModel = ViewModelHarness.Launch();
+        viewModel.GateXMinimum = "100";
+        viewModel.AddHealthGateCommand.Execute(null);
+        ViewModelHarness.WaitUntil(() => !viewModel.IsBusy);
+
+        Assert.NotEmpty(viewModel.HealthGateStepPlotPoints);
+        Assert.All(viewModel.HealthGateStepPlotPoints, point => Assert.True(point.X >= 100));
+    }
+
+}
