@@ -18,4 +18,17 @@ public sealed class HealthGatingPageTests
         Assert.All(viewModel.HealthGateStepPlotPoints, point => Assert.True(point.X >= 100));
     }
 
+    /// <summary>"Add" makes a step with blank bounds; a run with it completes.</summary>
+    [AvaloniaFact]
+    public void Run_WithAddedOpenEndedStep_Completes()
+    {
+        var viewModel = ViewModelHarness.Launch();
+        viewModel.OutputFolderPath = Directory.CreateTempSubdirectory("talbevia-test-").FullName;
+        viewModel.AddHealthGateCommand.Execute(null);
+
+        ViewModelHarness.Run(viewModel.RunAnalysisAsync());
+
+        Assert.Equal("Analysis export complete.", viewModel.StatusMessage);
+        Assert.Contains(viewModel.ExportedFiles, file => file.EndsWith("analysis_settings.json"));
+    }
 }

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.Json.Serialization;
 
 namespace Talbevia.Core.Models;
 
@@ -15,6 +16,12 @@ public sealed record SegmentationSettingsManifestItem
     public IReadOnlyDictionary<string, string> Values { get; init; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 }
 
+/// <summary>
+/// The bounds default to infinities, so they are written as named floating-point literals whatever
+/// the serializer options (the analysis fingerprint uses the defaults). This handling replaces the
+/// options' own for these members, so it carries the flags of the settings and export services.
+/// </summary>
+[JsonNumberHandling(JsonNumberHandling.AllowReadingFromString | JsonNumberHandling.AllowNamedFloatingPointLiterals)]
 public sealed record GateDefinition
 {
     public string Name { get; init; } = "NuclearGate";
