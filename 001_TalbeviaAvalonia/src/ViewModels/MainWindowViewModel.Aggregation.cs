@@ -232,13 +232,11 @@ public sealed partial class MainWindowViewModel
         AggregatedAnalysisWorkspace.SetAvailableColumns(result.Dataset.Table.Columns);
     }
 
-    private void EnsureDefaultAggregatedBarChart()
+    private void EnsureDefaultAggregatedBarChart(AggregationDefinition definition)
     {
         // The default chart is added only to an empty workspace, so user plots are never replaced.
-        // A present result implies a plan exists.
         if (_aggregationResult is null || AggregatedAnalysisWorkspace.Blocks.Count > 0) return;
         var table = _aggregationResult.Dataset.Table;
-        var definition = _aggregationPlan!.Definition;
         var mainMetadata = BuildSettings().Metadata.MainMetadataColumn;
         var category = FirstExistingColumn(
             table,

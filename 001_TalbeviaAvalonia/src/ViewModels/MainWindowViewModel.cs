@@ -528,8 +528,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             AggregationStatus = $"Creating {AggregationTargetLevel} aggregation...";
             var definition = BuildAggregationDefinition();
             // Works on a copy carrying the definition built from the current UI. The stored plan
-            // is replaced only after Aggregate returns, so a failed run leaves the previous plan
-            // intact.
+            // stays the prepared one, so the next Create starts again from its default clauses.
             var plan = _aggregationPlan with { Definition = definition };
             var sourceId = _datasetWorkspace.CellDatasetId;
             // Runs on the thread pool so a large cell table does not block the UI thread while
@@ -549,13 +548,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // ParentId, linking it back to the source it was built from.
             result = result with { Dataset = result.Dataset with { Id = cacheKey, ParentId = sourceId } };
             _aggregationResult = result;
-            _aggregationPlan = plan;
             // makeActive makes the new aggregation the selected dataset, matching the status
             // text that calls it the active downstream dataset.
             _datasetWorkspace.SetAggregatedDataset(result.Dataset, makeActive: true);
             await _localAnalysisCache.WriteAsync(cacheKey, result.Dataset.Table);
             PublishAggregationResult(result);
-            EnsureDefaultAggregatedBarChart();
+            EnsureDefaultAggregatedBarChart(definition);
             RefreshAggregatedAnalysisWorkspacePreviews();
             RefreshDoseResponseDefaults(onlyIfEmpty: false);
             AggregationStatus = $"Created {result.Summary.TargetLevel} dataset with {result.Summary.AggregatedRowCount:N0} rows; it is now the active downstream dataset.";
