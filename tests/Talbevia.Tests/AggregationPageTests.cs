@@ -23,4 +23,22 @@ public sealed class AggregationPageTests
         var row = viewModel.AggregationPreviewRows.Single(row => row.ValuesText.StartsWith("P1 | B02 | ")).ValuesText.Split(" | ");
         Assert.Equal(450.2083, double.Parse(row[column], CultureInfo.InvariantCulture), 4);
     }
+
+    /// <summary>A Create with filters, then one with the defaults again, selects every cell.</summary>
+    [AvaloniaFact]
+    public void Create_AfterFilteredCreate_StartsFromThePreparedDefaults()
+    {
+        var viewModel = ViewModelHarness.Launch();
+        ViewModelHarness.Run(viewModel.PrepareAggregationSourceAsync());
+        viewModel.SelectedAggregationPopulationFilter = viewModel.AggregationPopulationFilterOptions.First(option => option.Label == "Only WV2+ = true");
+        viewModel.AdditionalAggregationFilterColumn = "FOV";
+        viewModel.AdditionalAggregationFilterValues = "1";
+        ViewModelHarness.Run(viewModel.CreateAggregationAsync());
+
+        viewModel.SelectedAggregationPopulationFilter = viewModel.AggregationPopulationFilterOptions[0];
+        viewModel.AdditionalAggregationFilterColumn = string.Empty;
+        ViewModelHarness.Run(viewModel.CreateAggregationAsync());
+
+        Assert.Contains("selected cells: 96 of 96", viewModel.AggregationSummary);
+    }
 }

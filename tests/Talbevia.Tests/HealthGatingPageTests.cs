@@ -25,4 +25,31 @@ public sealed class HealthGatingPageTests
         Assert.Equal(("100", "150", "350", "450"), (viewModel.GateXMinimum, viewModel.GateXMaximum, viewModel.GateYMinimum, viewModel.GateYMaximum));
         Assert.StartsWith("37 / 96 ", viewModel.GatePlotSummary);
     }
+
+    /// <summary>With a primary gate set, the step plot shows the cells that pass it.</summary>
+    [AvaloniaFact]
+    public void AddedStep_AfterPrimaryGate_PlotsOnlyCellsInsideThePrimaryGate()
+    {
+        var viewModel = ViewModelHarness.Launch();
+        viewModel.GateXMinimum = "100";
+        viewModel.AddHealthGateCommand.Execute(null);
+        ViewModelHarness.WaitUntil(() => !viewModel.IsBusy);
+
+        Assert.NotEmpty(viewModel.HealthGateStepPlotPoints);
+        Assert.All(viewModel.HealthGateStepPlotPoints, point => Assert.True(point.X >= 100));
+    }
+
+    /// <summary>"Add" makes a step with blank bounds; a run with it completes.</summary>
+    [AvaloniaFact]
+    public void Run_WithAddedOpenEndedStep_Completes()
+    {
+        var viewModel = ViewModelHarness.Launch();
+        viewModel.OutputFolderPath = Directory.CreateTempSubdirectory("talbevia-test-").FullName;
+        viewModel.AddHealthGateCommand.Execute(null);
+
+        ViewModelHarness.Run(viewModel.RunAnalysisAsync());
+
+        Assert.Equal("Analysis export complete.", viewModel.StatusMessage);
+        Assert.Contains(viewModel.ExportedFiles, file => file.EndsWith("analysis_settings.json"));
+    }
 }
