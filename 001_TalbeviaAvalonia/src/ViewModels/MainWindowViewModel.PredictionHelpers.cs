@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using Talbevia.Core.Models;
 
 namespace Talbevia.Avalonia.ViewModels;
@@ -5,13 +6,80 @@ namespace Talbevia.Avalonia.ViewModels;
 public sealed partial class MainWindowViewModel
 {
     /// <summary>
-    /// Rebuilds the grouped feature checklist of the prediction page.
+    /// Rebuilds the grouped feature checklist of the prediction page: one group per family, one
+    /// option per column of the sample table (outcome, group and metadata columns described as
+    /// ineligible). A column the last ranking result covers takes its descriptor, with rank and
+    /// pruning, from there. The options named in PredictionFeatureColumns are ticked.
     /// </summary>
     private void RebuildPredictionFeatureOptions()
     {
-        // The feature checklist is not built yet; a later change fills it. The filters still apply
-        // to whatever groups exist.
+        var ranked = (_predictionFeatureSelectionResult?.Features ?? [])
+            .DistinctBy(descriptor => descriptor.ColumnName, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(descriptor => descriptor.ColumnName, StringComparer.OrdinalIgnoreCase);
+        var described = _lastSampleTable is null
+            ? []
+            : _predictionFeatureSelectionService.Describe(
+                _lastSampleTable,
+                BuildMetadataValueColumnOptions()
+                    .Append(PredictionClassColumn)
+                    .Concat(ResolvePredictionGroupColumns(_lastSampleTable)));
+        // Ranked descriptors replace the table's; ranked columns the sample table lacks follow.
+        var descriptors = described
+            .Select(descriptor => ranked.Remove(descriptor.ColumnName, out var rankedDescriptor) ? rankedDescriptor : descriptor)
+            .ToList();
+        descriptors.AddRange(ranked.Values);
+        var selected = new HashSet<string>(ParsePredictionFeatureColumns(PredictionFeatureColumns), StringComparer.OrdinalIgnoreCase);
+        foreach (var feature in PredictionFeatureGroups.SelectMany(group => group.Features))
+        {
+            feature.PropertyChanged -= PredictionFeatureOption_PropertyChanged;
+        }
+
+        var groups = descriptors
+            .GroupBy(descriptor => descriptor.Family)
+            .OrderBy(group => group.Key)
+            .Select(group => new PredictionFeatureGroupViewModel(
+                group.Key,
+                FormatPredictionFeatureFamily(group.Key),
+                group.Select(descriptor => new PredictionFeatureOptionViewModel(descriptor, selected.Contains(descriptor.ColumnName)))))
+            .ToArray();
+        foreach (var feature in groups.SelectMany(group => group.Features))
+        {
+            feature.PropertyChanged += PredictionFeatureOption_PropertyChanged;
+        }
+
+        ReplaceCollection(PredictionFeatureGroups, groups);
         ApplyPredictionFeatureFilters();
+        NotifyPredictionFeatureSelectionChanged();
+    }
+
+    /// <summary>
+    /// A ticked box adds its column to the end of PredictionFeatureColumns and a cleared one
+    /// removes it; the other names keep their order.
+    /// </summary>
+    private void PredictionFeatureOption_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(PredictionFeatureOptionViewModel.IsSelected) || sender is not PredictionFeatureOptionViewModel option)
+        {
+            return;
+        }
+
+        var names = ParsePredictionFeatureColumns(PredictionFeatureColumns)
+            .Where(name => !string.Equals(name, option.ColumnName, StringComparison.OrdinalIgnoreCase))
+            .ToList();
+        if (option.IsSelected)
+        {
+            names.Add(option.ColumnName);
+        }
+
+        PredictionFeatureColumns = string.Join(Environment.NewLine, names);
+        NotifyPredictionFeatureSelectionChanged();
+    }
+
+    private void NotifyPredictionFeatureSelectionChanged()
+    {
+        OnPropertyChanged(nameof(PredictionSelectedFeatureCount));
+        OnPropertyChanged(nameof(PredictionEligibleFeatureCount));
+        OnPropertyChanged(nameof(PredictionFeatureSelectionSummary));
     }
 
     /// <summary>
@@ -43,7 +111,9 @@ public sealed partial class MainWindowViewModel
     /// <summary>
     /// Picks the outcome column when none is set, when the current one is no longer offered, or
     /// when the selection is not to be preserved: ImageCheck when offered, else the class layout
-    /// column, else the first real column ("All metadata" is not an outcome).
+    /// column, else the first real column ("All metadata" is not an outcome). Then refreshes the
+    /// class roles and observed classes, rebuilds the feature checklist and, when no feature of it
+    /// is selected (or the selection is not to be preserved), selects every eligible feature.
     /// </summary>
     private void BuildPredictionDefaults(bool preserveSelection)
     {
@@ -55,6 +125,7 @@ public sealed partial class MainWindowViewModel
             return;
         }
 
+        var keptClassColumn = PredictionClassColumn;
         if (!preserveSelection
             || string.IsNullOrWhiteSpace(PredictionClassColumn)
             || !options.Contains(PredictionClassColumn, StringComparer.OrdinalIgnoreCase))
@@ -63,6 +134,25 @@ public sealed partial class MainWindowViewModel
                 FindColumn(options, ImageCheckColumnName),
                 FindColumn(options, MetadataClassLayoutColumn),
                 options[0]);
+        }
+
+        // The class column setter refreshes the roles only when the column changes.
+        if (string.Equals(keptClassColumn, PredictionClassColumn, StringComparison.Ordinal))
+        {
+            RefreshPredictionClassRoles();
+        }
+
+        PredictionObservedClassSummary = BuildObservedClassSummary(PredictionClassRoles.Select(role => role.ClassLabel).ToArray());
+        RebuildPredictionFeatureOptions();
+        if (!preserveSelection || PredictionSelectedFeatureCount == 0)
+        {
+            PredictionFeatureColumns = string.Join(
+                Environment.NewLine,
+                PredictionFeatureGroups
+                    .SelectMany(group => group.Features)
+                    .Where(feature => feature.IsEligible)
+                    .Select(feature => feature.ColumnName));
+            RebuildPredictionFeatureOptions();
         }
     }
 

@@ -203,6 +203,18 @@ public sealed partial class PredictionFeatureSelectionService
         };
     }
 
+    /// <summary>
+    /// Describes every column of the table as Rank does before ranking, over all rows: data type,
+    /// family, facets and eligibility. The excluded columns and identifiers are metadata.
+    /// </summary>
+    public IReadOnlyList<PredictionFeatureDescriptor> Describe(AnalysisTable table, IEnumerable<string> excludedColumns)
+    {
+        ArgumentNullException.ThrowIfNull(table);
+        var excluded = new HashSet<string>(excludedColumns, StringComparer.OrdinalIgnoreCase);
+        int[] rows = Enumerable.Range(0, table.RowCount).ToArray();
+        return table.Columns.Select(name => Describe(table, name, excluded.Contains(name) || IsIdentifier(name), rows, rows)).ToArray();
+    }
+
     private static double[] ScoreFeatures(
         PredictionFeatureRankingMethod method,
         double[][] byFeature,
