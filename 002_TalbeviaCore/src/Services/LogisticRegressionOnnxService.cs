@@ -16,11 +16,12 @@ namespace Talbevia.Core.Services;
 /// </summary>
 public sealed class LogisticRegressionOnnxService
 {
-    /// <summary>Web defaults (camelCase), string enums, as in <see cref="PredictionRecipeService"/>.</summary>
+    /// <summary>Web defaults (camelCase), string enums and NaN/Infinity as strings (a descriptor's variance can be NaN), as in <see cref="PredictionRecipeService"/>.</summary>
     internal static readonly JsonSerializerOptions MetadataJsonOptions = new(JsonSerializerDefaults.Web)
     {
         WriteIndented = true,
         PropertyNameCaseInsensitive = true,
+        NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals,
         Converters = { new JsonStringEnumConverter() },
     };
 
