@@ -10,12 +10,16 @@ using Talbevia.Avalonia.ViewModels;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(Talbevia.Tests.AppStartTests))]
+// One application and UI thread for all tests: a view model's unawaited work that outlives its test
+// would otherwise be the first to touch the next test's new dispatcher and take it to its own thread.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace Talbevia.Tests;
 
 public sealed class AppStartTests
 {
-    private static readonly ClassicDesktopStyleApplicationLifetime Lifetime = new() { Args = ["example/manifest.json"] };
+    // Closing a test's window must not shut down the one application all tests share.
+    private static readonly ClassicDesktopStyleApplicationLifetime Lifetime = new() { Args = ["example/manifest.json"], ShutdownMode = ShutdownMode.OnExplicitShutdown };
 
     /// <summary>
     /// The program's own builder on the headless platform. The headless session sets the app up
