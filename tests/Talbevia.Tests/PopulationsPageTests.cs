@@ -21,4 +21,17 @@ public sealed class PopulationsPageTests
         Assert.Equal(["DMSO 25 / 48", "Drug 19 / 48"], viewModel.PopulationClassBars.Select(bar =>
             $"{bar.ClassName} {bar.Segments.Single(segment => segment.Name == "Population 1").Cells} / {bar.TotalCells}"));
     }
+
+    /// <summary>A cleared bound of a population gate is open-ended; a run with it completes.</summary>
+    [AvaloniaFact]
+    public void Run_WithAClearedPopulationBound_Completes()
+    {
+        var viewModel = ViewModelHarness.Launch();
+        viewModel.OutputFolderPath = Directory.CreateTempSubdirectory("talbevia-test-").FullName;
+        viewModel.PopulationGates[0].XMaximum = string.Empty;
+
+        ViewModelHarness.Run(viewModel.RunAnalysisAsync());
+
+        Assert.Equal("Analysis export complete.", viewModel.StatusMessage);
+    }
 }

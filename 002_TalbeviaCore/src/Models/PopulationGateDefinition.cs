@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using System.Linq;
+using System.Text.Json.Serialization;
 
 namespace Talbevia.Core.Models;
 
@@ -13,6 +14,8 @@ namespace Talbevia.Core.Models;
 /// specification; all rows that satisfy the same specification form one
 /// population, even if they are not contiguous in the data.
 /// </remarks>
+// A cleared bound is an infinity; it is written as a named literal, as GateDefinition's bounds are.
+[JsonNumberHandling(JsonNumberHandling.AllowReadingFromString | JsonNumberHandling.AllowNamedFloatingPointLiterals)]
 public sealed record PopulationGateDefinition
 {
     public string Name { get; init; } = "Population";
