@@ -1,5 +1,9 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
+using Talbevia.Avalonia;
 using Talbevia.Avalonia.ViewModels;
 using Xunit;
 
@@ -51,5 +55,34 @@ public sealed class DensityPageTests
         Assert.Equal("2/0/0", Fovs(viewModel, "A01"));
         var step = viewModel.NavigationItems.Single(item => item.Title == "Density");
         Assert.Equal("Density limits must be non-negative whole numbers", step.Status);
+    }
+
+    /// <summary>
+    /// Every example FOV holds 6 cells. Leaving the first box commits and rebuilds the preview,
+    /// which must leave the focus in the box moved to.
+    /// </summary>
+    [AvaloniaFact]
+    public void LimitsTypedInBothBoxes_InWindow_HoldAndRecount()
+    {
+        var viewModel = ViewModelHarness.Launch();
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        window.FindControl<ListBox>("NavigationList")!.SelectedItem = viewModel.WorkflowNavigationItems.First(item => item.Title == "Density");
+        Dispatcher.UIThread.RunJobs();
+        var minimumBox = window.FindControl<TextBox>("DensityMinimumCellCountBox")!;
+        minimumBox.Focus();
+        minimumBox.SelectAll();
+
+        window.KeyTextInput("3");
+        window.KeyPress(Key.Tab, RawInputModifiers.None, PhysicalKey.Tab, null);
+        Dispatcher.UIThread.RunJobs();
+        window.FindControl<TextBox>("DensityMaximumCellCountBox")!.SelectAll();
+        window.KeyTextInput("5");
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(("3", "5"), (viewModel.DensityMinimumCellCount, viewModel.DensityMaximumCellCount));
+        Assert.Contains("16 FOV(s) shown: 0 FOV(s) within the limits, 0 sparse, 16 dense.", viewModel.DensitySummary);
+        window.Close();
     }
 }
