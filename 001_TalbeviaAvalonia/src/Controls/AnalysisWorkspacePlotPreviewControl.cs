@@ -40,7 +40,7 @@ public sealed class AnalysisWorkspacePlotPreviewControl : Control
         // With no preview or no visible panels, only the hint text is drawn.
         if (Preview is not { VisiblePanels.Count: > 0 } preview)
         {
-            DrawText(context, "Choose plot columns to render a preview.", Bounds.Center, Brushes.LightGray, 12, centered: true);
+            DrawText(context, "Choose plot columns to render a preview.", new Rect(Bounds.Size).Center, Brushes.LightGray, 12, centered: true);
             return;
         }
 
@@ -207,7 +207,8 @@ public sealed class AnalysisWorkspacePlotPreviewControl : Control
 
     private static void DrawBarCategoryLabels(DrawingContext context, AnalysisWorkspacePlotPanel panel, Rect plot, IBrush text)
     {
-        // Labels are unique ignoring case, capped at 10, and spaced evenly by their own count.
+        // Labels sit in the same per-index slots as the bars. Each slot shows the first non-blank
+        // category found at that index across the series.
         var categories = panel.Series.SelectMany(series => series.Points)
             .Select(point => point.Category)
             .Where(category => !string.IsNullOrWhiteSpace(category))
@@ -219,10 +220,19 @@ public sealed class AnalysisWorkspacePlotPreviewControl : Control
             return;
         }
 
-        var width = plot.Width / categories.Length;
-        for (var index = 0; index < categories.Length; index++)
+        var categoryCount = Math.Max(1, panel.Series.Max(series => series.Points.Count));
+        var width = plot.Width / categoryCount;
+        for (var index = 0; index < categoryCount; index++)
         {
-            DrawText(context, Trim(categories[index], 10), new Point(plot.Left + width * (index + 0.5), plot.Bottom + 6), text, 8, centered: true);
+            var category = panel.Series
+                .Select(series => series.Points.Skip(index).Select(point => point.Category).FirstOrDefault())
+                .FirstOrDefault(value => !string.IsNullOrWhiteSpace(value));
+            if (string.IsNullOrWhiteSpace(category))
+            {
+                continue;
+            }
+
+            DrawText(context, Trim(category, 10), new Point(plot.Left + width * (index + 0.5), plot.Bottom + 6), text, 8, centered: true);
         }
     }
 
