@@ -91,10 +91,11 @@ public sealed class CphPlotControl : Control
     public event EventHandler<ThresholdChangedEventArgs>? ThresholdChanged;
 
     /// <summary>
-    /// Only one collection is watched at a time. Assigning either Values or Series moves the
-    /// handler to the newly assigned value.
+    /// Values and Series are watched separately. Assigning either one moves only its own handler
+    /// to the newly assigned value.
     /// </summary>
     private INotifyCollectionChanged? _collectionChanged;
+    private INotifyCollectionChanged? _seriesCollectionChanged;
     private Rect _lastPlotRect;
     private double _lastXMinimum;
     /// <summary>
@@ -111,13 +112,18 @@ public sealed class CphPlotControl : Control
             return;
 
         // Detach first, so a replaced collection no longer triggers redraws on this control.
-        if (_collectionChanged is not null)
-            _collectionChanged.CollectionChanged -= OnValuesCollectionChanged;
+        var previous = change.Property == ValuesProperty ? _collectionChanged : _seriesCollectionChanged;
+        if (previous is not null)
+            previous.CollectionChanged -= OnValuesCollectionChanged;
 
-        _collectionChanged = change.NewValue as INotifyCollectionChanged;
+        var next = change.NewValue as INotifyCollectionChanged;
+        if (change.Property == ValuesProperty)
+            _collectionChanged = next;
+        else
+            _seriesCollectionChanged = next;
 
-        if (_collectionChanged is not null)
-            _collectionChanged.CollectionChanged += OnValuesCollectionChanged;
+        if (next is not null)
+            next.CollectionChanged += OnValuesCollectionChanged;
     }
 
     protected override void OnPointerPressed(PointerPressedEventArgs e)
