@@ -295,7 +295,13 @@ public sealed class ScatterPlotControl : Control
             return;
         }
 
-        var current = GetViewBounds(BuildTransformedPoints().ToArray());
+        var transformedForZoom = BuildTransformedPoints().ToArray();
+        if (transformedForZoom.Length == 0)
+        {
+            return;
+        }
+
+        var current = GetViewBounds(transformedForZoom);
         if (!TryFromScreen(pointer, current, _lastPlotRect, out var centerX, out var centerY))
         {
             return;
@@ -523,6 +529,10 @@ public sealed class ScatterPlotControl : Control
                     PointClicked?.Invoke(this, new ScatterPlotPointClickedEventArgs(nearest));
                 }
             }
+        }
+        else if (transformed.Length == 0)
+        {
+            // With nothing plotted there is no data mapping, so a drag reports no gate.
         }
         else if (GateShape == PopulationGateShape.Polygon)
         {
