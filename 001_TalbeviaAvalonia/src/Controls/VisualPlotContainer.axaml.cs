@@ -105,6 +105,13 @@ public sealed class VisualPlotContainer : UserControl
         // Re-raised with this container as sender and the same args instance, so hosts subscribe
         // here rather than to the inner bar.
         _actionBar.ActionRequested += (_, args) => ActionRequested?.Invoke(this, args);
+        _actionBar.PropertyChanged += (_, e) =>
+        {
+            if (e.Property == ChartActionBar.ToggleIsCheckedProperty)
+            {
+                SetCurrentValue(ToggleIsCheckedProperty, _actionBar.ToggleIsChecked);
+            }
+        };
 
         // The action bar gets its own desired width first, and the heading wraps within whatever
         // width is left.
@@ -352,8 +359,9 @@ public sealed class VisualPlotContainer : UserControl
             return;
         }
 
-        // Values flow from here into the action bar. A binding on ToggleIsChecked that gives no
-        // mode is TwoWay because of the registration default.
+        // Values flow from here into the action bar, and toggle changes in the bar flow back. A
+        // binding on ToggleIsChecked that gives no mode is TwoWay because of the registration
+        // default.
         if (change.Property == ToggleIsCheckedProperty)
         {
             _actionBar.ToggleIsChecked = ToggleIsChecked;
