@@ -75,7 +75,7 @@ public partial class MainWindow : Window
     /// </summary>
     private static ITemplate<Panel?> FeatureItemsPanel => new FuncTemplate<Panel?>(() => new WrapPanel());
 
-    private static IDataTemplate LegendChipTemplate => new FuncDataTemplate<object>((_, _) => BuildLegendChip());
+    private IDataTemplate LegendChipTemplate => new FuncDataTemplate<object>((_, _) => BuildLegendChip());
 
     private static ITemplate<Panel?> LegendItemsPanel => new FuncTemplate<Panel?>(() => new WrapPanel());
 
