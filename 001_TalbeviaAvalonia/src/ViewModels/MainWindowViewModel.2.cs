@@ -154,7 +154,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (TryTransformThresholdValue(ThresholdValueNumber, out double svgThresholdValue))
             {
                 double xThreshold = cphRect.Left + (svgThresholdValue - cphMin) / (cphMax - cphMin) * cphRect.Width;
-                svg.AppendLine($"<line x1=\"{xThreshold:0.##}\" y1=\"{cphRect.Top}\" x2=\"{xThreshold:0.##}\" y2=\"{cphRect.Bottom}\" stroke=\"#E3B84F\" stroke-width=\"2\"/>");
+                svg.AppendLine(FormattableString.Invariant($"<line x1=\"{xThreshold:0.##}\" y1=\"{cphRect.Top}\" x2=\"{xThreshold:0.##}\" y2=\"{cphRect.Bottom}\" stroke=\"#E3B84F\" stroke-width=\"2\"/>"));
             }
         }
 
@@ -181,10 +181,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 double height = barsRect.Height * Math.Clamp(bar.PositiveFraction, 0, 1);
                 double x = barsRect.Left + slotWidth * i + (slotWidth - width) / 2;
                 double y = barsRect.Bottom - height;
-                svg.AppendLine($"<rect x=\"{x:0.##}\" y=\"{y:0.##}\" width=\"{width:0.##}\" height=\"{height:0.##}\" fill=\"{ToHex(bar.Color)}\"/>");
+                svg.AppendLine(FormattableString.Invariant($"<rect x=\"{x:0.##}\" y=\"{y:0.##}\" width=\"{width:0.##}\" height=\"{height:0.##}\" fill=\"{ToHex(bar.Color)}\"/>"));
                 // Names are escaped because they come from data and may contain XML markup
                 // characters.
-                svg.AppendLine($"<text x=\"{x:0.##}\" y=\"{barsRect.Bottom + 18:0.##}\" fill=\"#AAB4BE\" font-family=\"Inter, Arial\" font-size=\"10\">{Xml(TrimSvgLabel(bar.Name, 16))}</text>");
+                svg.AppendLine(FormattableString.Invariant($"<text x=\"{x:0.##}\" y=\"{barsRect.Bottom + 18:0.##}\" fill=\"#AAB4BE\" font-family=\"Inter, Arial\" font-size=\"10\">{Xml(TrimSvgLabel(bar.Name, 16))}</text>"));
             }
         }
 
