@@ -160,42 +160,42 @@ public sealed partial class MainWindowViewModel : ObservableObject
         bool xPercent = false,
         bool yPercent = false)
     {
-        builder.AppendLine($"<rect x=\"{rect.Left}\" y=\"{rect.Top}\" width=\"{rect.Width}\" height=\"{rect.Height}\" fill=\"#303942\"/>");
+        builder.AppendLine(FormattableString.Invariant($"<rect x=\"{rect.Left}\" y=\"{rect.Top}\" width=\"{rect.Width}\" height=\"{rect.Height}\" fill=\"#303942\"/>"));
         // Five lines per axis, at 0, 1/4, 2/4, 3/4 and 4/4, so both edges are included. The
         // outline below is drawn after the grid so it sits on top.
         for (var index = 0; index <= 4; index++)
         {
             var x = rect.Left + ((rect.Width * index) / 4d);
             var y = rect.Top + ((rect.Height * index) / 4d);
-            builder.AppendLine($"<line x1=\"{x:0.##}\" y1=\"{rect.Top}\" x2=\"{x:0.##}\" y2=\"{rect.Bottom}\" stroke=\"#62707B\" stroke-width=\"1\"/>");
-            builder.AppendLine($"<line x1=\"{rect.Left}\" y1=\"{y:0.##}\" x2=\"{rect.Right}\" y2=\"{y:0.##}\" stroke=\"#62707B\" stroke-width=\"1\"/>");
+            builder.AppendLine(FormattableString.Invariant($"<line x1=\"{x:0.##}\" y1=\"{rect.Top}\" x2=\"{x:0.##}\" y2=\"{rect.Bottom}\" stroke=\"#62707B\" stroke-width=\"1\"/>"));
+            builder.AppendLine(FormattableString.Invariant($"<line x1=\"{rect.Left}\" y1=\"{y:0.##}\" x2=\"{rect.Right}\" y2=\"{y:0.##}\" stroke=\"#62707B\" stroke-width=\"1\"/>"));
 
             if (xMinimum is { } xMin && xMaximum is { } xMax)
             {
                 var tickValue = xMin + ((xMax - xMin) * index / 4d);
-                builder.AppendLine($"<text x=\"{x:0.##}\" y=\"{rect.Bottom + 20:0.##}\" fill=\"#AAB4BE\" font-family=\"Inter, Arial\" font-size=\"11\" text-anchor=\"middle\">{Xml(FormatSvgTick(tickValue, xPercent))}</text>");
+                builder.AppendLine(FormattableString.Invariant($"<text x=\"{x:0.##}\" y=\"{rect.Bottom + 20:0.##}\" fill=\"#AAB4BE\" font-family=\"Inter, Arial\" font-size=\"11\" text-anchor=\"middle\">{Xml(FormatSvgTick(tickValue, xPercent))}</text>"));
             }
 
             if (yMinimum is { } yMin && yMaximum is { } yMax)
             {
                 // Y ticks run from yMax at the top row down to yMin at the bottom.
                 var tickValue = yMax - ((yMax - yMin) * index / 4d);
-                builder.AppendLine($"<text x=\"{rect.Left - 8:0.##}\" y=\"{y + 4:0.##}\" fill=\"#AAB4BE\" font-family=\"Inter, Arial\" font-size=\"11\" text-anchor=\"end\">{Xml(FormatSvgTick(tickValue, yPercent))}</text>");
+                builder.AppendLine(FormattableString.Invariant($"<text x=\"{rect.Left - 8:0.##}\" y=\"{y + 4:0.##}\" fill=\"#AAB4BE\" font-family=\"Inter, Arial\" font-size=\"11\" text-anchor=\"end\">{Xml(FormatSvgTick(tickValue, yPercent))}</text>"));
             }
         }
 
-        builder.AppendLine($"<rect x=\"{rect.Left}\" y=\"{rect.Top}\" width=\"{rect.Width}\" height=\"{rect.Height}\" fill=\"none\" stroke=\"#D6DCE3\" stroke-width=\"1\"/>");
+        builder.AppendLine(FormattableString.Invariant($"<rect x=\"{rect.Left}\" y=\"{rect.Top}\" width=\"{rect.Width}\" height=\"{rect.Height}\" fill=\"none\" stroke=\"#D6DCE3\" stroke-width=\"1\"/>"));
 
         if (!string.IsNullOrWhiteSpace(xAxisLabel))
         {
-            builder.AppendLine($"<text x=\"{rect.Left + (rect.Width / 2):0.##}\" y=\"{rect.Bottom + 48:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"14\" text-anchor=\"middle\">{Xml(xAxisLabel)}</text>");
+            builder.AppendLine(FormattableString.Invariant($"<text x=\"{rect.Left + (rect.Width / 2):0.##}\" y=\"{rect.Bottom + 48:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"14\" text-anchor=\"middle\">{Xml(xAxisLabel)}</text>"));
         }
 
         if (!string.IsNullOrWhiteSpace(yAxisLabel))
         {
             var axisX = rect.Left - 48;
             var axisY = rect.Top + (rect.Height / 2);
-            builder.AppendLine($"<text x=\"{axisX:0.##}\" y=\"{axisY:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"14\" text-anchor=\"middle\" transform=\"rotate(-90 {axisX:0.##} {axisY:0.##})\">{Xml(yAxisLabel)}</text>");
+            builder.AppendLine(FormattableString.Invariant($"<text x=\"{axisX:0.##}\" y=\"{axisY:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"14\" text-anchor=\"middle\" transform=\"rotate(-90 {axisX:0.##} {axisY:0.##})\">{Xml(yAxisLabel)}</text>"));
         }
     }
 
