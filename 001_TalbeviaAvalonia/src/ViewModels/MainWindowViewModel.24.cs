@@ -660,7 +660,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         (?ix)
         (?:\(|\[)?\s*
         \b\d+(?:\.\d+)?\s*
-        (?:uM|nM|mM|pM|ug\/mL|mg\/mL|ng\/mL|percent|%)\b
+        (?:uM|nM|mM|pM|ug\/mL|mg\/mL|ng\/mL|percent|%)(?!\w)
         \s*(?:\)|\])?
         """,
         RegexOptions.Compiled);
