@@ -238,7 +238,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // with a centred hint.
         if (!plot.HasData)
         {
-            builder.AppendLine($"<text x=\"{rect.Left + rect.Width / 2:0.##}\" y=\"{rect.Top + rect.Height / 2:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"18\" text-anchor=\"middle\">Run dose-response fitting to preview a curve.</text>");
+            builder.AppendLine(FormattableString.Invariant($"<text x=\"{rect.Left + rect.Width / 2:0.##}\" y=\"{rect.Top + rect.Height / 2:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"18\" text-anchor=\"middle\">Run dose-response fitting to preview a curve.</text>"));
             builder.AppendLine("</svg>");
             return builder.ToString();
         }
@@ -247,13 +247,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             var previous = ToDoseResponseSvgPoint(plot.Curve[index - 1].Dose, plot.Curve[index - 1].PredictedResponse, rect, plot);
             var current = ToDoseResponseSvgPoint(plot.Curve[index].Dose, plot.Curve[index].PredictedResponse, rect, plot);
-            builder.AppendLine($"<line x1=\"{previous.X:0.##}\" y1=\"{previous.Y:0.##}\" x2=\"{current.X:0.##}\" y2=\"{current.Y:0.##}\" stroke=\"#62C7B4\" stroke-width=\"3\"/>");
+            builder.AppendLine(FormattableString.Invariant($"<line x1=\"{previous.X:0.##}\" y1=\"{previous.Y:0.##}\" x2=\"{current.X:0.##}\" y2=\"{current.Y:0.##}\" stroke=\"#62C7B4\" stroke-width=\"3\"/>"));
         }
 
         foreach (var observed in plot.Observed)
         {
             var point = ToDoseResponseSvgPoint(observed.Dose, observed.MeanResponse, rect, plot);
-            builder.AppendLine($"<circle cx=\"{point.X:0.##}\" cy=\"{point.Y:0.##}\" r=\"6\" fill=\"#E3B84F\"/>");
+            builder.AppendLine(FormattableString.Invariant($"<circle cx=\"{point.X:0.##}\" cy=\"{point.Y:0.##}\" r=\"6\" fill=\"#E3B84F\"/>"));
         }
 
         builder.AppendLine("</svg>");
@@ -506,8 +506,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             foreach (var series in rendered.Take(5))
             {
                 var legendX = rect.Right - 150;
-                builder.AppendLine($"<rect x=\"{legendX:0.##}\" y=\"{legendY - 9:0.##}\" width=\"10\" height=\"10\" fill=\"{ToHex(series.Color)}\"/>");
-                builder.AppendLine($"<text x=\"{legendX + 15:0.##}\" y=\"{legendY:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"10\">{Xml(series.Name)}</text>");
+                builder.AppendLine(FormattableString.Invariant($"<rect x=\"{legendX:0.##}\" y=\"{legendY - 9:0.##}\" width=\"10\" height=\"10\" fill=\"{ToHex(series.Color)}\"/>"));
+                builder.AppendLine(FormattableString.Invariant($"<text x=\"{legendX + 15:0.##}\" y=\"{legendY:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"10\">{Xml(series.Name)}</text>"));
                 legendY += 15;
             }
 
@@ -516,8 +516,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (TryTransformThresholdValue(ThresholdValueNumber, out var thresholdX))
             {
                 var markerX = rect.Left + (thresholdX - xMinimum) / (xMaximum - xMinimum) * rect.Width;
-                builder.AppendLine($"<line x1=\"{markerX:0.##}\" y1=\"{rect.Top}\" x2=\"{markerX:0.##}\" y2=\"{rect.Bottom}\" stroke=\"#E3B84F\" stroke-width=\"2\"/>");
-                builder.AppendLine($"<text x=\"{markerX + 4:0.##}\" y=\"{rect.Top + 18:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"11\">{Xml(ThresholdValue)}</text>");
+                builder.AppendLine(FormattableString.Invariant($"<line x1=\"{markerX:0.##}\" y1=\"{rect.Top}\" x2=\"{markerX:0.##}\" y2=\"{rect.Bottom}\" stroke=\"#E3B84F\" stroke-width=\"2\"/>"));
+                builder.AppendLine(FormattableString.Invariant($"<text x=\"{markerX + 4:0.##}\" y=\"{rect.Top + 18:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"11\">{Xml(ThresholdValue)}</text>"));
             }
         }
 
