@@ -263,7 +263,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private BmpCanvas BuildDensityDistributionBmp()
     {
         var image = new BmpCanvas(1200, 720, Color.Parse("#1F252B"));
-        var plot = new PixelRect(70, 95, 1080, GateMemoryDebounceMilliseconds);
+        var plot = new PixelRect(70, 95, 1080, 500);
         image.DrawRectangle(plot, Color.Parse("#303942"));
         image.DrawRectangleOutline(plot, Color.Parse("#D6DCE3"));
         var values = GetDensityDistributionChartValues().Where(double.IsFinite).ToArray();
@@ -293,7 +293,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private BmpCanvas BuildDensityBarsBmp()
     {
         var image = new BmpCanvas(1200, 720, Color.Parse("#1F252B"));
-        var plot = new PixelRect(70, 95, 1060, GateMemoryDebounceMilliseconds);
+        var plot = new PixelRect(70, 95, 1060, 500);
         image.DrawRectangle(plot, Color.Parse("#303942"));
         image.DrawRectangleOutline(plot, Color.Parse("#D6DCE3"));
         var bars = DensityGroupBars.Where(bar => bar.TotalCells > 0).Take(GroupedChartDisplayLimit).ToArray();
@@ -326,7 +326,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private BmpCanvas BuildDensityHeatmapBmp()
     {
         var image = new BmpCanvas(1200, 720, Color.Parse("#1F252B"));
-        var plot = new PixelRect(MaximumDoseResponseFeatureOptionCount, 95, 1040, 540);
+        var plot = new PixelRect(80, 95, 1040, 540);
         var wells = DensityWells.ToArray();
         var columns = Math.Max(1, DensityGridColumnCount);
         var rows = Math.Max(1, (int)Math.Ceiling(wells.Length / (double)columns));
