@@ -61,8 +61,8 @@ public sealed partial class MainWindowViewModel
                 IsIncluded = included.Contains(feature.ColumnName)
             })
             .ToArray();
-        // Only Options, OutcomeColumn, Features and IncludedFeatureColumns are replaced. Every
-        // other member of a previous result is kept as it was.
+        // Only Options, OutcomeColumn, GroupColumns, Features and IncludedFeatureColumns are
+        // replaced. Every other member of a previous result is kept as it was.
         return (_predictionFeatureSelectionResult ?? new PredictionFeatureSelectionResult
         {
             OutcomeColumn = outcomeColumn,
@@ -72,6 +72,7 @@ public sealed partial class MainWindowViewModel
         {
             Options = options,
             OutcomeColumn = outcomeColumn,
+            GroupColumns = groupColumns,
             Features = features,
             IncludedFeatureColumns = includedColumns
         };
