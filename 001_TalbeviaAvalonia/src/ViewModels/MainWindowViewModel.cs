@@ -478,7 +478,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
             _preparedCellTable = table;
             // Stored before RefreshAggregationPlan runs, so code reached from the refresh already
-            // sees a fingerprint for this table. The value is overwritten again once the plan is
+            // sees a fingerprint for this table. The value may be overwritten once the plan is
             // built.
             _preparedAnalysisFingerprint = fingerprint;
             // Any earlier aggregation belongs to the previous source. Dropping it makes
@@ -489,12 +489,17 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // as their Id. That Id becomes ParentId of later aggregations.
             var cellInference = _dataHierarchyInferenceService.Infer(table, settings, null);
             _datasetWorkspace.SetCellDataset(new AnalysisDataset { Id = cacheKey, Name = "Annotated cells", Level = DatasetHierarchyLevel.Cell, Table = table, Columns = cellInference.Columns });
+            var settingsUnchangedDuringPreparation = string.Equals(fingerprint, BuildCurrentAnalysisFingerprint(), StringComparison.Ordinal);
             RefreshAggregationPlan();
-            // Recomputed after RefreshAggregationPlan so the stored fingerprint matches what
-            // IsPreparedAggregationSourceCurrent compares against. If the plan refresh changed any
-            // state the fingerprint covers, keeping only the earlier value would mark the freshly
-            // prepared source as stale and disable Create and Export.
-            _preparedAnalysisFingerprint = BuildCurrentAnalysisFingerprint();
+            // Recomputed after RefreshAggregationPlan, when the settings did not change during
+            // preparation, so the stored fingerprint matches what IsPreparedAggregationSourceCurrent
+            // compares against. If the plan refresh changed any state the fingerprint covers,
+            // keeping only the earlier value would mark the freshly prepared source as stale and
+            // disable Create and Export.
+            if (settingsUnchangedDuringPreparation)
+            {
+                _preparedAnalysisFingerprint = BuildCurrentAnalysisFingerprint();
+            }
             AggregationStatus = usedCache
                 ? $"Loaded {table.RowCount:N0} annotated cell rows from the local cache. Review the proposed keys and filters."
                 : $"Prepared and locally cached {table.RowCount:N0} annotated cell rows. Review the proposed keys and filters.";
