@@ -98,7 +98,7 @@ public sealed class PlotCategoricalFilterViewModel : ObservableObject
     {
         return new PlotCategoricalFilterDefinition
         {
-            Column = Column!.Trim(),
+            Column = Column?.Trim() ?? string.Empty,
             IncludedValues = IncludedValues
                 .Where(static value => !string.IsNullOrWhiteSpace(value))
                 .Select(static value => value.Trim())
