@@ -124,7 +124,7 @@ public sealed class AnalysisTable
             // The table is returned unchanged only when every requested name resolves to the very
             // column already at that position. A differently cased name that resolves the same way
             // still returns this.
-            sameSchema &= ReferenceEquals(source, _tableColumns[index]);
+            sameSchema = sameSchema && ReferenceEquals(source, _tableColumns[index]);
         }
         return sameSchema ? this : new AnalysisTable(selected, RowCount);
     }
