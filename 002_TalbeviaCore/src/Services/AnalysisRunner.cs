@@ -1488,7 +1488,7 @@ public sealed class AnalysisRunner
         {
             Plate = plate;
             Well = well;
-            _positiveCounts = thresholds.ToDictionary(
+            _positiveCounts = thresholds.DistinctBy(threshold => threshold.MarkerName, StringComparer.OrdinalIgnoreCase).ToDictionary(
                 threshold => threshold.MarkerName,
                 _ => 0L,
                 StringComparer.OrdinalIgnoreCase);
@@ -1577,7 +1577,7 @@ public sealed class AnalysisRunner
                 label => label,
                 _ => 0L,
                 StringComparer.OrdinalIgnoreCase);
-            _positiveCounts = thresholds.ToDictionary(
+            _positiveCounts = thresholds.DistinctBy(threshold => threshold.MarkerName, StringComparer.OrdinalIgnoreCase).ToDictionary(
                 threshold => threshold.MarkerName,
                 _ => 0L,
                 StringComparer.OrdinalIgnoreCase);
