@@ -24,7 +24,8 @@ public static partial class FeatureTableSchemaInferer
                                    $"NUCLEI MEAN INTENSITY {channel}",
                                    $"NUCLEI TOTAL INTENSITY {channel}")
                                ?? FindByPredicate(columns, column =>
-                                   ContainsAll(column, channel, "INTENSITY") &&
+                                   ContainsAll(column, "INTENSITY") &&
+                                   ChannelRegex().Matches(column).Any(match => string.Equals(match.Value, channel, StringComparison.OrdinalIgnoreCase)) &&
                                    !ContainsAll(column, "NUCLEI", "AREA"));
             // A channel with no matching header gets no entry rather than a null value.
             if (!string.IsNullOrWhiteSpace(markerColumn))
