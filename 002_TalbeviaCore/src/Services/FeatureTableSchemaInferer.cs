@@ -39,7 +39,8 @@ public static partial class FeatureTableSchemaInferer
                 "NUCLEI TOTAL INTENSITY " + channel) ??
                 FindByPredicate(
                     columns,
-                    column => ContainsAll(column, channel, "INTENSITY") &&
+                    column => ChannelRegex().Matches(column).Any(match => match.Value.Equals(channel, StringComparison.OrdinalIgnoreCase)) &&
+                              column.Contains("INTENSITY", StringComparison.OrdinalIgnoreCase) &&
                               !ContainsAll(column, "NUCLEI", "AREA"));
 
             if (!string.IsNullOrWhiteSpace(markerColumn))
@@ -181,7 +182,7 @@ public static partial class FeatureTableSchemaInferer
         var intensityCandidates = columns
             .Where(column => column.StartsWith(family + " ", StringComparison.OrdinalIgnoreCase) &&
                              column.Contains("INTENSITY", StringComparison.OrdinalIgnoreCase) &&
-                             (string.IsNullOrWhiteSpace(channel) || column.Contains(channel, StringComparison.OrdinalIgnoreCase)))
+                             (string.IsNullOrWhiteSpace(channel) || ChannelRegex().Matches(column).Any(match => match.Value.Equals(channel, StringComparison.OrdinalIgnoreCase))))
             .OrderByDescending(column => column.Contains("MEAN INTENSITY", StringComparison.OrdinalIgnoreCase))
             .ThenByDescending(column => column.Contains("TOTAL INTENSITY", StringComparison.OrdinalIgnoreCase))
             .ThenBy(column => column, StringComparer.OrdinalIgnoreCase)
