@@ -16,7 +16,7 @@ public sealed class MetadataJoiner
         @"(?ix)
         (?:\(|\[)?\s*
         \b\d+(?:\.\d+)?\s*
-        (?:uM|nM|mM|pM|ug\/mL|mg\/mL|ng\/mL|percent|%)\b
+        (?:uM|nM|mM|pM|ug\/mL|mg\/mL|ng\/mL|percent|%)(?!\w)
         \s*(?:\)|\])?",
         RegexOptions.Compiled);
 
