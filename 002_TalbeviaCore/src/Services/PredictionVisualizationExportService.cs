@@ -130,14 +130,14 @@ public sealed class PredictionVisualizationExportService
         // keeps an all-zero matrix from dividing by zero.
         var maximumCount = Math.Max(1, matrix.Cells.DefaultIfEmpty().Max(item => item?.Count ?? 0));
         var svg = BeginSvg(rowPercent ? "Confusion matrix: row percent" : "Confusion matrix: counts", BuildSubtitle(request));
-        svg.AppendLine($"<text x=\"{180 + plotWidth / 2:0.##}\" y=\"118\" class=\"axis-title\" text-anchor=\"middle\">Predicted class</text>");
-        svg.AppendLine($"<text x=\"28\" y=\"{150 + plotHeight / 2:0.##}\" class=\"axis-title\" text-anchor=\"middle\" transform=\"rotate(-90 28 {150 + plotHeight / 2:0.##})\">Actual class</text>");
+        svg.AppendLine(FormattableString.Invariant($"<text x=\"{180 + plotWidth / 2:0.##}\" y=\"118\" class=\"axis-title\" text-anchor=\"middle\">Predicted class</text>"));
+        svg.AppendLine(FormattableString.Invariant($"<text x=\"28\" y=\"{150 + plotHeight / 2:0.##}\" class=\"axis-title\" text-anchor=\"middle\" transform=\"rotate(-90 28 {150 + plotHeight / 2:0.##})\">Actual class</text>"));
         for (var actualIndex = 0; actualIndex < labels.Length; actualIndex++)
         {
             var labelX = 180 + (actualIndex + 0.5) * cell;
             var labelY = 150 + (actualIndex + 0.5) * cell;
-            svg.AppendLine($"<text x=\"{labelX:0.##}\" y=\"{136:0.##}\" class=\"tick\" text-anchor=\"middle\">{Escape(labels[actualIndex])}</text>");
-            svg.AppendLine($"<text x=\"{166:0.##}\" y=\"{labelY + 5:0.##}\" class=\"tick\" text-anchor=\"end\">{Escape(labels[actualIndex])}</text>");
+            svg.AppendLine(FormattableString.Invariant($"<text x=\"{labelX:0.##}\" y=\"{136:0.##}\" class=\"tick\" text-anchor=\"middle\">{Escape(labels[actualIndex])}</text>"));
+            svg.AppendLine(FormattableString.Invariant($"<text x=\"{166:0.##}\" y=\"{labelY + 5:0.##}\" class=\"tick\" text-anchor=\"end\">{Escape(labels[actualIndex])}</text>"));
             for (var predictedIndex = 0; predictedIndex < labels.Length; predictedIndex++)
             {
                 var count = matrix.GetCount(labels[actualIndex], labels[predictedIndex]);
@@ -153,8 +153,8 @@ public sealed class PredictionVisualizationExportService
                 var x = 180 + predictedIndex * cell;
                 var y = 150 + actualIndex * cell;
                 var label = rowPercent ? rowFraction.ToString("P1", CultureInfo.InvariantCulture) : count.ToString("N0", CultureInfo.InvariantCulture);
-                svg.AppendLine($"<rect x=\"{x:0.##}\" y=\"{y:0.##}\" width=\"{cell:0.##}\" height=\"{cell:0.##}\" fill=\"{fill}\" stroke=\"#566170\" stroke-width=\"1\"/>");
-                svg.AppendLine($"<text x=\"{x + cell / 2:0.##}\" y=\"{y + cell / 2 + 7:0.##}\" class=\"cell-value\" text-anchor=\"middle\">{label}</text>");
+                svg.AppendLine(FormattableString.Invariant($"<rect x=\"{x:0.##}\" y=\"{y:0.##}\" width=\"{cell:0.##}\" height=\"{cell:0.##}\" fill=\"{fill}\" stroke=\"#566170\" stroke-width=\"1\"/>"));
+                svg.AppendLine(FormattableString.Invariant($"<text x=\"{x + cell / 2:0.##}\" y=\"{y + cell / 2 + 7:0.##}\" class=\"cell-value\" text-anchor=\"middle\">{label}</text>"));
             }
         }
         return EndSvg(svg);
@@ -171,7 +171,7 @@ public sealed class PredictionVisualizationExportService
         AppendAxes(svg, left, top, width, height, 0, 1, 1, "P0");
         // This dashed diagonal marks perfect calibration, where observed accuracy equals
         // confidence.
-        svg.AppendLine($"<line x1=\"{left:0.##}\" y1=\"{top + height:0.##}\" x2=\"{left + width:0.##}\" y2=\"{top:0.##}\" stroke=\"#8995A5\" stroke-width=\"2\" stroke-dasharray=\"9 7\"/>");
+        svg.AppendLine(FormattableString.Invariant($"<line x1=\"{left:0.##}\" y1=\"{top + height:0.##}\" x2=\"{left + width:0.##}\" y2=\"{top:0.##}\" stroke=\"#8995A5\" stroke-width=\"2\" stroke-dasharray=\"9 7\"/>"));
         var points = string.Join(" ", reliableBins.Select(bin => FormattableString.Invariant($"{left + bin.MeanConfidence * width:0.##},{top + height - bin.ObservedAccuracy * height:0.##}")));
         svg.AppendLine($"<polyline points=\"{points}\" fill=\"none\" stroke=\"#38BDF8\" stroke-width=\"4\" stroke-linejoin=\"round\"/>");
         foreach (var bin in reliableBins)
@@ -181,7 +181,7 @@ public sealed class PredictionVisualizationExportService
             // The radius grows with the square root of the count and is capped. A count of 1 gives
             // 6 px, and 121 or more gives 16 px.
             var radius = 5 + Math.Min(11, Math.Sqrt(bin.Count));
-            svg.AppendLine($"<circle cx=\"{x:0.##}\" cy=\"{y:0.##}\" r=\"{radius:0.##}\" fill=\"#38BDF8\" stroke=\"#E7EEF7\" stroke-width=\"2\"/>");
+            svg.AppendLine(FormattableString.Invariant($"<circle cx=\"{x:0.##}\" cy=\"{y:0.##}\" r=\"{radius:0.##}\" fill=\"#38BDF8\" stroke=\"#E7EEF7\" stroke-width=\"2\"/>"));
         }
         return EndSvg(svg);
     }
@@ -202,7 +202,7 @@ public sealed class PredictionVisualizationExportService
         {
             var barHeight = bins[index].RowFraction / maximum * height;
             // A 2 px inset on each side separates the bars, and the width never drops below 1 px.
-            svg.AppendLine($"<rect x=\"{left + index * barWidth + 2:0.##}\" y=\"{top + height - barHeight:0.##}\" width=\"{Math.Max(1, barWidth - 4):0.##}\" height=\"{barHeight:0.##}\" fill=\"#2DD4BF\"/>");
+            svg.AppendLine(FormattableString.Invariant($"<rect x=\"{left + index * barWidth + 2:0.##}\" y=\"{top + height - barHeight:0.##}\" width=\"{Math.Max(1, barWidth - 4):0.##}\" height=\"{barHeight:0.##}\" fill=\"#2DD4BF\"/>"));
         }
         return EndSvg(svg);
     }
@@ -309,9 +309,9 @@ public sealed class PredictionVisualizationExportService
 
     private static void AppendPlotFrame(StringBuilder svg, double left, double top, double width, double height, string xLabel, string yLabel)
     {
-        svg.AppendLine($"<rect x=\"{left:0.##}\" y=\"{top:0.##}\" width=\"{width:0.##}\" height=\"{height:0.##}\" fill=\"#10151C\" stroke=\"#566170\"/>");
-        svg.AppendLine($"<text x=\"{left + width / 2:0.##}\" y=\"{top + height + 58:0.##}\" class=\"axis-title\" text-anchor=\"middle\">{Escape(xLabel)}</text>");
-        svg.AppendLine($"<text x=\"25\" y=\"{top + height / 2:0.##}\" class=\"axis-title\" text-anchor=\"middle\" transform=\"rotate(-90 25 {top + height / 2:0.##})\">{Escape(yLabel)}</text>");
+        svg.AppendLine(FormattableString.Invariant($"<rect x=\"{left:0.##}\" y=\"{top:0.##}\" width=\"{width:0.##}\" height=\"{height:0.##}\" fill=\"#10151C\" stroke=\"#566170\"/>"));
+        svg.AppendLine(FormattableString.Invariant($"<text x=\"{left + width / 2:0.##}\" y=\"{top + height + 58:0.##}\" class=\"axis-title\" text-anchor=\"middle\">{Escape(xLabel)}</text>"));
+        svg.AppendLine(FormattableString.Invariant($"<text x=\"25\" y=\"{top + height / 2:0.##}\" class=\"axis-title\" text-anchor=\"middle\" transform=\"rotate(-90 25 {top + height / 2:0.##})\">{Escape(yLabel)}</text>"));
     }
 
     /// <summary>
@@ -326,17 +326,17 @@ public sealed class PredictionVisualizationExportService
             var fraction = step / 5d;
             var x = left + fraction * width;
             var y = top + height - fraction * height;
-            svg.AppendLine($"<line x1=\"{x:0.##}\" y1=\"{top:0.##}\" x2=\"{x:0.##}\" y2=\"{top + height:0.##}\" stroke=\"#2C3542\"/>");
-            svg.AppendLine($"<line x1=\"{left:0.##}\" y1=\"{y:0.##}\" x2=\"{left + width:0.##}\" y2=\"{y:0.##}\" stroke=\"#2C3542\"/>");
-            svg.AppendLine($"<text x=\"{x:0.##}\" y=\"{top + height + 25:0.##}\" class=\"tick\" text-anchor=\"middle\">{(xMinimum + (xMaximum - xMinimum) * fraction).ToString("0.0", CultureInfo.InvariantCulture)}</text>");
-            svg.AppendLine($"<text x=\"{left - 12:0.##}\" y=\"{y + 5:0.##}\" class=\"tick\" text-anchor=\"end\">{(yMaximum * fraction).ToString(yFormat, CultureInfo.InvariantCulture)}</text>");
+            svg.AppendLine(FormattableString.Invariant($"<line x1=\"{x:0.##}\" y1=\"{top:0.##}\" x2=\"{x:0.##}\" y2=\"{top + height:0.##}\" stroke=\"#2C3542\"/>"));
+            svg.AppendLine(FormattableString.Invariant($"<line x1=\"{left:0.##}\" y1=\"{y:0.##}\" x2=\"{left + width:0.##}\" y2=\"{y:0.##}\" stroke=\"#2C3542\"/>"));
+            svg.AppendLine(FormattableString.Invariant($"<text x=\"{x:0.##}\" y=\"{top + height + 25:0.##}\" class=\"tick\" text-anchor=\"middle\">{(xMinimum + (xMaximum - xMinimum) * fraction).ToString("0.0", CultureInfo.InvariantCulture)}</text>"));
+            svg.AppendLine(FormattableString.Invariant($"<text x=\"{left - 12:0.##}\" y=\"{y + 5:0.##}\" class=\"tick\" text-anchor=\"end\">{(yMaximum * fraction).ToString(yFormat, CultureInfo.InvariantCulture)}</text>"));
         }
     }
 
     private static void AppendLegendItem(StringBuilder svg, double x, double y, string color, string label)
     {
-        svg.AppendLine($"<line x1=\"{x:0.##}\" y1=\"{y:0.##}\" x2=\"{x + 28:0.##}\" y2=\"{y:0.##}\" stroke=\"{color}\" stroke-width=\"5\"/>");
-        svg.AppendLine($"<text x=\"{x + 36:0.##}\" y=\"{y + 5:0.##}\" class=\"legend\">{Escape(label)}</text>");
+        svg.AppendLine(FormattableString.Invariant($"<line x1=\"{x:0.##}\" y1=\"{y:0.##}\" x2=\"{x + 28:0.##}\" y2=\"{y:0.##}\" stroke=\"{color}\" stroke-width=\"5\"/>"));
+        svg.AppendLine(FormattableString.Invariant($"<text x=\"{x + 36:0.##}\" y=\"{y + 5:0.##}\" class=\"legend\">{Escape(label)}</text>"));
     }
 
     private static string BuildSubtitle(PredictionVisualizationExportRequest request)
