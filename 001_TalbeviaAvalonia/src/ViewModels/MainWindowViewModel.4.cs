@@ -51,11 +51,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 double barHeight = plot.Height * Math.Clamp(bar.PositiveFraction, 0, 1);
                 double x = plot.Left + barStep * i + (barStep - barWidth) / 2;
                 double y = plot.Bottom - barHeight;
-                svg.AppendLine($"<rect x=\"{x:0.##}\" y=\"{y:0.##}\" width=\"{barWidth:0.##}\" height=\"{barHeight:0.##}\" fill=\"{ToHex(bar.Color)}\"/>");
+                svg.AppendLine(FormattableString.Invariant($"<rect x=\"{x:0.##}\" y=\"{y:0.##}\" width=\"{barWidth:0.##}\" height=\"{barHeight:0.##}\" fill=\"{ToHex(bar.Color)}\"/>"));
                 // The label sits 6 units above the bar but never higher than 14 below the plot
                 // top, so labels on full bars stay inside the frame.
-                svg.AppendLine($"<text x=\"{x:0.##}\" y=\"{Math.Max(plot.Top + 14, y - 6):0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"10\">{bar.PositiveFraction:P0}</text>");
-                svg.AppendLine($"<text x=\"{x:0.##}\" y=\"{plot.Bottom + 18:0.##}\" fill=\"#AAB4BE\" font-family=\"Inter, Arial\" font-size=\"10\">{Xml(TrimSvgLabel(bar.Name, 16))}</text>");
+                svg.AppendLine(FormattableString.Invariant($"<text x=\"{x:0.##}\" y=\"{Math.Max(plot.Top + 14, y - 6):0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"10\">{bar.PositiveFraction.ToString("P0", CultureInfo.CurrentCulture)}</text>"));
+                svg.AppendLine(FormattableString.Invariant($"<text x=\"{x:0.##}\" y=\"{plot.Bottom + 18:0.##}\" fill=\"#AAB4BE\" font-family=\"Inter, Arial\" font-size=\"10\">{Xml(TrimSvgLabel(bar.Name, 16))}</text>"));
             }
         }
 
@@ -100,11 +100,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // Wells with no cells get a fixed grey, so they do not look like wells that are 0%
             // positive.
             Color color = wells[index].TotalCells == 0 ? Color.Parse("#4C565F") : ThresholdPositiveColor(wells[index].PositiveFraction);
-            svg.AppendLine($"<rect x=\"{x:0.##}\" y=\"{y:0.##}\" width=\"{Math.Max(1, cellWidth - padding):0.##}\" height=\"{Math.Max(1, cellHeight - padding):0.##}\" fill=\"{ToHex(color)}\" stroke=\"#AAB4BE\" stroke-width=\"1\"/>");
-            svg.AppendLine($"<text x=\"{x + padding + 1:0.##}\" y=\"{y + wellFontSize + padding:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"{wellFontSize:0.##}\">{Xml(wells[index].Well)}</text>");
+            svg.AppendLine(FormattableString.Invariant($"<rect x=\"{x:0.##}\" y=\"{y:0.##}\" width=\"{Math.Max(1, cellWidth - padding):0.##}\" height=\"{Math.Max(1, cellHeight - padding):0.##}\" fill=\"{ToHex(color)}\" stroke=\"#AAB4BE\" stroke-width=\"1\"/>"));
+            svg.AppendLine(FormattableString.Invariant($"<text x=\"{x + padding + 1:0.##}\" y=\"{y + wellFontSize + padding:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"{wellFontSize:0.##}\">{Xml(wells[index].Well)}</text>"));
             if (showPercent && wells[index].TotalCells > 0)
             {
-                svg.AppendLine($"<text x=\"{x + padding + 1:0.##}\" y=\"{y + wellFontSize + percentFontSize + padding + 4:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"{percentFontSize:0.##}\">{wells[index].PositiveFraction:P0}</text>");
+                svg.AppendLine(FormattableString.Invariant($"<text x=\"{x + padding + 1:0.##}\" y=\"{y + wellFontSize + percentFontSize + padding + 4:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"{percentFontSize:0.##}\">{wells[index].PositiveFraction.ToString("P0", CultureInfo.CurrentCulture)}</text>"));
             }
         }
 
@@ -372,7 +372,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // A point's own colour wins. Otherwise the colour depends on whether the point is
             // included.
             string color = FirstNonBlank(point.Source.ColorHex, point.Source.Included ? "#62C7B4" : "#64A7FF");
-            svg.AppendLine($"<circle cx=\"{screen.X:0.##}\" cy=\"{screen.Y:0.##}\" r=\"2.2\" fill=\"{Xml(color)}\" opacity=\"0.62\"/>");
+            svg.AppendLine(FormattableString.Invariant($"<circle cx=\"{screen.X:0.##}\" cy=\"{screen.Y:0.##}\" r=\"2.2\" fill=\"{Xml(color)}\" opacity=\"0.62\"/>"));
         }
         // Saved overlays are drawn before the active gate, so the active gate is painted on top at
         // full opacity.
@@ -407,14 +407,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             var bar = bars[barIndex];
             double y = plot.Top + barIndex * barHeight + 5;
-            svg.AppendLine($"<text x=\"24\" y=\"{y + 15:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"11\">{Xml(TrimSvgLabel(bar.ClassName, DefaultDoseResponseSelectedFeatureCount))}</text>");
+            svg.AppendLine(FormattableString.Invariant($"<text x=\"24\" y=\"{y + 15:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"11\">{Xml(TrimSvgLabel(bar.ClassName, DefaultDoseResponseSelectedFeatureCount))}</text>"));
             double x = plot.Left;
             // Segments are laid end to end from the left edge, and zero-fraction segments are
             // skipped. Fractions that sum to 1 fill the full plot width.
             foreach (var segment in bar.Segments.Where(segment => segment.Fraction > 0))
             {
                 double segmentWidth = plot.Width * segment.Fraction;
-                svg.AppendLine($"<rect x=\"{x:0.##}\" y=\"{y:0.##}\" width=\"{segmentWidth:0.##}\" height=\"{Math.Max(10, barHeight - 8):0.##}\" fill=\"{ToHex(segment.Color)}\"/>");
+                svg.AppendLine(FormattableString.Invariant($"<rect x=\"{x:0.##}\" y=\"{y:0.##}\" width=\"{segmentWidth:0.##}\" height=\"{Math.Max(10, barHeight - 8):0.##}\" fill=\"{ToHex(segment.Color)}\"/>"));
                 x += segmentWidth;
             }
         }

@@ -53,17 +53,17 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 {
                     var segmentHeight = rect.Height * segment.Cells / maximum;
                     var segmentTop = bottom - segmentHeight;
-                    builder.AppendLine($"<rect x=\"{x:0.##}\" y=\"{segmentTop:0.##}\" width=\"{barWidth:0.##}\" height=\"{Math.Max(1, segmentHeight):0.##}\" fill=\"{ToHex(segment.Color)}\"/>");
+                    builder.AppendLine(FormattableString.Invariant($"<rect x=\"{x:0.##}\" y=\"{segmentTop:0.##}\" width=\"{barWidth:0.##}\" height=\"{Math.Max(1, segmentHeight):0.##}\" fill=\"{ToHex(segment.Color)}\"/>"));
                     bottom = segmentTop;
                 }
 
-                builder.AppendLine($"<text x=\"{x - 4:0.##}\" y=\"{rect.Bottom + 18:0.##}\" fill=\"#AAB4BE\" font-family=\"Inter, Arial\" font-size=\"10\">{Xml(TrimSvgLabel(group.Name, 14))}</text>");
+                builder.AppendLine(FormattableString.Invariant($"<text x=\"{x - 4:0.##}\" y=\"{rect.Bottom + 18:0.##}\" fill=\"#AAB4BE\" font-family=\"Inter, Arial\" font-size=\"10\">{Xml(TrimSvgLabel(group.Name, 14))}</text>"));
             }
         }
 
         if (bars.Length > displayedBars.Length)
         {
-            builder.AppendLine($"<text x=\"{rect.Left}\" y=\"{rect.Top - 18}\" fill=\"#AAB4BE\" font-family=\"Inter, Arial\" font-size=\"12\">{Xml(BuildGroupedChartDisplayNote(bars.Length))}</text>");
+            builder.AppendLine(FormattableString.Invariant($"<text x=\"{rect.Left}\" y=\"{rect.Top - 18}\" fill=\"#AAB4BE\" font-family=\"Inter, Arial\" font-size=\"12\">{Xml(BuildGroupedChartDisplayNote(bars.Length))}</text>"));
         }
         builder.AppendLine("</svg>");
         return builder.ToString();
@@ -99,8 +99,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             var column = index % columns;
             var x = rect.Left + (column * cellWidth);
             var y = rect.Top + (row * cellHeight);
-            builder.AppendLine($"<rect x=\"{x:0.##}\" y=\"{y:0.##}\" width=\"{Math.Max(1, cellWidth - gap):0.##}\" height=\"{Math.Max(1, cellHeight - gap):0.##}\" fill=\"{ToHex(wells[index].FillColor)}\"/>");
-            builder.AppendLine($"<text x=\"{x + gap + 1:0.##}\" y=\"{y + labelSize + gap:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"{labelSize:0.##}\">{Xml(wells[index].Well)}</text>");
+            builder.AppendLine(FormattableString.Invariant($"<rect x=\"{x:0.##}\" y=\"{y:0.##}\" width=\"{Math.Max(1, cellWidth - gap):0.##}\" height=\"{Math.Max(1, cellHeight - gap):0.##}\" fill=\"{ToHex(wells[index].FillColor)}\"/>"));
+            builder.AppendLine(FormattableString.Invariant($"<text x=\"{x + gap + 1:0.##}\" y=\"{y + labelSize + gap:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"{labelSize:0.##}\">{Xml(wells[index].Well)}</text>"));
         }
 
         builder.AppendLine("</svg>");
@@ -158,7 +158,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 var barHeight = rect.Height * bin.Count / maximumCount;
                 // Bars are 2 units narrower than their bin, which leaves a visible gap between
                 // neighbours.
-                builder.AppendLine($"<rect x=\"{x:0.##}\" y=\"{rect.Bottom - barHeight:0.##}\" width=\"{Math.Max(1, right - x - 2):0.##}\" height=\"{barHeight:0.##}\" fill=\"#64A7FF\" opacity=\"0.82\"/>");
+                builder.AppendLine(FormattableString.Invariant($"<rect x=\"{x:0.##}\" y=\"{rect.Bottom - barHeight:0.##}\" width=\"{Math.Max(1, right - x - 2):0.##}\" height=\"{barHeight:0.##}\" fill=\"#64A7FF\" opacity=\"0.82\"/>"));
             }
 
             AppendSvgThresholdLine(builder, minimumThreshold, minimum, maximum, rect, "#E3B84F");
@@ -182,7 +182,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
 
         var x = rect.Left + (((threshold.Value - minimum) / (maximum - minimum)) * rect.Width);
-        builder.AppendLine($"<line x1=\"{x:0.##}\" y1=\"{rect.Top}\" x2=\"{x:0.##}\" y2=\"{rect.Bottom}\" stroke=\"{color}\" stroke-width=\"2\"/>");
+        builder.AppendLine(FormattableString.Invariant($"<line x1=\"{x:0.##}\" y1=\"{rect.Top}\" x2=\"{x:0.##}\" y2=\"{rect.Bottom}\" stroke=\"{color}\" stroke-width=\"2\"/>"));
     }
 
     private BmpCanvas BuildScatterBmp(

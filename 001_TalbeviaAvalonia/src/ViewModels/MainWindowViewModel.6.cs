@@ -67,8 +67,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 // Builds path data such as "M 10 20 L 30 40 L 50 20 Z". Z closes the shape back to
                 // the first vertex.
                 var data = string.Join(" ",
-                    convertedPoints.Select((point, index) => $"{(index == 0 ? "M" : "L")} {point.X:0.##} {point.Y:0.##}")) + " Z";
-                builder.AppendLine($"<path d=\"{data}\" fill=\"{Xml(color)}\" fill-opacity=\"0.10\" stroke=\"{Xml(color)}\" stroke-width=\"2\" opacity=\"{opacity:0.##}\"/>");
+                    convertedPoints.Select((point, index) => FormattableString.Invariant($"{(index == 0 ? "M" : "L")} {point.X:0.##} {point.Y:0.##}"))) + " Z";
+                builder.AppendLine(FormattableString.Invariant($"<path d=\"{data}\" fill=\"{Xml(color)}\" fill-opacity=\"0.10\" stroke=\"{Xml(color)}\" stroke-width=\"2\" opacity=\"{opacity:0.##}\"/>"));
             }
 
             return;
@@ -88,10 +88,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var topLeft = ToSvgPoint(Math.Min(left, right), Math.Max(bottom, top), rect, bounds);
         var bottomRight = ToSvgPoint(Math.Max(left, right), Math.Min(bottom, top), rect, bounds);
         // Math.Abs keeps width and height non-negative whatever order the corners map to.
-        builder.AppendLine($"<rect x=\"{topLeft.X:0.##}\" y=\"{topLeft.Y:0.##}\" width=\"{Math.Abs(bottomRight.X - topLeft.X):0.##}\" height=\"{Math.Abs(bottomRight.Y - topLeft.Y):0.##}\" fill=\"{Xml(color)}\" fill-opacity=\"0.08\" stroke=\"{Xml(color)}\" stroke-width=\"2\" opacity=\"{opacity:0.##}\"/>");
+        builder.AppendLine(FormattableString.Invariant($"<rect x=\"{topLeft.X:0.##}\" y=\"{topLeft.Y:0.##}\" width=\"{Math.Abs(bottomRight.X - topLeft.X):0.##}\" height=\"{Math.Abs(bottomRight.Y - topLeft.Y):0.##}\" fill=\"{Xml(color)}\" fill-opacity=\"0.08\" stroke=\"{Xml(color)}\" stroke-width=\"2\" opacity=\"{opacity:0.##}\"/>"));
         // Places the label 4 units right of and 14 below the top-left corner, so it sits inside
         // the rectangle.
-        builder.AppendLine($"<text x=\"{topLeft.X + 4:0.##}\" y=\"{topLeft.Y + 14:0.##}\" fill=\"{Xml(color)}\" font-family=\"Inter, Arial\" font-size=\"10\">{Xml(name)}</text>");
+        builder.AppendLine(FormattableString.Invariant($"<text x=\"{topLeft.X + 4:0.##}\" y=\"{topLeft.Y + 14:0.##}\" fill=\"{Xml(color)}\" font-family=\"Inter, Arial\" font-size=\"10\">{Xml(name)}</text>"));
     }
 
     /// <summary>
