@@ -61,4 +61,22 @@ public sealed class AnalysisRunnerTests
             Assert.StartsWith(result.OutputFolder, path);
         });
     }
+
+    [Fact]
+    public void MetadataJoin_RemoveDilution_DropsMolarAndPercentAmounts()
+    {
+        static Dictionary<string, string> Row(string well, string? treatment = null) =>
+            treatment is null ? new() { ["Well"] = well } : new() { ["Well"] = well, ["Treatment"] = treatment };
+        var mapping = new MetadataMapping
+        {
+            PseudoColumns = [new MetadataPseudoColumnDefinition { Name = "Compound", Kind = MetadataPseudoColumnKinds.Source, SourceColumn = "Treatment", Transform = MetadataPseudoColumnTransforms.RemoveDilution }]
+        };
+
+        var joined = new MetadataJoiner().JoinByMapping(
+            [Row("A01"), Row("A02"), Row("A03")],
+            [Row("A01", "Drug (10 uM)"), Row("A02", "DMSO 0.1%"), Row("A03", "Ethanol (2 %)")],
+            mapping);
+
+        Assert.Equal(["Drug", "DMSO", "Ethanol"], joined.Select(row => row["Compound"]));
+    }
 }

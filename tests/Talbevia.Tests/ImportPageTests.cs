@@ -1,4 +1,5 @@
 using Avalonia.Headless.XUnit;
+using Talbevia.Core.Services;
 using Xunit;
 
 namespace Talbevia.Tests;
@@ -34,5 +35,14 @@ public sealed class ImportPageTests
         var counts = viewModel.MetadataQaItems.ToDictionary(item => item.Label, item => item.Count);
         Assert.Equal(1, counts["Duplicate metadata keys"]);
         Assert.Equal(1, counts["Feature wells missing metadata"]);
+    }
+
+    [Fact]
+    public void MarkerColumns_OfChannelWV1_AreNotTakenFromChannelWV10()
+    {
+        var mapping = FeatureTableSchemaInferer.Infer(["Well", "CELL MEAN INTENSITY WV10", "CELL MEAN INTENSITY WV1"]);
+
+        Assert.Equal("CELL MEAN INTENSITY WV1", mapping.MarkerIntensityColumns["WV1"]);
+        Assert.Equal("CELL MEAN INTENSITY WV10", mapping.MarkerIntensityColumns["WV10"]);
     }
 }

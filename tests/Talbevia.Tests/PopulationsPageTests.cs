@@ -1,4 +1,9 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Talbevia.Avalonia.Controls;
 using Talbevia.Core.Models;
 using Xunit;
 
@@ -33,5 +38,25 @@ public sealed class PopulationsPageTests
         ViewModelHarness.Run(viewModel.RunAnalysisAsync());
 
         Assert.Equal("Analysis export complete.", viewModel.StatusMessage);
+    }
+
+    /// <summary>The gate plot when the chosen columns give no plottable point, as log axes on values of 0 do.</summary>
+    [AvaloniaFact]
+    public void ScatterPlot_WithNoPlottablePoints_TakesAWheelAndADragWithoutAGate()
+    {
+        var plot = new ScatterPlotControl();
+        var gates = 0;
+        plot.GateBoundsChanged += (_, _) => gates++;
+        var window = new Window { Width = 400, Height = 300, Content = plot };
+        window.Show();
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+
+        window.MouseWheel(new Point(200, 150), new Vector(0, 1));
+        window.MouseDown(new Point(150, 100), MouseButton.Left);
+        window.MouseMove(new Point(250, 200), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(new Point(250, 200), MouseButton.Left);
+        window.Close();
+
+        Assert.Equal(0, gates);
     }
 }
