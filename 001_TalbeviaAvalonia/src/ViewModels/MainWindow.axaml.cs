@@ -513,9 +513,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         var normalizedReference = NormalizeImageReference(imageReference);
         var roots = EnumerateImageSearchRoots().ToArray();
-        // The report lists at most MaximumDoseResponseFeatureOptionCount candidates, so later ones
-        // can be left out.
-        var candidates = BuildImagePathCandidates(normalizedReference).Take(MaximumDoseResponseFeatureOptionCount).ToArray();
+        // The report lists at most 80 candidates, so later ones can be left out.
+        var candidates = BuildImagePathCandidates(normalizedReference).Take(80).ToArray();
         var related = FindRelatedImageMatches(normalizedReference, roots).ToArray();
         var segImageFolders = FindRelatedSegImageFolders().ToArray();
 
@@ -562,9 +561,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
 
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        // Diagnostics scan at most DefaultDoseResponseSelectedFeatureCount roots and list at most
-        // 12 files per root.
-        foreach (var root in roots.Where(Directory.Exists).Take(DefaultDoseResponseSelectedFeatureCount))
+        // Diagnostics scan at most 20 roots and list at most 12 files per root.
+        foreach (var root in roots.Where(Directory.Exists).Take(20))
         {
             IEnumerable<string> files = Array.Empty<string>();
             try
@@ -615,9 +613,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             yield break;
         }
 
-        // Only the first DefaultDoseResponseSelectedFeatureCount Seg_* folders are checked, each
-        // for four image-folder spellings.
-        foreach (var currentSegFolder in segFolders.Take(DefaultDoseResponseSelectedFeatureCount))
+        // Only the first 20 Seg_* folders are checked, each for four image-folder spellings.
+        foreach (var currentSegFolder in segFolders.Take(20))
         {
             foreach (var imageFolderName in new[] { "images", "Images", "CropImages", "CroppedImages" })
             {

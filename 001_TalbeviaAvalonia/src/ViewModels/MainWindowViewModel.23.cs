@@ -412,13 +412,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     private static int InferPlateColumnCount(IEnumerable<string> wells)
     {
-        // Wells without a parseable column number count as 12. GroupedChartDisplayLimit must be at
-        // least 12, otherwise Math.Clamp throws.
+        // Wells without a parseable column number count as 12, and at most 24 columns are laid out.
         var maximum = wells
             .Select(TryParseColumn)
             .DefaultIfEmpty(12)
             .Max();
-        return Math.Clamp(maximum, 12, GroupedChartDisplayLimit);
+        return Math.Clamp(maximum, 12, 24);
     }
 
     private static IReadOnlyList<string> InferPlateRows(FeatureTableProfile profile, IEnumerable<string> extraWells = null)

@@ -407,7 +407,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             var bar = bars[barIndex];
             double y = plot.Top + barIndex * barHeight + 5;
-            svg.AppendLine(FormattableString.Invariant($"<text x=\"24\" y=\"{y + 15:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"11\">{Xml(TrimSvgLabel(bar.ClassName, DefaultDoseResponseSelectedFeatureCount))}</text>"));
+            svg.AppendLine(FormattableString.Invariant($"<text x=\"24\" y=\"{y + 15:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"11\">{Xml(TrimSvgLabel(bar.ClassName, 20))}</text>"));
             double x = plot.Left;
             // Segments are laid end to end from the left edge, and zero-fraction segments are
             // skipped. Fractions that sum to 1 fill the full plot width.

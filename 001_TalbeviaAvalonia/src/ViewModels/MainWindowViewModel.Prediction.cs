@@ -172,9 +172,9 @@ public sealed partial class MainWindowViewModel
         get
         {
             // An unparsable entry yields 50. Parsed values are clamped to at least 1 and at most
-            // DefaultPreviewCellLimit, so "0" and "-3" both become 1.
+            // 5000, so "0" and "-3" both become 1.
             return int.TryParse(PredictionTopFeatureCount, NumberStyles.Integer, CultureInfo.InvariantCulture, out var value)
-                ? Math.Clamp(value, 1, DefaultPreviewCellLimit)
+                ? Math.Clamp(value, 1, 5000)
                 : 50;
         }
     }
