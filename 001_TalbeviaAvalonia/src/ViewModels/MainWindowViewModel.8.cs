@@ -18,18 +18,17 @@ public sealed partial class MainWindowViewModel : ObservableObject
 			return string.Concat("Showing plate ", SelectedPreviewPlate, ".");
 		}
 		FeatureTableProfile? profile = _lastProfile;
-		int num;
+		int plateCount;
 		if (profile == null)
 		{
-			num = 0;
+			plateCount = 0;
 		}
 		else
 		{
 			// Counts distinct non-blank plate IDs, ignoring case. For example, ["A","a","B",""]
 			// gives 2.
-			num = Enumerable.Count(Enumerable.Distinct(Enumerable.Where<string>(profile.PlateIds, (string value) => !string.IsNullOrWhiteSpace(value)), StringComparer.OrdinalIgnoreCase));
+			plateCount = Enumerable.Count(Enumerable.Distinct(Enumerable.Where<string>(profile.PlateIds, (string value) => !string.IsNullOrWhiteSpace(value)), StringComparer.OrdinalIgnoreCase));
 		}
-		int plateCount = num;
 		// With zero or one plate nothing is aggregated, so no note is shown.
 		if (plateCount <= 1)
 		{
@@ -45,28 +44,28 @@ public sealed partial class MainWindowViewModel : ObservableObject
 		string selectedPreviewPlate = SelectedPreviewPlate;
 		// Case-insensitive ordinal set, so "p1" and "P1" collapse to one entry (the first spelling
 		// seen) and the plates come out in case-insensitive order.
-		SortedSet<string> sortedSet = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
+		SortedSet<string> distinctPlateIds = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
 		foreach (string plateId in plateIds)
 		{
 			if (!string.IsNullOrWhiteSpace(plateId))
 			{
-				sortedSet.Add(plateId);
+				distinctPlateIds.Add(plateId);
 			}
 		}
-		string[] array = new string[sortedSet.Count];
-		sortedSet.CopyTo(array);
-		string[] values = new string[array.Length + 1];
-		// "All plates" always sits at index 0. The same literal is what IsAllPreviewPlatesSelected
-		// and the check below compare against, so they must stay identical.
-		values[0] = "All plates";
-		Array.Copy(array, 0, values, 1, array.Length);
+		string[] sortedPlateIds = new string[distinctPlateIds.Count];
+		distinctPlateIds.CopyTo(sortedPlateIds);
+		string[] values = new string[sortedPlateIds.Length + 1];
+		// AllPreviewPlatesOption always sits at index 0, and IsAllPreviewPlatesSelected and the
+		// check below compare against it.
+		values[0] = AllPreviewPlatesOption;
+		Array.Copy(sortedPlateIds, 0, values, 1, sortedPlateIds.Length);
 		ReplaceCollection(PreviewPlateOptions, values);
-		bool num = Enumerable.Contains(PreviewPlateOptions, selectedPreviewPlate, StringComparer.OrdinalIgnoreCase) && !string.Equals(selectedPreviewPlate, "All plates", StringComparison.OrdinalIgnoreCase);
+		bool keepPreviousSelection = Enumerable.Contains(PreviewPlateOptions, selectedPreviewPlate, StringComparer.OrdinalIgnoreCase) && !string.Equals(selectedPreviewPlate, AllPreviewPlatesOption, StringComparison.OrdinalIgnoreCase);
 		// The earlier choice is kept only if it is still offered and is a specific plate.
 		// Otherwise a lone plate is picked directly and anything else falls back to "All plates".
 		// For example, options {"P1"} select "P1", and options {"P1","P2"} with an earlier "P9"
 		// select "All plates". The backing field is written and then notified once.
-		_selectedPreviewPlate = (num ? selectedPreviewPlate : ((array.Length != 1) ? "All plates" : array[0]));
+		_selectedPreviewPlate = (keepPreviousSelection ? selectedPreviewPlate : ((sortedPlateIds.Length != 1) ? AllPreviewPlatesOption : sortedPlateIds[0]));
 		OnPropertyChanged("SelectedPreviewPlate");
 	}
 
@@ -88,7 +87,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 	{
 		if (!string.IsNullOrWhiteSpace(SelectedPreviewPlate))
 		{
-			return string.Equals(SelectedPreviewPlate, "All plates", StringComparison.OrdinalIgnoreCase);
+			return string.Equals(SelectedPreviewPlate, AllPreviewPlatesOption, StringComparison.OrdinalIgnoreCase);
 		}
 		return true;
 	}
@@ -129,10 +128,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
 			// Selects the first successful fit, or else the first fit of any status. The selection
 			// is null when no fits came back.
 			SelectedDoseResponseFit = Enumerable.FirstOrDefault(DoseResponseFits, (DoseResponseFitResultViewModel fit) => fit.Result.Status == DoseResponseFitStatus.Success) ?? Enumerable.FirstOrDefault(DoseResponseFits);
-			int num = Enumerable.Count(DoseResponseFits, (DoseResponseFitResultViewModel fit) => fit.Result.Status == DoseResponseFitStatus.Success);
-			DoseResponseSummary = ((DoseResponseFits.Count == 0) ? "No WV response columns were available for dose-response fitting." : $"Fit {num:N0} / {DoseResponseFits.Count:N0} response column(s) using {DoseResponseDoseColumn}; ranked by quality score and R2.");
-			SetStep("Dose response", (num > 0) ? WorkflowStepState.Done : WorkflowStepState.Warning, (num > 0) ? "Fit" : "No fit");
-			StatusMessage = ((num > 0) ? $"Dose-response fitting complete: {num:N0} successful curve(s)." : "Dose-response fitting finished without a successful curve.");
+			int successfulFitCount = Enumerable.Count(DoseResponseFits, (DoseResponseFitResultViewModel fit) => fit.Result.Status == DoseResponseFitStatus.Success);
+			DoseResponseSummary = ((DoseResponseFits.Count == 0) ? "No WV response columns were available for dose-response fitting." : $"Fit {successfulFitCount:N0} / {DoseResponseFits.Count:N0} response column(s) using {DoseResponseDoseColumn}; ranked by quality score and R2.");
+			SetStep("Dose response", (successfulFitCount > 0) ? WorkflowStepState.Done : WorkflowStepState.Warning, (successfulFitCount > 0) ? "Fit" : "No fit");
+			StatusMessage = ((successfulFitCount > 0) ? $"Dose-response fitting complete: {successfulFitCount:N0} successful curve(s)." : "Dose-response fitting finished without a successful curve.");
 		}
 		catch (Exception ex)
 		{
@@ -280,7 +279,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 					NumberOfThreads = Math.Max(1, Environment.ProcessorCount - 1),
 					GroupColumns = groupColumns,
 					UseCellObjectHoldout = PredictionUsesEffectiveCellObjectHoldout,
-					OutcomeScopeColumn = (EffectivePredictionAnnotationScope == null) ? string.Empty : "ImageCheckScope",
+					OutcomeScopeColumn = (EffectivePredictionAnnotationScope == null) ? string.Empty : ImageCheckScopeColumnName,
 					OutcomeScopeValue = (EffectivePredictionAnnotationScope ?? string.Empty),
 					FeatureSelection = BuildCurrentPredictionFeatureSelectionContract(),
 					ClassSelection = classSelection,
@@ -316,23 +315,23 @@ public sealed partial class MainWindowViewModel : ObservableObject
 				NumberOfThreads = Math.Max(1, Environment.ProcessorCount - 1),
 				GroupColumns = groupColumns,
 				UseCellObjectHoldout = PredictionUsesEffectiveCellObjectHoldout,
-				OutcomeScopeColumn = (EffectivePredictionAnnotationScope == null) ? string.Empty : "ImageCheckScope",
+				OutcomeScopeColumn = (EffectivePredictionAnnotationScope == null) ? string.Empty : ImageCheckScopeColumnName,
 				OutcomeScopeValue = (EffectivePredictionAnnotationScope ?? string.Empty),
 				FeatureSelection = BuildCurrentPredictionFeatureSelectionContract(),
 				ClassSelection = classSelection,
 				Normalization = normalization
 			};
-			LogisticRegressionTrainingResult result2 = await Task.Run(() => _logisticRegressionOnnxService.TrainAndSave(table, PredictionClassColumn, features, modelPath, options, progress)).ConfigureAwait(continueOnCapturedContext: true);
-			PredictionModelPath = result2.ModelPath;
-			PredictionModelMetadataPath = result2.MetadataPath;
-			PredictionModelSummary = BuildLoadedModelSummary(result2.Metadata, result2.ModelPath, result2.MetadataPath, "Trained");
-			LogisticRegressionApplicationResult application2 = await Task.Run(() => _logisticRegressionOnnxService.Apply(table, result2.ModelPath, result2.MetadataPath)).ConfigureAwait(continueOnCapturedContext: true);
-			ApplyPredictionResult(result2.Evaluation);
-			ApplyPredictionScoreOnlySummaries(application2.ScoreOnlyClassSummaries);
+			LogisticRegressionTrainingResult logisticResult = await Task.Run(() => _logisticRegressionOnnxService.TrainAndSave(table, PredictionClassColumn, features, modelPath, options, progress)).ConfigureAwait(continueOnCapturedContext: true);
+			PredictionModelPath = logisticResult.ModelPath;
+			PredictionModelMetadataPath = logisticResult.MetadataPath;
+			PredictionModelSummary = BuildLoadedModelSummary(logisticResult.Metadata, logisticResult.ModelPath, logisticResult.MetadataPath, "Trained");
+			LogisticRegressionApplicationResult logisticApplication = await Task.Run(() => _logisticRegressionOnnxService.Apply(table, logisticResult.ModelPath, logisticResult.MetadataPath)).ConfigureAwait(continueOnCapturedContext: true);
+			ApplyPredictionResult(logisticResult.Evaluation);
+			ApplyPredictionScoreOnlySummaries(logisticApplication.ScoreOnlyClassSummaries);
 			PredictionTrainingProgress = 1.0;
 			PredictionTrainingStatus = "Complete: model saved to " + PredictionModelPath;
 			PredictionTrainingElapsed = "Completed in " + FormatElapsed(stopwatch.Elapsed);
-			PredictionSummary = $"Trained and loaded {GetPredictionModelDisplayName(family)} in {FormatElapsed(stopwatch.Elapsed)}. Grouped validation accuracy {result2.Evaluation.Accuracy:P1}, macro F1 {result2.Evaluation.MacroF1:P1}; {result2.Metadata.TrainingRowCount:N0} final training rows. {application2.ScoreOnlyClassSummaries.Sum((PredictionScoreOnlyClassSummary summary) => summary.RowCount):N0} score-only control rows were scored.";
+			PredictionSummary = $"Trained and loaded {GetPredictionModelDisplayName(family)} in {FormatElapsed(stopwatch.Elapsed)}. Grouped validation accuracy {logisticResult.Evaluation.Accuracy:P1}, macro F1 {logisticResult.Evaluation.MacroF1:P1}; {logisticResult.Metadata.TrainingRowCount:N0} final training rows. {logisticApplication.ScoreOnlyClassSummaries.Sum((PredictionScoreOnlyClassSummary summary) => summary.RowCount):N0} score-only control rows were scored.";
 			SetStep("Prediction", WorkflowStepState.Done, "Model trained");
 			StatusMessage = GetPredictionModelDisplayName(family) + " training completed.";
 		}
@@ -422,13 +421,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
 			}
 			else
 			{
-				LogisticRegressionModelMetadata metadata2 = await Task.Run(() => _logisticRegressionOnnxService.LoadMetadata(PredictionModelPath, normalizedMetadataPath)).ConfigureAwait(continueOnCapturedContext: true);
+				LogisticRegressionModelMetadata onnxMetadata = await Task.Run(() => _logisticRegressionOnnxService.LoadMetadata(PredictionModelPath, normalizedMetadataPath)).ConfigureAwait(continueOnCapturedContext: true);
 				// For non-XGBoost files the family is refined from the metadata, since the model
 				// path alone does not settle it.
-				family = GetOnnxModelFamily(metadata2);
-				ApplyLoadedModelContract(family, metadata2.ClassColumn, metadata2.FeatureColumns, metadata2.FeatureSelection, metadata2.ClassSelection, metadata2.Normalization, metadata2.GroupColumns, metadata2.TestFraction, metadata2.UseCellObjectHoldout, metadata2.OutcomeScopeColumn, metadata2.OutcomeScopeValue, metadata2.ClassLabels, normalizedMetadataPath, BuildLoadedModelSummary(metadata2, PredictionModelPath, normalizedMetadataPath, "Loaded"));
+				family = GetOnnxModelFamily(onnxMetadata);
+				ApplyLoadedModelContract(family, onnxMetadata.ClassColumn, onnxMetadata.FeatureColumns, onnxMetadata.FeatureSelection, onnxMetadata.ClassSelection, onnxMetadata.Normalization, onnxMetadata.GroupColumns, onnxMetadata.TestFraction, onnxMetadata.UseCellObjectHoldout, onnxMetadata.OutcomeScopeColumn, onnxMetadata.OutcomeScopeValue, onnxMetadata.ClassLabels, normalizedMetadataPath, BuildLoadedModelSummary(onnxMetadata, PredictionModelPath, normalizedMetadataPath, "Loaded"));
 				fullTable = await LoadFullCellTableForPredictionAsync().ConfigureAwait(continueOnCapturedContext: true);
-				table = BuildPredictionTrainingTable(fullTable, metadata2.ClassColumn);
+				table = BuildPredictionTrainingTable(fullTable, onnxMetadata.ClassColumn);
 				LogisticRegressionApplicationResult result = await Task.Run(() => _logisticRegressionOnnxService.Apply(table, PredictionModelPath, PredictionModelMetadataPath)).ConfigureAwait(continueOnCapturedContext: true);
 				ApplyLoadedPredictionResult(result);
 			}
@@ -494,7 +493,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 		ApplyPredictionScoreOnlySummaries(result.ScoreOnlyClassSummaries);
 		// Lists at most 8 classes, by count descending with ties broken by ordinal key. For
 		// example, {B:5, A:5, C:9} gives "C 9, A 5, B 5".
-		string predictedClassSummary = string.Join(", ", Enumerable.Select(Enumerable.Take<System.Collections.Generic.KeyValuePair<string, int>>(Enumerable.ThenBy<System.Collections.Generic.KeyValuePair<string, int>, string>(Enumerable.OrderByDescending<System.Collections.Generic.KeyValuePair<string, int>, int>((IEnumerable<System.Collections.Generic.KeyValuePair<string, int>>)result.PredictionCounts, (System.Collections.Generic.KeyValuePair<string, int> item) => item.Value), (System.Collections.Generic.KeyValuePair<string, int> item) => item.Key, (IComparer<string>)StringComparer.Ordinal), 8), (System.Collections.Generic.KeyValuePair<string, int> item) => (string)$"{item.Key} {item.Value:N0}"));
+		string predictedClassSummary = string.Join(", ", Enumerable.Select(Enumerable.Take<System.Collections.Generic.KeyValuePair<string, int>>(Enumerable.ThenBy<System.Collections.Generic.KeyValuePair<string, int>, string>(Enumerable.OrderByDescending<System.Collections.Generic.KeyValuePair<string, int>, int>(result.PredictionCounts, (System.Collections.Generic.KeyValuePair<string, int> item) => item.Value), (System.Collections.Generic.KeyValuePair<string, int> item) => item.Key, StringComparer.Ordinal), 8), (System.Collections.Generic.KeyValuePair<string, int> item) => $"{item.Key} {item.Value:N0}"));
 		string metricSummary = FormatLoadedModelMetrics(result.Evaluation);
 		string modelDisplayName = GetPredictionModelDisplayName(GetPredictionModelFamily(PredictionModelPath));
 		string scoreOnlySummary = FormatScoreOnlySummaries(result.ScoreOnlyClassSummaries);

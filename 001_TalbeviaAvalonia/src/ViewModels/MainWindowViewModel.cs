@@ -104,7 +104,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private string _densityMinimumCellCount = "100";
     private string _densityMaximumCellCount = "400";
     private string _densitySummary = "Density QC labels are waiting for spatial data.";
-    private string _selectedPreviewPlate = "All plates";
+    private string _selectedPreviewPlate = AllPreviewPlatesOption;
     private string _markerName = string.Empty;
     private string _thresholdSourceColumn = string.Empty;
     private string _thresholdValue = DefaultThresholdValue;
