@@ -78,7 +78,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // recipe gets the default effective annotation.
             PredictionAnnotationScope = string.Equals(resolved.Recipe.OutcomeScopeColumn, ImageCheckScopeColumnName, StringComparison.OrdinalIgnoreCase)
                 ? resolved.Recipe.OutcomeScopeValue
-                : "Effective annotation (ImageCheck precedence)";
+                : EffectivePredictionAnnotationOption;
             PredictionClassColumn = resolved.ClassColumn;
             PredictionFeatureColumns = string.Join(Environment.NewLine, resolved.FeatureColumns);
             ApplyPredictionHoldoutContract(resolved.GroupColumns, resolved.Recipe.HoldoutFraction, invalidateFeatureSelection: true,

@@ -70,12 +70,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
         SelectTopDoseResponseFeatures(DefaultDoseResponseSelectedFeatureCount);
     }
 
-    private void ShowPositiveClassProbabilities()
+    private void ShowProbabilityDensity()
     {
         PredictionProbabilityDisplayMode = ClassificationProbabilityDisplayMode.Density;
     }
 
-    private void ShowMicroAveragedProbabilities()
+    private void ShowCumulativeProbabilities()
     {
         PredictionProbabilityDisplayMode = ClassificationProbabilityDisplayMode.Cumulative;
     }
@@ -371,17 +371,17 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     private static readonly string[] FigureDeckChartKeys =
     [
-        "health-scatter",
-        "health-gate-scatter",
-        "population-scatter",
-        "population-fractions",
-        "density-distribution",
-        "density-heatmap",
-        "density-bars",
-        "threshold-cph",
-        "threshold-bars",
-        "threshold-plate",
-        "dose-response-curve"
+        HealthScatterChartKey,
+        HealthGateScatterChartKey,
+        PopulationScatterChartKey,
+        PopulationFractionsChartKey,
+        DensityDistributionChartKey,
+        DensityHeatmapChartKey,
+        DensityBarsChartKey,
+        ThresholdCphChartKey,
+        ThresholdBarsChartKey,
+        ThresholdPlateChartKey,
+        DoseResponseCurveChartKey
     ];
 
     /// <summary>

@@ -123,7 +123,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         else
         {
             PredictionAnnotationScope =
-                "Effective annotation (ImageCheck precedence)";
+                EffectivePredictionAnnotationOption;
         }
 
         PredictionClassColumn = classColumn;

@@ -467,7 +467,7 @@ public sealed partial class MainWindowViewModel
         // The effective scope is always offered and always listed first.
         List<string> availableScopes =
         [
-            "Effective annotation (ImageCheck precedence)"
+            EffectivePredictionAnnotationOption
         ];
         // A scope is listed when its dedicated column has usable values or when the scope column
         // names it. Scope-column values that match no known scope are collected but never listed.
@@ -529,14 +529,14 @@ public sealed partial class MainWindowViewModel
     private string NormalizePredictionAnnotationScope(string? scope)
     {
         if (string.IsNullOrWhiteSpace(scope) ||
-            string.Equals(scope, "Effective annotation (ImageCheck precedence)", StringComparison.OrdinalIgnoreCase))
+            string.Equals(scope, EffectivePredictionAnnotationOption, StringComparison.OrdinalIgnoreCase))
         {
-            return "Effective annotation (ImageCheck precedence)";
+            return EffectivePredictionAnnotationOption;
         }
 
         return PredictionAnnotationScopeOptions.FirstOrDefault(
                    option => string.Equals(option, scope.Trim(), StringComparison.OrdinalIgnoreCase)) ??
-               "Effective annotation (ImageCheck precedence)";
+               EffectivePredictionAnnotationOption;
     }
 
     private void NotifyPredictionAnnotationScopeStateChanged()
@@ -580,7 +580,7 @@ public sealed partial class MainWindowViewModel
             ? null
             : !string.Equals(
                 PredictionAnnotationScope,
-                "Effective annotation (ImageCheck precedence)",
+                EffectivePredictionAnnotationOption,
                 StringComparison.OrdinalIgnoreCase)
                 ? PredictionAnnotationScope
                 : null;
@@ -739,5 +739,5 @@ public sealed partial class MainWindowViewModel
     /// </summary>
     private static bool IsMissingAnnotationValue(string? value) =>
         string.IsNullOrWhiteSpace(value) ||
-        string.Equals(value.Trim(), "-", StringComparison.Ordinal);
+        string.Equals(value.Trim(), AnnotationMissingValue, StringComparison.Ordinal);
 }
