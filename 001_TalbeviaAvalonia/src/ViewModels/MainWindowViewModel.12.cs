@@ -291,7 +291,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var rowCount = table.RowCount;
         var primary = BuildPrimaryHealthGateMembership(table);
         var primaryCount = CountMembership(primary);
-        var incluedAfterSteps = primary;
+        var includedAfterSteps = primary;
         var includedCount = primaryCount;
         var rowsBeforeSteps = new List<bool[]>(HealthGateSteps.Count);
         var enabledGateNumbers = new List<int>();
@@ -304,7 +304,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // RowsBeforeSteps stays aligned with HealthGateSteps indices. Each enabled step
             // allocates a fresh array instead of editing this one, so the recorded entries never
             // change afterwards.
-            rowsBeforeSteps.Add(incluedAfterSteps);
+            rowsBeforeSteps.Add(includedAfterSteps);
             step.SetSequenceContext(i + 1, BuildHealthGateStepSequenceSourceLabel(enabledGateNumbers));
             if (!step.IsEnabled)
             {
@@ -336,7 +336,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
             for (var rowIndex = 0; rowIndex < rowCount; rowIndex++)
             {
-                if (!incluedAfterSteps[rowIndex])
+                if (!includedAfterSteps[rowIndex])
                 {
                     continue;
                 }
@@ -373,7 +373,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
 
             step.SetPreview(passCount, totalCount, missingCount);
-            incluedAfterSteps = nextMembership;
+            includedAfterSteps = nextMembership;
             includedCount = passCount;
             enabledGateNumbers.Add(i + 1);
         }
@@ -382,7 +382,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         _healthGatePreviewSnapshot = new HealthGatePreviewSnapshot(
             table,
             primary,
-            incluedAfterSteps,
+            includedAfterSteps,
             rowsBeforeSteps,
             primaryCount,
             passCountFinal);

@@ -326,7 +326,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // is later applied.
         var results = await Task.WhenAll(tasks).ConfigureAwait(true);
         var parallelElapsed = setClock.Elapsed;
-        var concatenateClock = Stopwatch.StartNew();
+        var stageClock = Stopwatch.StartNew();
         var tables = new AnalysisTable[results.Length];
         for (var i = 0; i < results.Length; i++)
         {
@@ -334,17 +334,17 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
 
         var table = AnalysisTable.Concatenate(tables);
-        var concatenateElapsed = concatenateClock.Elapsed;
-        concatenateClock.Restart();
+        var concatenateElapsed = stageClock.Elapsed;
+        stageClock.Restart();
         // Tables can together return more rows than the effective limit. Any excess is cut back by
         // random sampling, not by truncating the later tables.
         if (effectiveLimit > 0 && table.RowCount > effectiveLimit)
         {
-            var schema = FeatureTableSchemaInferer.Infer(table.Columns);
-            table = BuildRandomPreviewTable(table, schema, effectiveLimit);
+            var featureColumns = FeatureTableSchemaInferer.Infer(table.Columns);
+            table = BuildRandomPreviewTable(table, featureColumns, effectiveLimit);
         }
-        var sampleElapsed = concatenateClock.Elapsed;
-        concatenateClock.Restart();
+        var sampleElapsed = stageClock.Elapsed;
+        stageClock.Restart();
 
         var hasDeferredRows = false;
         var allCacheHits = true;
@@ -389,7 +389,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             SampledRowCount = table.RowCount,
             Warnings = [.. warnings.Keys]
         };
-        var combineElapsed = concatenateClock.Elapsed;
+        var combineElapsed = stageClock.Elapsed;
         System.Diagnostics.Trace.WriteLine(
             $"[Talbevia Inspect Load Set] parallel loads {parallelElapsed.TotalMilliseconds:0.0} ms; " +
             $"concatenate {concatenateElapsed.TotalMilliseconds:0.0} ms; " +

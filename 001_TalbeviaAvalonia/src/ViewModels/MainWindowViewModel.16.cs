@@ -451,7 +451,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var hasMetadata = _metadataTable is not null;
         // This means the run is allowed, not that it has happened. It needs a feature file, an
         // output folder and no blocking configuration error.
-        var hasAnalysisRun = hasFeatureFile && !string.IsNullOrWhiteSpace(OutputFolderPath) && !HasBlockingConfigurationError();
+        var isRunAllowed = hasFeatureFile && !string.IsNullOrWhiteSpace(OutputFolderPath) && !HasBlockingConfigurationError();
         var reason = hasFeatureFile ? "Inspect the feature table first." : "Choose a valid feature table first.";
 
         SetNavigationEnabled("Import", true);
@@ -469,7 +469,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         SetNavigationEnabled("Dose response", IsAggregationCurrent, HasAggregationResult ? "The aggregate is stale; prepare and recreate it before dose-response fitting." : "Create an aggregated dataset first.");
         SetNavigationEnabled("Prediction", hasInspection && hasMetadata, hasInspection ? "Load a plate map with class metadata first." : reason);
         SetNavigationEnabled("Settings", true);
-        SetNavigationEnabled("Export", hasInspection && hasAnalysisRun, hasInspection
+        SetNavigationEnabled("Export", hasInspection && isRunAllowed, hasInspection
             ? !string.IsNullOrWhiteSpace(OutputFolderPath) ? GetBlockingConfigurationError() ?? "Resolve invalid workflow settings first." : "Choose an output folder first."
             : reason);
 

@@ -684,7 +684,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
                 var xValue = xValues[rowIndex];
                 var yValue = yValues[rowIndex];
-                var site = featureColumns.ReadWell(rowIndex);
+                var well = featureColumns.ReadWell(rowIndex);
                 var field = featureColumns.ReadFov(rowIndex);
                 var imageReference = TryReadImageReference(sampleTable, rowIndex, imageReferenceColumn);
 
@@ -693,9 +693,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     yValue,
                     false,
                     imageReference,
-                    site,
+                    well,
                     field,
-                    BuildScatterPointLabel(site, field, imageReference));
+                    BuildScatterPointLabel(well, field, imageReference));
             },
             GatePlotPoints);
 

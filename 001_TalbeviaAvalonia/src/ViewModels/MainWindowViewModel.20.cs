@@ -835,7 +835,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             return new PopulationPreviewAssignment("Ungated", false);
         }
 
-        var includedByPrimaryGate = false;
+        var matchedAnySource = false;
         var debrisLabel = "Debris";
         var healthyLabel = "Healthy";
         var selectedLabel = string.Empty;
@@ -845,7 +845,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             var gate = compiledGate.ViewModel;
             var matchesSource = IsPopulationSourceMatch(rowIndex, gate.SourceKey);
-            includedByPrimaryGate |= matchesSource;
+            matchedAnySource |= matchesSource;
             if (matchesSource)
             {
                 var source = ResolvePopulationGateSource(gate.SourceKey);
@@ -867,7 +867,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         // A row that matched some gate's source but no gate is "Healthy". A row outside every
         // source gets the outside label.
-        return new PopulationPreviewAssignment(includedByPrimaryGate ? healthyLabel : debrisLabel, false);
+        return new PopulationPreviewAssignment(matchedAnySource ? healthyLabel : debrisLabel, false);
     }
 
     private Dictionary<string, Color> BuildPopulationColors(IReadOnlyList<PopulationGateViewModel> gates)

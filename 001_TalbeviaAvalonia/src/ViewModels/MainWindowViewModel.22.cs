@@ -83,7 +83,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             .ThenBy(item => item.Index)
             .Select(item => item.Gate))
         {
-            var vm = new PopulationGateViewModel(
+            var gateViewModel = new PopulationGateViewModel(
                 gate.Name,
                 gate.ColorHex,
                 ResolvePopulationGateSourceKey(gate),
@@ -96,7 +96,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 gate.Shape,
                 gate.UseLog10,
                 gate.PolygonPoints);
-            AddPopulationGate(vm);
+            AddPopulationGate(gateViewModel);
         }
         _hasRememberedPopulationGates = settings.PopulationGates.Count > 0;
 
@@ -353,16 +353,16 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         // NaN and infinite values are dropped before counting. Fewer than two finite values score
         // 0.
-        var array = values.Where(value => !double.IsNaN(value) && !double.IsInfinity(value)).ToArray();
-        if (array.Length < 2)
+        var finiteValues = values.Where(value => !double.IsNaN(value) && !double.IsInfinity(value)).ToArray();
+        if (finiteValues.Length < 2)
         {
             return 0;
         }
 
-        var mean = array.Average();
+        var mean = finiteValues.Average();
         // Sample variance (n - 1), compressed by log10(variance + 1). For 1 and 3 the variance is
         // 2 and the score is log10(3), about 0.48.
-        var variance = array.Sum(value => Math.Pow(value - mean, 2)) / (array.Length - 1);
+        var variance = finiteValues.Sum(value => Math.Pow(value - mean, 2)) / (finiteValues.Length - 1);
         return variance <= 0 ? 0 : Math.Log10(variance + 1);
     }
 

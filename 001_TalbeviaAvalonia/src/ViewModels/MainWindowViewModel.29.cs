@@ -21,28 +21,28 @@ namespace Talbevia.Avalonia.ViewModels
             /// Well and Class start empty and Source starts as "manual", so an entry read back from
             /// JSON without those fields keeps these values.
             /// </summary>
-            private string aaw, aax, aay;
+            private string _well, _class, _source;
 
             public PlateMapMemoryManualClass()
             {
-                aaw = string.Empty;
-                aax = string.Empty;
-                aay = "manual";
+                _well = string.Empty;
+                _class = string.Empty;
+                _source = "manual";
             }
             public string Well
             {
-                get => aaw;
-                init => aaw = value;
+                get => _well;
+                init => _well = value;
             }
             public string Class
             {
-                get => aax;
-                init => aax = value;
+                get => _class;
+                init => _class = value;
             }
             public string Source
             {
-                get => aay;
-                init => aay = value;
+                get => _source;
+                init => _source = value;
             }
         }
         private readonly record struct SvgRect(double Left, double Top, double Width, double Height)

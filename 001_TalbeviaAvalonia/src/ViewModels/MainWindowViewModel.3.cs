@@ -513,9 +513,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
             // The marker uses the same padded range as the paths, so it lines up with them. It is
             // drawn only when the threshold value can be transformed onto this axis.
-            if (TryTransformThresholdValue(ThresholdValueNumber, out var thresholdX))
+            if (TryTransformThresholdValue(ThresholdValueNumber, out var transformedThreshold))
             {
-                var markerX = rect.Left + (thresholdX - xMinimum) / (xMaximum - xMinimum) * rect.Width;
+                var markerX = rect.Left + (transformedThreshold - xMinimum) / (xMaximum - xMinimum) * rect.Width;
                 builder.AppendLine(FormattableString.Invariant($"<line x1=\"{markerX:0.##}\" y1=\"{rect.Top}\" x2=\"{markerX:0.##}\" y2=\"{rect.Bottom}\" stroke=\"#E3B84F\" stroke-width=\"2\"/>"));
                 builder.AppendLine(FormattableString.Invariant($"<text x=\"{markerX + 4:0.##}\" y=\"{rect.Top + 18:0.##}\" fill=\"#F3F5F7\" font-family=\"Inter, Arial\" font-size=\"11\">{Xml(ThresholdValue)}</text>"));
             }

@@ -147,11 +147,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             DrawBmpCphCurve(canvas, renderSeries.Values, plot, minimum, maximum, renderSeries.Color);
         }
-        if (TryTransformThresholdValue(ThresholdValueNumber, out double thresholdTx))
+        if (TryTransformThresholdValue(ThresholdValueNumber, out double transformedThreshold))
         {
             // The threshold goes through the same transform and the same padded minimum and
             // maximum as the curves, so the vertical line lines up with them.
-            int thresholdX = plot.Left + (int)Math.Round((thresholdTx - minimum) / (maximum - minimum) * plot.Width);
+            int thresholdX = plot.Left + (int)Math.Round((transformedThreshold - minimum) / (maximum - minimum) * plot.Width);
             canvas.DrawLine(thresholdX, plot.Top, thresholdX, plot.Bottom, Color.Parse("#E3B84F"));
         }
         return canvas;

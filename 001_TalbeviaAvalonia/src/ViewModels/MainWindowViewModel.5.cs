@@ -196,10 +196,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         PopulationGateShape activeGateShape,
         IReadOnlyList<PopulationGatePoint> activePolygonPoints)
     {
-        var canvas = new PixelRect(70, 90, 1080, 540);
+        var plot = new PixelRect(70, 90, 1080, 540);
         var image = new BmpCanvas(1200, 720, Color.Parse("#1F252B"));
-        image.DrawRectangle(canvas, Color.Parse("#303942"));
-        image.DrawRectangleOutline(canvas, Color.Parse("#D6DCE3"));
+        image.DrawRectangle(plot, Color.Parse("#303942"));
+        image.DrawRectangleOutline(plot, Color.Parse("#D6DCE3"));
 
         // Points that cannot be shown on the current scale are dropped rather than clamped.
         var transformed = sourcePoints
@@ -214,7 +214,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var bmpStride = Math.Max(1, transformed.Length / 12000);
         foreach (var point in transformed.Where((_, index) => index % bmpStride == 0))
         {
-            var pixel = ToPixelPoint(point.Point.X, point.Point.Y, canvas, bounds);
+            var pixel = ToPixelPoint(point.Point.X, point.Point.Y, plot, bounds);
             image.DrawCircle(pixel.X, pixel.Y, 2, TryParseColor(FirstNonBlank(point.Source.ColorHex, "#64A7FF"), Color.Parse("#64A7FF")));
         }
 
@@ -222,11 +222,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // so a gate drawn in one scale can be placed in the other.
         foreach (var overlay in overlays.Where(overlay => overlay.IsVisible).Take(12))
         {
-            DrawBmpGate(image, overlay.ColorHex, overlay.Shape, overlay.PolygonPoints, overlay.XMinimum, overlay.XMaximum, overlay.YMinimum, overlay.YMaximum, overlay.UseLog10, useLog10, canvas, bounds);
+            DrawBmpGate(image, overlay.ColorHex, overlay.Shape, overlay.PolygonPoints, overlay.XMinimum, overlay.XMaximum, overlay.YMinimum, overlay.YMaximum, overlay.UseLog10, useLog10, plot, bounds);
         }
 
         // The active gate is drawn after the saved overlays, so it sits on top.
-        DrawBmpGate(image, "#62C7B4", activeGateShape, activePolygonPoints, gateXMinimum, gateXMaximum, gateYMinimum, gateYMaximum, useLog10, useLog10, canvas, bounds);
+        DrawBmpGate(image, "#62C7B4", activeGateShape, activePolygonPoints, gateXMinimum, gateXMaximum, gateYMinimum, gateYMaximum, useLog10, useLog10, plot, bounds);
         return image;
     }
 

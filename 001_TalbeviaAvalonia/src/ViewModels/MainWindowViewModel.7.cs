@@ -825,10 +825,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     // Whether the scheme still carries a generated name is tested before its
                     // wavelength is overwritten, since the auto-name test compares against the old
                     // wavelength. Names the user typed are kept.
-                    var defaultScheme = IsDefaultThresholdSchemeName(SelectedThresholdScheme.Name) ||
+                    var hasGeneratedName = IsDefaultThresholdSchemeName(SelectedThresholdScheme.Name) ||
                         IsAutoThresholdSchemeNameForWavelength(SelectedThresholdScheme.Name, SelectedThresholdScheme.Wavelength);
                     SelectedThresholdScheme.Wavelength = value;
-                    if (defaultScheme)
+                    if (hasGeneratedName)
                     {
                         // BuildUniqueThresholdSchemeName is given the scheme itself, so its own
                         // current name is not counted as a clash.

@@ -432,11 +432,11 @@ public sealed partial class MainWindowViewModel
             // Colours cycle through the palette by series index across all panels.
             var color = GroupPalette[seriesIndex % GroupPalette.Length];
             var values = series.RowIndices.Select(rowIndex => previewValues[rowIndex]).ToArray();
-            var positiveValues = values.Count(thresholdDefinition.IsPositive);
+            var seriesPositiveCount = values.Count(thresholdDefinition.IsPositive);
             // The panel label is prefixed only when there is more than one panel.
             var name = multiplePanels ? $"{panel.Label} | {series.Label}" : series.Label;
             cphSeries[seriesIndex] = new ThresholdCphSeriesViewModel(name, values, color);
-            groupBars[seriesIndex] = new ThresholdGroupBarViewModel(name, values.Length, positiveValues, color);
+            groupBars[seriesIndex] = new ThresholdGroupBarViewModel(name, values.Length, seriesPositiveCount, color);
         }
 
         var facetColors = BuildSeriesColors(layout.SeriesLabels);
