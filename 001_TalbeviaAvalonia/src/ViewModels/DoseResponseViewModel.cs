@@ -91,9 +91,8 @@ public sealed class DoseResponseFitResultViewModel
         var number = value.Value;
         // Scientific notation is used for magnitudes of at least 100000 or nonzero below 0.001. So
         // 123456 gives "1.235e5", 0.00025 gives "2.5e-4", 12.3456 gives "12.346" and 0 gives "0".
-        var formatted = Math.Abs(number) >= 100000 || (Math.Abs(number) is > 0 and < 0.001)
+        return Math.Abs(number) >= 100000 || (Math.Abs(number) is > 0 and < 0.001)
             ? number.ToString("0.###e0", CultureInfo.InvariantCulture)
             : number.ToString("0.###", CultureInfo.InvariantCulture);
-        return formatted;
     }
 }

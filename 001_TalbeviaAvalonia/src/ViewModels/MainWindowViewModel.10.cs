@@ -169,8 +169,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // Otherwise a fixed template is returned.
         if (CanSavePredictionRecipe)
         {
-            var current = BuildCurrentPredictionRecipe();
-            return current with { Name = $"{GetPredictionModelDisplayName(family)} example from the current Prediction setup" };
+            return BuildCurrentPredictionRecipe() with { Name = $"{GetPredictionModelDisplayName(family)} example from the current Prediction setup" };
         }
 
         return new PredictionRecipe

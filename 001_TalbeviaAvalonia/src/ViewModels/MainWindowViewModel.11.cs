@@ -784,8 +784,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private static string ResolveAvailableHealthColumn(
         IReadOnlyList<string> columns, string configuredColumn, string inferredColumn)
     {
-        string configured = FindColumn(columns, configuredColumn);
-        return FirstNonBlank(configured, FindColumn(columns, inferredColumn));
+        return FirstNonBlank(FindColumn(columns, configuredColumn), FindColumn(columns, inferredColumn));
     }
 
     /// <summary>

@@ -378,21 +378,20 @@ public sealed partial class MainWindowViewModel : ObservableObject
             enabledGateNumbers.Add(i + 1);
         }
 
-        var passCountFinal = includedCount;
         _healthGatePreviewSnapshot = new HealthGatePreviewSnapshot(
             table,
             primary,
             includedAfterSteps,
             rowsBeforeSteps,
             primaryCount,
-            passCountFinal);
+            includedCount);
 
         // The final fraction is over all sampled rows, not over the primary gate. With the numbers
         // above that is 600 / 1000 = 60.0%.
-        var fraction = rowCount == 0 ? 0 : (double)passCountFinal / rowCount;
+        var fraction = rowCount == 0 ? 0 : (double)includedCount / rowCount;
         HealthGateSummary = enabledStepCount == 0
             ? $"{primaryCount:N0} / {rowCount:N0} sampled cells pass the scatter gate ({(rowCount == 0 ? 0 : (double)primaryCount / rowCount):P1}). Add shape/intensity gates to narrow this further."
-            : $"{passCountFinal:N0} / {rowCount:N0} sampled cells pass the scatter gate plus {enabledStepCount:N0} additional Health gate(s) ({fraction:P1}).";
+            : $"{includedCount:N0} / {rowCount:N0} sampled cells pass the scatter gate plus {enabledStepCount:N0} additional Health gate(s) ({fraction:P1}).";
     }
 
     private bool[] BuildPrimaryHealthGateMembership(AnalysisTable table)

@@ -631,7 +631,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            var reason = ex;
             // No cancellation token is passed, so the failure report is always dispatched. The
             // owner check inside decides whether it shows.
             await RunOnUiThreadAsync(() =>
@@ -645,7 +644,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
                 _backgroundCellLoadCts = null;
                 IsCellDataLoading = false;
-                CellDataLoadStatus = "Exact FOV density load failed: " + reason.Message;
+                CellDataLoadStatus = "Exact FOV density load failed: " + ex.Message;
                 StatusMessage = CellDataLoadStatus;
                 SetStep("Density", WorkflowStepState.Error, "FOV density load failed");
             }, DispatcherPriority.Background);

@@ -261,10 +261,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
         const ulong offset = 14695981039346656037;
         const ulong prime = 1099511628211;
         var hash = offset;
-        var culture = CultureInfo.InvariantCulture;
         // Uppercasing with the invariant culture makes keys that differ only in case score the
         // same. This matches the case-insensitive grouping dictionary and the group sort.
-        var normalized = key.ToUpper(culture);
+        var normalized = key.ToUpper(CultureInfo.InvariantCulture);
         foreach (var c in normalized)
         {
             hash ^= c;

@@ -309,7 +309,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
         }
 
-        var palette = GroupPalette;
         var colorByValue = new Dictionary<string, global::Avalonia.Media.Color>(legendValues.Count, StringComparer.OrdinalIgnoreCase);
         var legend = new PlateMapLegendItemViewModel[legendValues.Count];
         var legendIndex = 0;
@@ -318,7 +317,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // Colours are assigned by sorted position and wrap around the palette. With 10
             // colours, the 12th value reuses the 2nd colour. Adding a new class that sorts earlier
             // shifts the colours of every value after it.
-            var color = palette[legendIndex % palette.Length];
+            var color = GroupPalette[legendIndex % GroupPalette.Length];
             colorByValue[value] = color;
             legend[legendIndex] = new PlateMapLegendItemViewModel(value, color);
             legendIndex++;

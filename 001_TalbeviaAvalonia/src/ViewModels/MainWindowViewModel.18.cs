@@ -599,10 +599,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
             values.Add(string.IsNullOrWhiteSpace(value) ? "(missing)" : value.Trim());
         }
 
-        var orderedValues = values.ToArray();
         ReplaceCollection(
             ThresholdPlotSubsetValueOptions,
-            orderedValues);
+            values.ToArray());
     }
 
     /// <summary>

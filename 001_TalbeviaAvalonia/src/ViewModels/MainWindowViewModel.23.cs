@@ -529,7 +529,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     private static string FormatShortVersion(string version)
     {
-        var match = System.Text.RegularExpressions.Regex.Matches(version, @"\d+(?:\.\d+){2,}").Cast<System.Text.RegularExpressions.Match>().LastOrDefault();
+        var match = System.Text.RegularExpressions.Regex.Matches(version, @"\d+(?:\.\d+){2,}").LastOrDefault();
         return match == null ? version.Trim() : match.Value;
     }
 

@@ -428,8 +428,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 				ApplyLoadedModelContract(family, onnxMetadata.ClassColumn, onnxMetadata.FeatureColumns, onnxMetadata.FeatureSelection, onnxMetadata.ClassSelection, onnxMetadata.Normalization, onnxMetadata.GroupColumns, onnxMetadata.TestFraction, onnxMetadata.UseCellObjectHoldout, onnxMetadata.OutcomeScopeColumn, onnxMetadata.OutcomeScopeValue, onnxMetadata.ClassLabels, normalizedMetadataPath, BuildLoadedModelSummary(onnxMetadata, PredictionModelPath, normalizedMetadataPath, "Loaded"));
 				fullTable = await LoadFullCellTableForPredictionAsync().ConfigureAwait(continueOnCapturedContext: true);
 				table = BuildPredictionTrainingTable(fullTable, onnxMetadata.ClassColumn);
-				LogisticRegressionApplicationResult result = await Task.Run(() => _logisticRegressionOnnxService.Apply(table, PredictionModelPath, PredictionModelMetadataPath)).ConfigureAwait(continueOnCapturedContext: true);
-				ApplyLoadedPredictionResult(result);
+				ApplyLoadedPredictionResult(await Task.Run(() => _logisticRegressionOnnxService.Apply(table, PredictionModelPath, PredictionModelMetadataPath)).ConfigureAwait(continueOnCapturedContext: true));
 			}
 		}
 		catch (Exception ex)
@@ -470,8 +469,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 			}
 			else
 			{
-				LogisticRegressionApplicationResult result = await Task.Run(() => _logisticRegressionOnnxService.Apply(table, PredictionModelPath, PredictionModelMetadataPath)).ConfigureAwait(continueOnCapturedContext: true);
-				ApplyLoadedPredictionResult(result);
+				ApplyLoadedPredictionResult(await Task.Run(() => _logisticRegressionOnnxService.Apply(table, PredictionModelPath, PredictionModelMetadataPath)).ConfigureAwait(continueOnCapturedContext: true));
 			}
 		}
 		catch (Exception ex)
