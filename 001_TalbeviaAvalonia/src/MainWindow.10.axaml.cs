@@ -9,10 +9,10 @@ public partial class MainWindow : Window
     /// <summary>
     /// Each use of this shared template builds a new panel with its own binding.
     /// </summary>
-    private static readonly FuncTemplate<Panel?> DensitySeriesItemsPanelTemplate = new(() =>
+    private static readonly FuncTemplate<Panel?> DensityWellItemsPanelTemplate = new(() =>
     {
         var panel = new UniformGrid();
-        // Columns follow ColumnCount on the nearest ItemsControl's data context.
+        // Columns follow DensityGridColumnCount on the nearest ItemsControl's data context.
         panel.Bind(UniformGrid.ColumnsProperty, new Binding("DataContext.DensityGridColumnCount")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)

@@ -15,7 +15,7 @@ public partial class MainWindow : Window
         static IBrush? FindBrush(string key) => Application.Current?.FindResource(key) as IBrush;
 
         /// <summary>
-        /// Each call builds a fresh tree, so one builder serves every item. Fill, ToolTip and Label
+        /// Each call builds a fresh tree, so one builder serves every item. FillBrush, StateLabel and CountLabel
         /// resolve against the item's DataContext at runtime, and a misspelt name fails silently.
         /// </summary>
         static Control BuildWellTile()

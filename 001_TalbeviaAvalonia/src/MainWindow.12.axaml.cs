@@ -35,12 +35,11 @@ public partial class MainWindow
         row.Children.Add(new TextBlock
         {
             [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("ClassLabel"),
-            [global::Avalonia.Controls.TextBlock.ForegroundProperty] = Theme("BrandTextBrush",
+            [global::Avalonia.Controls.TextBlock.ForegroundProperty] = ThemeBrush("BrandTextBrush",
                 Brushes.DeepSkyBlue),
             VerticalAlignment = VerticalAlignment.Center,
         }.SetGridColumn(0));
-        // Picking a class writes it back to Selected.SelectedClass. The label and the combo both
-        // go through Selected, so switching the selected state retargets both together.
+        // Picking a role writes it back to SelectedRole.
         row.Children.Add(new ComboBox
         {
             MinWidth = 170,
@@ -58,7 +57,7 @@ public partial class MainWindow
             TextTrimming = global::Avalonia.Media.TextTrimming.CharacterEllipsis,
             Margin = new global::Avalonia.Thickness(0, 2, 0, 2),
             [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding(),
-            [global::Avalonia.Controls.TextBlock.ForegroundProperty] = Theme("BrandTextBrush",
+            [global::Avalonia.Controls.TextBlock.ForegroundProperty] = ThemeBrush("BrandTextBrush",
                 Brushes.DeepSkyBlue),
         };
         return feature;
@@ -106,7 +105,7 @@ public partial class MainWindow
                         TextTrimming = global::Avalonia.Media.TextTrimming.CharacterEllipsis,
                         Margin = new global::Avalonia.Thickness(6, 0, 0, 0),
                         [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.Binding("ColumnName"),
-                        [global::Avalonia.Controls.TextBlock.ForegroundProperty] = Theme("BrandTextBrush",
+                        [global::Avalonia.Controls.TextBlock.ForegroundProperty] = ThemeBrush("BrandTextBrush",
                 Brushes.DeepSkyBlue),
                     }.SetGridColumn(1));
                 })),

@@ -7,7 +7,7 @@ namespace Talbevia.Avalonia;
 
 public partial class MainWindow : Window
 {
-    private Border BuildScoredFeatureRow()
+    private Border BuildClassMetricRow()
     {
         var row = new Border();
         row.Classes.Add("feature-row");
@@ -36,7 +36,7 @@ public partial class MainWindow : Window
         subtitle.FontSize = 11;
         texts.Children.Add(subtitle);
 
-        // P1 scales by 100 with one decimal, so a Score of 0.873 shows as "F1 87.3%". The percent
+        // P1 scales by 100 with one decimal, so an F1 of 0.873 shows as "F1 87.3%". The percent
         // layout follows the current culture.
         var score = CreateBoundText("F1", "BrandTextBrush", "F1 {0:P1}");
         Grid.SetColumn(score, 1);

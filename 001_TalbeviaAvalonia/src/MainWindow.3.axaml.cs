@@ -9,7 +9,7 @@ namespace Talbevia.Avalonia;
 
 public partial class MainWindow : Window
 {
-	private Control BuildItemTemplate()
+	private Control BuildNavigationItem()
 	{
 		// The star column takes the width the badge and value leave, so a long detail line trims
 		// with an ellipsis instead of pushing the value off the row.
@@ -81,7 +81,7 @@ public partial class MainWindow : Window
 		Grid.SetColumn(value, 2);
 		value.Bind(TextBlock.TextProperty, new Binding("StatusGlyph"));
 		value.Bind(TextBlock.ForegroundProperty, new Binding("IndicatorBrush"));
-		// Over the value, this tooltip shows Detail in place of the row's ToolTipText.
+		// Over the value, this tooltip shows Status in place of the row's Tooltip.
 		value.Bind(ToolTip.TipProperty, new Binding("Status"));
 		grid.Children.Add(value);
 

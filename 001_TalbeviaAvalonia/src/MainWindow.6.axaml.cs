@@ -13,7 +13,7 @@ namespace Talbevia.Avalonia;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Binding paths resolve against the row's DataContext at runtime, so renaming Label or Value
+    /// Binding paths resolve against the row's DataContext at runtime, so renaming Label or CountLabel
     /// on the item type is not caught by the compiler.
     /// </summary>
     private Control BuildFieldRow()

@@ -12,7 +12,7 @@ public partial class MainWindow
     /// </summary>
     private void ApplyItemTemplates()
     {
-        NavigationList.ItemTemplate = BuiltTemplate(BuildItemTemplate);
+        NavigationList.ItemTemplate = BuiltTemplate(BuildNavigationItem);
 
         // Legends of PlotLegendItemViewModel.
         foreach (var legend in new[] { HealthScatterLegendList, HealthGateScatterLegendList, PopulationScatterLegendList, DensityDistributionLegendList })
@@ -35,7 +35,7 @@ public partial class MainWindow
         AdvancedGatingList.ItemTemplate = BuiltTemplate(BuildLegendEntry);
 
         DensityWellList.ItemTemplate = BuiltTemplate(BuildWellTile);
-        DensityWellList.ItemsPanel = DensitySeriesItemsPanelTemplate;
+        DensityWellList.ItemsPanel = DensityWellItemsPanelTemplate;
         DensityBarFacetList.ItemTemplate = BuiltTemplate(BuildDensityGroup);
         DensityBarFacetList.ItemsPanel = new FuncTemplate<Panel?>(BuildTwoColumnPanel);
 
@@ -44,7 +44,7 @@ public partial class MainWindow
         PredictionClassRoleList.ItemTemplate = BuiltTemplate(BuildPredictionClassRow);
         PredictionFeatureGroupList.ItemTemplate = BuiltTemplate(BuildPredictionSelectionPanel);
         PredictionSelectedFeatureList.ItemTemplate = BuiltTemplate(BuildPredictionFeatureText);
-        PredictionClassMetricList.ItemTemplate = BuiltTemplate(BuildScoredFeatureRow);
+        PredictionClassMetricList.ItemTemplate = BuiltTemplate(BuildClassMetricRow);
     }
 
     /// <summary>
@@ -55,5 +55,5 @@ public partial class MainWindow
     /// <summary>
     /// An App brush by key, or the fallback when the key is missing.
     /// </summary>
-    private static new IBrush Theme(string key, IBrush fallback) => FindBrush(key) ?? fallback;
+    private static IBrush ThemeBrush(string key, IBrush fallback) => FindBrush(key) ?? fallback;
 }

@@ -68,11 +68,11 @@ public sealed class AnalysisWorkspacePlotPreviewControl : Control
         AnalysisWorkspacePlotPanel panel,
         Rect bounds)
     {
-        var border = new SolidColorBrush(Color.Parse("#303942"));
+        var panelFill = new SolidColorBrush(Color.Parse("#303942"));
         var pen = new Pen(new SolidColorBrush(Color.Parse("#62707B")));
         var muted = new SolidColorBrush(Color.Parse("#AAB4BE"));
         var white = new SolidColorBrush(Color.Parse("#F3F5F7"));
-        context.DrawRectangle(border, pen, bounds);
+        context.DrawRectangle(panelFill, pen, bounds);
         DrawText(context, panel.Label, new Point(bounds.Left + 8, bounds.Top + 5), white, 11);
         var hasSummary = !string.IsNullOrWhiteSpace(panel.StatisticalSummary);
         if (hasSummary)

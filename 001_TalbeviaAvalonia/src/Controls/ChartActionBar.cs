@@ -340,10 +340,10 @@ public sealed class ChartActionBar : UserControl
     {
         // Index 1 is directly after the count text, which the constructor always makes the first
         // child. Order in the panel is count, Fit, Props, toggle, then the export buttons and "?".
-        var isVisible = _panel.Children.Contains(_resetButton);
-        if (CanResetView && !isVisible)
+        var isInPanel = _panel.Children.Contains(_resetButton);
+        if (CanResetView && !isInPanel)
             _panel.Children.Insert(1, _resetButton);
-        else if (!CanResetView && isVisible)
+        else if (!CanResetView && isInPanel)
             _panel.Children.Remove(_resetButton);
     }
 
@@ -360,10 +360,10 @@ public sealed class ChartActionBar : UserControl
     private void UpdatePropertiesButton()
     {
         var hasContent = PropertiesContent != null;
-        var isVisible = _panel.Children.Contains(_propertiesButton);
+        var isInPanel = _panel.Children.Contains(_propertiesButton);
         if (!hasContent)
         {
-            if (isVisible)
+            if (isInPanel)
                 _panel.Children.Remove(_propertiesButton);
             // Hidden as well as removed, and any open popup is closed along with it.
             _propertiesButton.IsVisible = false;
@@ -377,7 +377,7 @@ public sealed class ChartActionBar : UserControl
         var targetIndex = _panel.Children.Contains(_resetButton)
             ? _panel.Children.IndexOf(_resetButton) + 1
             : _panel.Children.IndexOf(_countText) + 1;
-        if (!isVisible)
+        if (!isInPanel)
             _panel.Children.Insert(targetIndex, _propertiesButton);
         else if (_panel.Children.IndexOf(_propertiesButton) != targetIndex)
         {
@@ -398,10 +398,10 @@ public sealed class ChartActionBar : UserControl
         // The null check covers a null binding result despite the non-nullable type. An empty or
         // whitespace label removes the toggle.
         var label = ToggleLabel?.Trim() ?? string.Empty;
-        var isVisible = _panel.Children.Contains(_toggleButton);
+        var isInPanel = _panel.Children.Contains(_toggleButton);
         if (string.IsNullOrWhiteSpace(label))
         {
-            if (isVisible)
+            if (isInPanel)
                 _panel.Children.Remove(_toggleButton);
             return;
         }
@@ -420,7 +420,7 @@ public sealed class ChartActionBar : UserControl
             : _panel.Children.Contains(_resetButton)
                 ? _panel.Children.IndexOf(_resetButton) + 1
                 : _panel.Children.IndexOf(_countText) + 1;
-        if (!isVisible)
+        if (!isInPanel)
         {
             _panel.Children.Insert(targetIndex, _toggleButton);
         }

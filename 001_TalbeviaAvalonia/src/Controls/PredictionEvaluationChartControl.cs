@@ -195,7 +195,7 @@ public sealed class PredictionEvaluationChartControl : Control {
 
             for (var column = 0; column < labels.Length; column++) {
                 var count = ConfusionMatrix?.GetCount(labels[row], labels[column]) ?? 0;
-                // RowFraction shades each cell by its share of its actual-class row, and Counts
+                // RowPercent shades each cell by its share of its actual-class row, and Counts
                 // shades it relative to the largest cell. A row with no rows counted gets the base
                 // colour and "-" instead of NaN.
                 var value = ConfusionMode == ClassificationConfusionDisplayMode.RowPercent
@@ -293,13 +293,13 @@ public sealed class PredictionEvaluationChartControl : Control {
         // This has to be the same expression as the histogram axis maximum above, or the bars stop
         // lining up with the grid. The 0.01 floor avoids dividing by zero when every RowFraction
         // is 0.
-        var maximumCount = Math.Max(0.01, bins.Max(bin => bin.RowFraction) * 1.08);
+        var histogramMaximum = Math.Max(0.01, bins.Max(bin => bin.RowFraction) * 1.08);
         var barWidth = histogramArea.Width / bins.Length;
         // Every bin gets a slot, including empty ones (height 0), so a bar's position matches its
         // bin index. Each bar is inset 1 px per side and is at least 1 px wide.
         for (var index = 0; index < bins.Length; index++) {
             var bin = bins[index];
-            var height = bin.RowFraction / maximumCount * histogramArea.Height;
+            var height = bin.RowFraction / histogramMaximum * histogramArea.Height;
             var rect = new Rect(
                 histogramArea.Left + index * barWidth + 1,
                 histogramArea.Bottom - height,
