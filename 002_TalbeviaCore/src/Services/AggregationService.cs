@@ -344,8 +344,7 @@ public sealed class AggregationService
         {
             case AggregationOperation.Count:
             {
-                var count = group.RowIndices.Count;
-                return count.ToString(CultureInfo.InvariantCulture);
+                return group.RowIndices.Count.ToString(CultureInfo.InvariantCulture);
             }
             case AggregationOperation.FirstConstant:
                 // FirstConstant follows the same conflict policy as the retained metadata columns.
@@ -538,14 +537,14 @@ public sealed class AggregationService
     {
         // Names are trimmed, blanks are skipped, and case-insensitive duplicates keep their first
         // spelling and position.
-        var text = new OrderedDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+        var distinct = new OrderedDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
         foreach (var column in columns)
         {
             if (string.IsNullOrWhiteSpace(column)) continue;
             var trimmed = column.Trim();
-            text.TryAdd(trimmed, true);
+            distinct.TryAdd(trimmed, true);
         }
-        return text.Keys;
+        return distinct.Keys;
     }
 
     private static string BuildGroupKey(AnalysisTable table, int rowIndex, IReadOnlyList<string> columns)

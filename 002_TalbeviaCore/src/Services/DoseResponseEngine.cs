@@ -143,14 +143,14 @@ public sealed class DoseResponseEngine
             return qualityComparison;
         }
 
-        var observedRSquared =
+        var rightRSquared =
             right.RSquared ?? double.NegativeInfinity;
 
-        var expectedRSquared =
+        var leftRSquared =
             left.RSquared ?? double.NegativeInfinity;
 
         var rSquaredComparison =
-            observedRSquared.CompareTo(expectedRSquared);
+            rightRSquared.CompareTo(leftRSquared);
 
         if (rSquaredComparison != 0)
         {

@@ -386,19 +386,19 @@ public sealed class FeatureTableProfiler
         string? rowTextForWell = null;
         string? columnTextForWell = null;
         var wellSeen = false;
-        var maximumInterestingColumn = Math.Max(
+        var lastMappedColumnIndex = Math.Max(
             Math.Max(plateColumnIndex, wellColumnIndex),
             Math.Max(Math.Max(rowColumnIndex, columnColumnIndex), fieldColumnIndex));
-        ReadOnlySpan<char> remainder = line.AsSpan();
+        ReadOnlySpan<char> lineSpan = line.AsSpan();
         var currentIndex = 0;
         var start = 0;
         // Fields are scanned left to right only up to the highest mapped index, so wide feature
         // columns past the last metadata column are never sliced. If nothing is mapped, the
         // maximum is -1 and the loop does not run. Allowing start to equal the length lets a
         // trailing delimiter yield one final empty field.
-        while (currentIndex <= maximumInterestingColumn && start <= remainder.Length)
+        while (currentIndex <= lastMappedColumnIndex && start <= lineSpan.Length)
         {
-            var slice = remainder[start..];
+            var slice = lineSpan[start..];
             var delimiterOffset = slice.IndexOf(delimiter);
             // Values are trimmed, and empty ones are skipped entirely. An empty well cell
             // therefore leaves wellSeen false, and the row/column fallback can still apply.
@@ -414,8 +414,7 @@ public sealed class FeatureTableProfiler
                 // loaded paths.
                 if (currentIndex == wellColumnIndex)
                 {
-                    var well = value.ToString();
-                    wellLabels.Add(well);
+                    wellLabels.Add(value.ToString());
                     AddNormalizedWell(value, normalizedWells);
                     wellSeen = true;
                 }

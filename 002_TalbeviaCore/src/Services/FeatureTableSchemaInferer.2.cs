@@ -43,10 +43,10 @@ public static partial class FeatureTableSchemaInferer
             FieldColumn = FindFirst(columns, "FOV", "FIELD", "FIELD ID", "Field", "FieldOfView"),
             ImageColumn = FindFirst(columns, "CROPIMAGENAME", "CropImageName", "Crop Image Name", "CROPPEDIMAGE", "CroppedImage", "Cropped Image", "IMAGE", "IMAGE ID", "Image", "ImageId", "IMAGENAME", "ImageName", "Image Name"),
             NuclearAreaColumn = FindFirst(columns, "NUCLEI AREA WVH")
-                                ?? FindByPredicate(columns, column => StartsWithAll(column, "NUCLEI AREA "))
+                                ?? FindByPredicate(columns, column => StartsWithIgnoreCase(column, "NUCLEI AREA "))
                                 ?? FindByPredicate(columns, column => ContainsAll(column, "NUCLEI", "AREA")),
             NuclearIntensityColumn = FindFirst(columns, "NUCLEI MEAN INTENSITY WVH", "NUCLEI TOTAL INTENSITY WVH")
-                                     ?? FindByPredicate(columns, column => StartsWithAll(column, "NUCLEI MEAN INTENSITY "))
+                                     ?? FindByPredicate(columns, column => StartsWithIgnoreCase(column, "NUCLEI MEAN INTENSITY "))
                                      ?? FindByPredicate(columns, column => ContainsAll(column, "NUCLEI", "INTENSITY")),
             MarkerIntensityColumns = markerColumns
         };
@@ -168,7 +168,7 @@ public static partial class FeatureTableSchemaInferer
         return fragments.All(fragment => value.Contains(fragment, StringComparison.OrdinalIgnoreCase));
     }
 
-    private static bool StartsWithAll(string value, string prefix)
+    private static bool StartsWithIgnoreCase(string value, string prefix)
     {
         return value.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
     }

@@ -99,11 +99,11 @@ public static partial class FeatureTableSchemaInferer
         // The search narrows step by step: the exact WVH column first, then any "NUCLEI AREA "
         // prefix, then any column naming both words.
         var nuclearAreaColumn = FindFirst(columns, "NUCLEI AREA WVH")
-            ?? FindByPredicate(columns, column => StartsWithAll(column, "NUCLEI AREA "))
+            ?? FindByPredicate(columns, column => StartsWithIgnoreCase(column, "NUCLEI AREA "))
             ?? FindByPredicate(columns, column => ContainsAll(column, "NUCLEI", "AREA"));
 
         var nuclearIntensityColumn = FindFirst(columns, "NUCLEI MEAN INTENSITY WVH", "NUCLEI TOTAL INTENSITY WVH")
-            ?? FindByPredicate(columns, column => StartsWithAll(column, "NUCLEI MEAN INTENSITY "))
+            ?? FindByPredicate(columns, column => StartsWithIgnoreCase(column, "NUCLEI MEAN INTENSITY "))
             ?? FindByPredicate(columns, column => ContainsAll(column, "NUCLEI", "INTENSITY"));
 
         if (!string.IsNullOrWhiteSpace(nuclearAreaColumn) && !string.IsNullOrWhiteSpace(nuclearIntensityColumn))
@@ -321,7 +321,7 @@ public static partial class FeatureTableSchemaInferer
         return fragments.All(fragment => value.Contains(fragment, StringComparison.OrdinalIgnoreCase));
     }
 
-    private static bool StartsWithAll(string value, string prefix)
+    private static bool StartsWithIgnoreCase(string value, string prefix)
     {
         return value.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
     }

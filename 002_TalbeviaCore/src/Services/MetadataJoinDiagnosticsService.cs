@@ -386,10 +386,9 @@ public sealed class MetadataJoinDiagnosticsService
     {
         if (!string.IsNullOrWhiteSpace(wellColumn) && RowValues.TryGetString(row, wellColumn, out var wellValue))
         {
-            var wellText = wellValue;
-            if (!string.IsNullOrWhiteSpace(wellText))
+            if (!string.IsNullOrWhiteSpace(wellValue))
             {
-                return wellText;
+                return wellValue;
             }
         }
 
@@ -1005,9 +1004,8 @@ public sealed class MetadataJoinDiagnosticsService
             return null;
         }
 
-        // Despite the name, this is distinct/non-empty, so lower means more repetition. It is
-        // reported as DistinctRatio.
-        var repeatedRatio = distinctCount / (double)nonEmptyCount;
+        // Distinct over non-empty values, so lower means more repetition.
+        var distinctRatio = distinctCount / (double)nonEmptyCount;
         var reasons = new List<string>(capacity: 4);
         var score = 0.0;
 
@@ -1042,12 +1040,12 @@ public sealed class MetadataJoinDiagnosticsService
             score += 10;
         }
 
-        if (repeatedRatio <= 0.5)
+        if (distinctRatio <= 0.5)
         {
             reasons.Add("repeated labels");
             score += 20;
         }
-        else if (repeatedRatio <= 0.75)
+        else if (distinctRatio <= 0.75)
         {
             score += 8;
         }
@@ -1079,7 +1077,7 @@ public sealed class MetadataJoinDiagnosticsService
             NonEmptyRowCount = nonEmptyCount,
             EmptyRowCount = rowCount - nonEmptyCount,
             DistinctValueCount = distinctCount,
-            DistinctRatio = Math.Round(repeatedRatio, 4),
+            DistinctRatio = Math.Round(distinctRatio, 4),
             Score = Math.Round(score, 2),
             ExampleValues = buildExamples(),
             Reasons = [.. reasons]

@@ -46,8 +46,8 @@ public sealed class PopulationGateEngine
             // These start from the first gate's labels so a row that matches no source still gets
             // a label. Each source-matching gate with a non-blank label then replaces them, so the
             // last such gate wins.
-            string outsideSources = orderedGates[0].Gate.OutsideSourceLabel;
-            string unassignedSources = orderedGates[0].Gate.UnassignedSourceLabel;
+            string outsideSourceLabel = orderedGates[0].Gate.OutsideSourceLabel;
+            string unassignedSourceLabel = orderedGates[0].Gate.UnassignedSourceLabel;
             foreach (GateRuntime runtime in runtimes)
             {
                 PopulationGateDefinition gate = runtime.Gate;
@@ -55,8 +55,8 @@ public sealed class PopulationGateEngine
                 eligibleRow |= sourceMatch;
                 if (sourceMatch)
                 {
-                    outsideSources = FirstNonBlank(gate.OutsideSourceLabel, outsideSources);
-                    unassignedSources = FirstNonBlank(gate.UnassignedSourceLabel, unassignedSources);
+                    outsideSourceLabel = FirstNonBlank(gate.OutsideSourceLabel, outsideSourceLabel);
+                    unassignedSourceLabel = FirstNonBlank(gate.UnassignedSourceLabel, unassignedSourceLabel);
                 }
                 // Short-circuiting means coordinates are read only for rows inside the source, and
                 // x and y are assigned only on the path that reaches Contains.
@@ -85,7 +85,7 @@ public sealed class PopulationGateEngine
             if (string.IsNullOrWhiteSpace(assigned))
             {
                 // The source provides the modelled denominator. Rows outside that source are explicitly diagnostic and never enter a population summary.
-                assigned = eligibleRow ? FirstNonBlank(unassignedSources, "Other") : FirstNonBlank(outsideSources, "Outside source");
+                assigned = eligibleRow ? FirstNonBlank(unassignedSourceLabel, "Other") : FirstNonBlank(outsideSourceLabel, "Outside source");
             }
             assignments[rowIndex] = assigned;
             // The colour stays empty when no gate contains the row, even though a fallback label
@@ -136,8 +136,8 @@ public sealed class PopulationGateEngine
             bool eligibleRow = false;
             string assigned = string.Empty;
             string assignedColor = string.Empty;
-            string outsideSources = orderedGates[0].Gate.OutsideSourceLabel;
-            string unassignedSources = orderedGates[0].Gate.UnassignedSourceLabel;
+            string outsideSourceLabel = orderedGates[0].Gate.OutsideSourceLabel;
+            string unassignedSourceLabel = orderedGates[0].Gate.UnassignedSourceLabel;
             foreach (var orderedGate in orderedGates)
             {
                 PopulationGateDefinition gate = orderedGate.Gate;
@@ -146,8 +146,8 @@ public sealed class PopulationGateEngine
                 eligibleRow |= sourceMatch;
                 if (sourceMatch)
                 {
-                    outsideSources = FirstNonBlank(gate.OutsideSourceLabel, outsideSources);
-                    unassignedSources = FirstNonBlank(gate.UnassignedSourceLabel, unassignedSources);
+                    outsideSourceLabel = FirstNonBlank(gate.OutsideSourceLabel, outsideSourceLabel);
+                    unassignedSourceLabel = FirstNonBlank(gate.UnassignedSourceLabel, unassignedSourceLabel);
                 }
                 bool inside = sourceMatch &&
                     RowValues.TryGetDouble(source, gate.XColumn, out double x) &&
@@ -169,7 +169,7 @@ public sealed class PopulationGateEngine
             if (string.IsNullOrWhiteSpace(assigned))
             {
                 // The source provides the modelled denominator. Rows outside that source are explicitly diagnostic and never enter a population summary.
-                assigned = eligibleRow ? FirstNonBlank(unassignedSources, "Other") : FirstNonBlank(outsideSources, "Outside source");
+                assigned = eligibleRow ? FirstNonBlank(unassignedSourceLabel, "Other") : FirstNonBlank(outsideSourceLabel, "Outside source");
             }
             mutable[assignmentColumn] = assigned;
             mutable[assignmentColumn + "_Color"] = assignedColor;

@@ -322,7 +322,6 @@ namespace Talbevia.Core.Services
             Parallel.For(0, requested.Length, parallelOptions, featureIndex =>
             {
                 TableColumn source = sourceColumns[featureIndex];
-                string actualName = source.Name;
                 PredictionNormalizationFeatureParameters parameters = fitted[requested[featureIndex]];
 
                 var values = new double[table.RowCount];
@@ -345,7 +344,7 @@ namespace Talbevia.Core.Services
                 }
 
                 normalizedColumns[featureIndex] = TableColumn.FromDouble(
-                    actualName,
+                    source.Name,
                     values,
                     validCount == table.RowCount ? null : validity);
             });

@@ -93,7 +93,7 @@ public sealed class PredictionRecipeService
             TryGetProperty(root, "normalization", out var normalizationElement) &&
             normalizationElement.ValueKind == JsonValueKind.String)
         {
-            // Preserve backwards compatibility with the small v0.1 agent sketch:
+            // Older recipes hold the normalization as a bare method string:
             // {"normalization":"training_fitted_robust_scaling", ...}
             recipe = new PredictionRecipe
             {
@@ -203,10 +203,10 @@ public sealed class PredictionRecipeService
 
     private static PredictionRecipe FromOnnxMetadata(LogisticRegressionModelMetadata metadata, string modelStem)
     {
-        var normalizedMethod = NormalizeColumnName(metadata.ModelFamily);
+        var normalizedFamily = NormalizeColumnName(metadata.ModelFamily);
         // The family name is normalized first, so "Neural-Network" or "ann" selects
         // neural_network. Any other family, including an empty one, selects logistic_regression.
-        var backend = normalizedMethod.Contains("NEURAL", StringComparison.Ordinal) || normalizedMethod.Equals("ANN", StringComparison.Ordinal)
+        var backend = normalizedFamily.Contains("NEURAL", StringComparison.Ordinal) || normalizedFamily.Equals("ANN", StringComparison.Ordinal)
             ? "neural_network"
             : "logistic_regression";
         return CreateRecipeFromModelMetadata(

@@ -552,11 +552,11 @@ public sealed class StatisticalAnalysisService
         {
             statistic = betweenSumSquares / betweenDf / meanSquareWithin;
             // The F upper tail is I_x(d2/2, d1/2) with x=d2/(d2+d1·F), where d1=k−1 and d2=N−k.
-            double survivalBeta = denominatorDf / (denominatorDf + betweenDf * statistic);
+            double x = denominatorDf / (denominatorDf + betweenDf * statistic);
             pValue = ClampProbability(BetaRegularized(
                 denominatorDf / 2d,
                 betweenDf / 2d,
-                survivalBeta));
+                x));
         }
 
         var result = new StatisticalOverallTestResult
@@ -614,7 +614,7 @@ public sealed class StatisticalAnalysisService
     {
         // Dunn's tie-corrected variance is N(N+1)/12 − Σ(t³−t)/(12(N−1)). When all values are
         // equal this is exactly 0, and so is every rank difference, so z becomes 0.
-        double tieTerm = details.TotalCount * (details.TotalCount + 1d) / 12d -
+        double rankVariance = details.TotalCount * (details.TotalCount + 1d) / 12d -
                          details.TieTerm / (12d * (details.TotalCount - 1d));
         var results = new List<StatisticalControlComparisonResult>();
 
@@ -625,7 +625,7 @@ public sealed class StatisticalAnalysisService
 
             double rankDifference = details.MeanRanks[comparedIndex] - details.MeanRanks[controlIndex];
             double denominator = Math.Sqrt(
-                tieTerm * (1d / groups[comparedIndex].Values.Length +
+                rankVariance * (1d / groups[comparedIndex].Values.Length +
                            1d / groups[controlIndex].Values.Length));
             // A zero denominator gives z=0 when there is no difference. Otherwise it gives a
             // signed infinity, and the p-value below becomes 0.
@@ -687,12 +687,12 @@ public sealed class StatisticalAnalysisService
             {
                 // The two-sided Student t p-value is I_x(df/2, 1/2) with x=df/(df+t²); t=0 gives
                 // x=1 and p=1.
-                double absoluteBeta = details.DegreesOfFreedom /
-                                      (details.DegreesOfFreedom + statistic * statistic);
+                double x = details.DegreesOfFreedom /
+                           (details.DegreesOfFreedom + statistic * statistic);
                 rawPValue = ClampProbability(BetaRegularized(
                     details.DegreesOfFreedom / 2d,
                     0.5d,
-                    absoluteBeta));
+                    x));
             }
 
             results.Add(CreateControlComparison(
