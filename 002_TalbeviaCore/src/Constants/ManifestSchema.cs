@@ -1,7 +1,7 @@
 namespace Talbevia.Core.Constants;
 
 /// <summary>
-/// Fixed values of the launch manifest (<c>manifest.xml</c>).
+/// Fixed values of the launch manifest (<c>manifest.json</c>).
 /// </summary>
 public static class ManifestSchema
 {

@@ -3,7 +3,7 @@ namespace Talbevia.Core.Models;
 /// <summary>
 /// Declarative rule for a derived metadata column (for example lowercase drug, or
 /// splitting a multi-variable MOA cell into named parts). Implementations live in
-/// MetadataRegistry; names and separators are project configuration, not domain constants
+/// MetadataJoiner; names and separators are project configuration, not domain constants
 /// in the pipeline.
 /// </summary>
 public sealed record MetadataPseudoColumnDefinition

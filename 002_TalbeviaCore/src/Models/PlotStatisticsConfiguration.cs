@@ -36,9 +36,9 @@ public sealed record PlotStatisticsConfiguration
     public string? ControlSelectorColumn { get; init; }
 
     /// <summary>
-    /// Stratum selector value identifying the right panel for the
-    /// <see cref="StatisticalControlScope.Stratum"/> or
-    /// <see cref="StatisticalControlScope.Both"/> scope.
+    /// Stratum selector value identifying the right panel; with
+    /// <see cref="ControlSelectorColumn"/> it selects the control by
+    /// <see cref="StatisticalControlSelectionMode.MetadataPredicate"/>.
     /// </summary>
     public string? ControlSelectorValue { get; init; }
 

@@ -14,7 +14,7 @@ public sealed record StatisticalControlSelection
     public StatisticalControlSelectionMode Mode { get; init; }
 
     /// <summary>
-    /// Control group label for <see cref="StatisticalControlSelectionMode.Global"/>.
+    /// Control group label for <see cref="StatisticalControlSelectionMode.GlobalGroup"/>.
     /// </summary>
     public string? GlobalGroupValue { get; init; }
 
@@ -24,7 +24,7 @@ public sealed record StatisticalControlSelection
     public string? SelectorColumn { get; init; }
 
     /// <summary>
-    /// Selector value identifying the panel for <see cref="StatisticalControlSelectionMode.Stratum"/> or <see cref="StatisticalControlSelectionMode.Both"/>.
+    /// Selector value identifying the panel for <see cref="StatisticalControlSelectionMode.MetadataPredicate"/>.
     /// </summary>
     public string? SelectorValue { get; init; }
 

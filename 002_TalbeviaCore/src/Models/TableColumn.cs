@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 namespace Talbevia.Core.Models;
 
 /// <summary>
-/// One immutable typed column in an <see cref="TalbeviaTableSnapshot"/>.
+/// One immutable typed column in an <see cref="AnalysisTable"/>.
 /// </summary>
 public sealed class TableColumn
 {

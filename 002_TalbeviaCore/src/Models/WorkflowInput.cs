@@ -3,7 +3,7 @@ using Talbevia.Core.Constants;
 namespace Talbevia.Core.Models;
 
 /// <summary>
-/// Selected analysis metadata from <c>manifest.xml</c>.
+/// Selected analysis metadata from <c>manifest.json</c>.
 /// </summary>
 public sealed record SelectedAnalysisManifestItem
 {
@@ -37,7 +37,7 @@ public sealed record SelectedAnalysisManifestItem
 }
 
 /// <summary>
-/// Plate channel name metadata from <c>manifest.xml</c>.
+/// Plate channel name metadata from <c>manifest.json</c>.
 /// </summary>
 public sealed record ChannelManifestItem
 {
@@ -58,7 +58,7 @@ public sealed record ChannelManifestItem
 }
 
 /// <summary>
-/// Plate well/field metadata from <c>manifest.xml</c>.
+/// Plate well/field metadata from <c>manifest.json</c>.
 /// </summary>
 public sealed record PlateWellFieldManifestItem
 {
@@ -77,14 +77,14 @@ public sealed record PlateWellFieldManifestItem
     /// <summary>Gets the data scope label.</summary>
     public string? Scope { get; init; }
 
-    /// <summary>Gets the row-data columns supplied inline by manifest.xml.</summary>
+    /// <summary>Gets the row-data columns supplied inline by manifest.json.</summary>
     public IReadOnlyList<string> Columns { get; init; } = Array.Empty<string>();
 
     /// <summary>Gets optional per-column scopes.</summary>
     public IReadOnlyDictionary<string, string> ColumnScopes { get; init; } =
         new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>Gets the grouping columns declared by manifest.xml.</summary>
+    /// <summary>Gets the grouping columns declared by manifest.json.</summary>
     public IReadOnlyList<string> GroupingColumns { get; init; } = Array.Empty<string>();
 
     /// <summary>Gets the supplied plate/well/field rows.</summary>
@@ -100,7 +100,7 @@ public sealed record PlateWellFieldManifestItem
 }
 
 /// <summary>
-/// External plate/well/field reference data described by manifest.xml.
+/// External plate/well/field reference data described by manifest.json.
 /// </summary>
 public sealed record PlateWellReferenceManifestItem
 {
