@@ -94,7 +94,7 @@ public sealed class CphPlotControl : Control
     /// Values and Series are watched separately. Assigning either one moves only its own handler
     /// to the newly assigned value.
     /// </summary>
-    private INotifyCollectionChanged? _collectionChanged;
+    private INotifyCollectionChanged? _valuesCollectionChanged;
     private INotifyCollectionChanged? _seriesCollectionChanged;
     private Rect _lastPlotRect;
     private double _lastXMinimum;
@@ -112,13 +112,13 @@ public sealed class CphPlotControl : Control
             return;
 
         // Detach first, so a replaced collection no longer triggers redraws on this control.
-        var previous = change.Property == ValuesProperty ? _collectionChanged : _seriesCollectionChanged;
+        var previous = change.Property == ValuesProperty ? _valuesCollectionChanged : _seriesCollectionChanged;
         if (previous is not null)
             previous.CollectionChanged -= OnValuesCollectionChanged;
 
         var next = change.NewValue as INotifyCollectionChanged;
         if (change.Property == ValuesProperty)
-            _collectionChanged = next;
+            _valuesCollectionChanged = next;
         else
             _seriesCollectionChanged = next;
 

@@ -91,7 +91,7 @@ public sealed class DensityDistributionControl : Control
 
     public event EventHandler<DensityRangeChangedEventArgs>? RangeChanged;
 
-    private INotifyCollectionChanged? _collectionChanged;
+    private INotifyCollectionChanged? _valuesCollectionChanged;
     private INotifyCollectionChanged? _seriesCollectionChanged;
     private Rect _lastPlotRect;
     private double _lastXMinimum;
@@ -109,13 +109,13 @@ public sealed class DensityDistributionControl : Control
         if (change.Property != ValuesProperty && change.Property != SeriesProperty)
             return;
 
-        var previous = change.Property == ValuesProperty ? _collectionChanged : _seriesCollectionChanged;
+        var previous = change.Property == ValuesProperty ? _valuesCollectionChanged : _seriesCollectionChanged;
         if (previous is not null)
             previous.CollectionChanged -= OnValuesCollectionChanged;
 
         var next = change.NewValue as INotifyCollectionChanged;
         if (change.Property == ValuesProperty)
-            _collectionChanged = next;
+            _valuesCollectionChanged = next;
         else
             _seriesCollectionChanged = next;
 

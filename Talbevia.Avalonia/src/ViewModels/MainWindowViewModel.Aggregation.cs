@@ -246,19 +246,19 @@ public sealed partial class MainWindowViewModel
         var userPopulationSources = BuildSettings().PopulationGates
             .Select(gate => gate.GetOutputColumn())
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var includeMeasures = definition.Measures
+        var percentageMeasures = definition.Measures
             .Where(measure => measure.DisplaySemantic == DataColumnDisplaySemantic.Percentage
                               && table.TryGetColumnIndex(measure.OutputColumn, out _))
             .ToArray();
         // Preference order: a percentage measure from a user gate, then one matching Healthy, Keep
         // or IncludeInAnalysis, then any percentage measure, then any measure present in the
         // table.
-        var selected = includeMeasures.FirstOrDefault(measure => userPopulationSources.Contains(measure.SourceColumn))?.OutputColumn
-                       ?? includeMeasures.FirstOrDefault(measure =>
+        var selected = percentageMeasures.FirstOrDefault(measure => userPopulationSources.Contains(measure.SourceColumn))?.OutputColumn
+                       ?? percentageMeasures.FirstOrDefault(measure =>
                                measure.MatchValue?.Contains("Healthy", StringComparison.OrdinalIgnoreCase) == true
                                || measure.MatchValue?.Contains("Keep", StringComparison.OrdinalIgnoreCase) == true
                                || measure.SourceColumn.Equals("IncludeInAnalysis", StringComparison.OrdinalIgnoreCase))?.OutputColumn
-                       ?? includeMeasures.FirstOrDefault()?.OutputColumn
+                       ?? percentageMeasures.FirstOrDefault()?.OutputColumn
                        ?? definition.Measures.FirstOrDefault(measure =>
                                table.TryGetColumnIndex(measure.OutputColumn, out _))?.OutputColumn;
         // Without both an axis category and a measure, no chart is added.

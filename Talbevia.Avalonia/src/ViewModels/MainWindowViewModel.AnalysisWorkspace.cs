@@ -41,7 +41,7 @@ public sealed partial class MainWindowViewModel
         // Without metadata columns, the sample table is used unchanged.
         if (metadataColumns.Length == 0) return source;
 
-        var existingColumns = metadataColumns.ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var metadataColumnSet = metadataColumns.ToHashSet(StringComparer.OrdinalIgnoreCase);
         var metadataByWell = BuildMetadataByWell();
         var metadataByPlateWell = BuildMetadataByPlateWell();
         var mapping = _lastProfile!.InferredMapping;
@@ -66,7 +66,7 @@ public sealed partial class MainWindowViewModel
                         plateKey,
                         wellKey,
                         metadataColumns[column],
-                        existingColumns);
+                        metadataColumnSet);
             }
         }
 

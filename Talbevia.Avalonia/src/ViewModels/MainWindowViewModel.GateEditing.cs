@@ -214,9 +214,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         // Single ASCII letters are folded to upper case. "a" and "A" therefore count as one class
         // here, but as two in the list below.
-        bool reservedLettersOnly = labels.All(
+        bool singleLetterLabelsOnly = labels.All(
             label => label.Length == 1 && char.IsAsciiLetter(label[0]));
-        if (reservedLettersOnly)
+        if (singleLetterLabelsOnly)
         {
             char[] letters = labels.Select(label => char.ToUpperInvariant(label[0]))
                 .Distinct()

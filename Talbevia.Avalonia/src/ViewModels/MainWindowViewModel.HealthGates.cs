@@ -566,14 +566,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // This fallback applies, in order, only the enabled steps that come before the selected
         // one. If the selected step is not in the list, the loop never breaks and every enabled
         // step is applied.
-        foreach (var enabledStep in HealthGateSteps)
+        foreach (var priorStep in HealthGateSteps)
         {
-            if (ReferenceEquals(enabledStep, selectedStep))
+            if (ReferenceEquals(priorStep, selectedStep))
             {
                 break;
             }
 
-            if (!enabledStep.IsEnabled)
+            if (!priorStep.IsEnabled)
             {
                 continue;
             }
@@ -582,7 +582,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // checked yet.
             for (var i = rows.Count - 1; i >= 0; i--)
             {
-                if (!IsInsideHealthGate(_lastSampleTable, rows[i], enabledStep))
+                if (!IsInsideHealthGate(_lastSampleTable, rows[i], priorStep))
                 {
                     rows.RemoveAt(i);
                 }

@@ -770,11 +770,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         // FirstNonBlank keeps only the well, or the FOV when there is no well. A FOV of "All" is
         // ignored.
-        var parts = FirstNonBlank(
+        var locationLabel = FirstNonBlank(
             string.IsNullOrWhiteSpace(well) ? null : well,
             string.IsNullOrWhiteSpace(fieldOfView) || fieldOfView == "All" ? null : "FOV " + fieldOfView);
         var imageName = string.IsNullOrWhiteSpace(imageReference) ? string.Empty : Path.GetFileNameWithoutExtension(imageReference);
-        return FirstNonBlank(string.Join(" | ", new[] { parts, imageName }.Where(item => !string.IsNullOrWhiteSpace(item))), "Cell image");
+        return FirstNonBlank(string.Join(" | ", new[] { locationLabel, imageName }.Where(item => !string.IsNullOrWhiteSpace(item))), "Cell image");
     }
 
     private static string BuildHoverImageSubtitle(ScatterPlotPoint point, string imagePath)

@@ -65,8 +65,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 var yValue = yValues[rowIndex];
                 var wellLabel = featureColumns.ReadWell(rowIndex);
                 var fovLabel = featureColumns.ReadFov(rowIndex);
-                var imageName = TryReadImageReference(table, rowIndex, imageReferenceColumn);
-                return new ScatterPlotPoint(xValue, yValue, false, imageName, wellLabel, fovLabel, BuildScatterPointLabel(wellLabel, fovLabel, imageName));
+                var imageReference = TryReadImageReference(table, rowIndex, imageReferenceColumn);
+                return new ScatterPlotPoint(xValue, yValue, false, imageReference, wellLabel, fovLabel, BuildScatterPointLabel(wellLabel, fovLabel, imageReference));
             },
             HealthGateStepPlotPoints);
     }
@@ -111,15 +111,15 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     : PopulationPalette(assignment.Label.GetHashCode());
                 var wellLabel = featureColumns.ReadWell(rowIndex);
                 var fovLabel = featureColumns.ReadFov(rowIndex);
-                var imageName = TryReadImageReference(table, rowIndex, imageReferenceColumn);
+                var imageReference = TryReadImageReference(table, rowIndex, imageReferenceColumn);
                 return new ScatterPlotPoint(
                     xValue,
                     yValue,
                     assignment.IsGateMatch && string.Equals(assignment.Label, gate.Name, StringComparison.OrdinalIgnoreCase),
-                    imageName,
+                    imageReference,
                     wellLabel,
                     fovLabel,
-                    FirstNonBlank(assignment.Label, BuildScatterPointLabel(wellLabel, fovLabel, imageName)),
+                    FirstNonBlank(assignment.Label, BuildScatterPointLabel(wellLabel, fovLabel, imageReference)),
                     ToHex(color));
             },
             PopulationPlotPoints,

@@ -274,21 +274,21 @@ public sealed partial class MainWindowViewModel
         ArgumentException.ThrowIfNullOrWhiteSpace(selectedFolder);
 
         var baseName = SanitizeFileName(FirstNonBlank(DatasetName, "Talbevia"));
-        var modelName = SanitizeFileName(FirstNonBlank(PredictionClassColumn, "Metadata"));
+        var classFileStem = SanitizeFileName(FirstNonBlank(PredictionClassColumn, "Metadata"));
         // Local time with milliseconds, so two saves within the same second still land in separate
         // folders.
         var timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss_fff", CultureInfo.InvariantCulture);
         var folder = Path.Combine(
             Path.GetFullPath(selectedFolder),
-            $"{baseName}_{modelName}_{timestamp}");
+            $"{baseName}_{classFileStem}_{timestamp}");
         Directory.CreateDirectory(folder);
 
         // Every family other than XGBoost gets the ONNX file name.
         return Path.Combine(
             folder,
             SelectedPredictionModelOption?.Family == ClassificationModelFamily.XGBoost
-                ? $"{modelName}_xgboost.json"
-                : $"{modelName}_logistic_regression.onnx");
+                ? $"{classFileStem}_xgboost.json"
+                : $"{classFileStem}_logistic_regression.onnx");
     }
 
     private static string BuildLoadedModelSummary(
