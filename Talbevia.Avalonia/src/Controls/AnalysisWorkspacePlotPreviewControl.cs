@@ -209,13 +209,7 @@ public sealed class AnalysisWorkspacePlotPreviewControl : Control
     {
         // Labels sit in the same per-index slots as the bars. Each slot shows the first non-blank
         // category found at that index across the series.
-        var categories = panel.Series.SelectMany(series => series.Points)
-            .Select(point => point.Category)
-            .Where(category => !string.IsNullOrWhiteSpace(category))
-            .Distinct(StringComparer.OrdinalIgnoreCase)
-            .Take(10)
-            .ToArray();
-        if (categories.Length == 0)
+        if (!panel.Series.Any(series => series.Points.Any(point => !string.IsNullOrWhiteSpace(point.Category))))
         {
             return;
         }
