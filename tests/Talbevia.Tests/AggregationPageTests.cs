@@ -24,6 +24,20 @@ public sealed class AggregationPageTests
         Assert.Equal(450.2083, double.Parse(row[column], CultureInfo.InvariantCulture), 4);
     }
 
+    /// <summary>A gate edited while a run is under way leaves the run's cells stale for aggregation.</summary>
+    [AvaloniaFact]
+    public void Run_WithAGateEditedWhileItRuns_LeavesThePreparedSourceStale()
+    {
+        var viewModel = ViewModelHarness.Launch();
+        viewModel.OutputFolderPath = Directory.CreateTempSubdirectory("talbevia-test-").FullName;
+        var run = viewModel.RunAnalysisAsync();
+        viewModel.GateXMinimum = "100";
+        ViewModelHarness.Run(run);
+
+        Assert.True(viewModel.HasPreparedAggregationSource);
+        Assert.False(viewModel.IsPreparedAggregationSourceCurrent);
+    }
+
     /// <summary>A Create with filters, then one with the defaults again, selects every cell.</summary>
     [AvaloniaFact]
     public void Create_AfterFilteredCreate_StartsFromThePreparedDefaults()

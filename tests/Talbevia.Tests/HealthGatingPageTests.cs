@@ -26,6 +26,21 @@ public sealed class HealthGatingPageTests
         Assert.StartsWith("37 / 96 ", viewModel.GatePlotSummary);
     }
 
+    /// <summary>"Clear all gates" also clears the population gates; its undo brings them back.</summary>
+    [AvaloniaFact]
+    public void UndoOfClearAllGates_RestoresThePopulationGates()
+    {
+        var viewModel = ViewModelHarness.Launch();
+        var gates = viewModel.PopulationGates.ToArray();
+        Assert.NotEmpty(gates);
+
+        viewModel.ClearAllGatesCommand.Execute(null);
+        Assert.Empty(viewModel.PopulationGates);
+        viewModel.UndoGateEditCommand.Execute(null);
+
+        Assert.Equal(gates, viewModel.PopulationGates);
+    }
+
     /// <summary>With a primary gate set, the step plot shows the cells that pass it.</summary>
     [AvaloniaFact]
     public void AddedStep_AfterPrimaryGate_PlotsOnlyCellsInsideThePrimaryGate()

@@ -70,10 +70,14 @@ public sealed partial class MainWindowViewModel
         // ConfigureAwait(true) resumes on the UI context, which the plan refresh and property
         // notifications below require.
         await _localAnalysisCache.WriteAsync(cacheKey, result.AnnotatedCells).ConfigureAwait(true);
+        var settingsUnchangedDuringRun = string.Equals(fingerprint, BuildCurrentAnalysisFingerprint(), StringComparison.Ordinal);
         RefreshAggregationPlan();
-        // This replaces the fingerprint of the requested settings with one built from the current
-        // settings. It is empty when no profile is loaded.
-        _preparedAnalysisFingerprint = BuildCurrentAnalysisFingerprint();
+        // When the settings did not change during the run, the fingerprint is rebuilt from the
+        // current settings after the plan refresh, as PrepareAggregationSourceAsync does.
+        if (settingsUnchangedDuringRun)
+        {
+            _preparedAnalysisFingerprint = BuildCurrentAnalysisFingerprint();
+        }
         OnAggregationStateChanged();
     }
 

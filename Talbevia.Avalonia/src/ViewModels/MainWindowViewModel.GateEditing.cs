@@ -530,7 +530,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 step.YMaximum,
                 step.UseLog10,
                 step.IsEnabled,
-                step.SourceKey)).ToArray());
+                step.SourceKey)).ToArray(),
+            PopulationGates.ToArray());
     }
 
     private void UndoLastGateEdit()
@@ -572,6 +573,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
             SelectedHealthGateStep = snapshot.SelectedHealthGateStepIndex >= 0 && snapshot.SelectedHealthGateStepIndex < HealthGateSteps.Count
                 ? HealthGateSteps[snapshot.SelectedHealthGateStepIndex]
                 : HealthGateSteps.FirstOrDefault();
+            ClearPopulationGates();
+            foreach (PopulationGateViewModel gate in snapshot.PopulationGates)
+            {
+                AddPopulationGate(gate);
+            }
             MarkerName = snapshot.MarkerName;
             ThresholdSourceColumn = snapshot.ThresholdSourceColumn;
             ThresholdValue = snapshot.ThresholdValue;
@@ -589,6 +595,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // Previews are rebuilt only after the undo flag is cleared.
         BuildHealthGatePreview();
         BuildHealthGateStepPlot();
+        BuildPopulationPreview();
         BuildDensityPreview();
         BuildThresholdPreview();
         UpdateGateUndoState();

@@ -27,7 +27,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         ThresholdDirection ThresholdDirection,
         bool ThresholdUseLog10,
         int SelectedHealthGateStepIndex,
-        IReadOnlyList<HealthGateStepSnapshot> HealthGateSteps);
+        IReadOnlyList<HealthGateStepSnapshot> HealthGateSteps,
+        IReadOnlyList<PopulationGateViewModel> PopulationGates);
 
     private sealed record HealthGateStepSnapshot(
         string Name,
